@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 
 namespace VelneNex;
@@ -108,9 +109,14 @@ internal static class TitleBlock
         var revisions = info.Revisions.Skip(Math.Max(0, info.Revisions.Count - rows)).ToList();
         for (int r = 0; r < revisions.Count; r++)
         {
+            // a row is written «A  2026-01-10  first issue»: its cells are set apart by two spaces or more; a row of
+            // one cell is a description
             var y = RevisionsTop - (r + 2) * RevisionRow + 2;
-            var cells = new[] { revisions[r].Rev, revisions[r].Date, revisions[r].Description, revisions[r].By };
-            for (int i = 0; i < cells.Length; i++) Write(RevisionColumns[i] + 1.5, y, cells[i], 2, false);
+            var cells = Regex.Split(revisions[r].Trim(), @"\s{2,}");
+            var last = RevisionHeads.Length - 1;
+            if (cells.Length > RevisionHeads.Length) cells = cells.Take(last).Append(string.Join("  ", cells.Skip(last))).ToArray();
+            if (cells.Length == 1) Write(RevisionColumns[2] + 1.5, y, cells[0], 2, false);
+            else for (int i = 0; i < cells.Length; i++) Write(RevisionColumns[i] + 1.5, y, cells[i], 2, false);
         }
     }
 
@@ -120,7 +126,7 @@ internal static class TitleBlock
         "sheet" => facts.Index + " / " + facts.Count,
         "scale" => facts.Scale,
         "format" => string.IsNullOrWhiteSpace(info.Format) ? "A1" : info.Format,
-        "date" => string.IsNullOrWhiteSpace(info.Date) ? DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : info.Date,
+        "date" => DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
         "title" => facts.Name,
         "designedBy" => info.DesignedBy,
         "drawnBy" => info.DrawnBy,
