@@ -112,8 +112,8 @@ internal static class SectionDrawing
                     (b.Role == "continuous" ? " Cont." : "")));
 
         // dimension chains in mm: width below, depth to the left
-        d.Chain(h + 7, new() { 0, w }, a => Math.Round(c.B * 1000).ToString(CultureInfo.InvariantCulture));
-        d.ChainUp(-7, new() { 0, h }, a => Math.Round(c.H * 1000).ToString(CultureInfo.InvariantCulture));
+        d.Chain(h + 7, new List<double> { 0, w }, a => Math.Round(c.B * 1000).ToString(CultureInfo.InvariantCulture));
+        d.ChainUp(-7, new List<double> { 0, h }, a => Math.Round(c.H * 1000).ToString(CultureInfo.InvariantCulture));
 
         d.Title(w / 2, -12, $"SEC. {letter}-{letter}", "SC. 1:10");
         return (w + 60, h + 30);

@@ -68,7 +68,7 @@ public sealed class Args
     {
         if (!_fields.TryGetValue(key, out var v))
             return required ? throw Fail($"«{key}» is required.") : new();
-        return Revit.Selector.Strings(v, m => Fail(m), key);
+        return VelneNex.Selector.Strings(v, m => Fail(m), key);
     }
 
     public double? Num(string key, bool required = false)
@@ -202,7 +202,7 @@ public sealed class Args
     {
         if (!_fields.TryGetValue(key, out var v))
             return required ? throw Fail($"«{key}» is required — which elements, e.g. {{\"category\":\"Walls\",\"level\":\"Level 1\"}}.") : null;
-        return Revit.Selector.Parse(v, m => Fail($"«{key}»: " + m));
+        return VelneNex.Selector.Parse(v, m => Fail($"«{key}»: " + m));
     }
 }
 

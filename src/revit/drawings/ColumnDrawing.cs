@@ -254,8 +254,8 @@ internal static class ColumnDrawing
         d.Line(Math.Abs(middleY - h / 2) > 0.1 ? w + 2 : w - e, h / 2, w + 8, h / 2, "thin");
         d.Text(w + 9, h / 2 - 1.2, seg.BarsText, 3, "left");
 
-        d.Chain(h + 7, new() { 0, w }, i => Bars.Mm(seg.B).ToString(System.Globalization.CultureInfo.InvariantCulture), 2.5, 1.2);
-        d.ChainUp(-7, new() { 0, h }, i => Bars.Mm(seg.H).ToString(System.Globalization.CultureInfo.InvariantCulture), 2.5, 1.2);
+        d.Chain(h + 7, new List<double> { 0, w }, i => Bars.Mm(seg.B).ToString(System.Globalization.CultureInfo.InvariantCulture), 2.5, 1.2);
+        d.ChainUp(-7, new List<double> { 0, h }, i => Bars.Mm(seg.H).ToString(System.Globalization.CultureInfo.InvariantCulture), 2.5, 1.2);
         d.Title(w / 2, -12, $"SEC {number}-{number}", "SC 1:10");
         return (w + 42, h + 30);
     }

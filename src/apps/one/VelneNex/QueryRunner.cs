@@ -201,7 +201,7 @@ internal sealed class QueryRunner(UIApplication app, Link link)
             case "params":
             {
                 Element exemplar = q.Select != null
-                    ? _find.Find(q.Select, fail, requireOne: true).First()
+                    ? _find.Find(q.Select, fail, atLeastOne: true).First()
                     : new FilteredElementCollector(_doc).OfCategoryId(_find.Category(q.Category, fail).Id)
                             .WhereElementIsNotElementType().FirstElement()
                       ?? throw fail($"there is no placed {_find.Category(q.Category, fail).Name} to read the parameters of.");
