@@ -100,6 +100,55 @@ namespace VelneNex
             return false;
         }
 
+        /// <summary>What ETABS makes, and what a Def without its own categories is bound to.</summary>
+        static readonly BuiltInCategory[] Members =
+        {
+            BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_StructuralFraming, BuiltInCategory.OST_Floors, BuiltInCategory.OST_Walls,
+        };
+
+        /// <summary>
+        /// Binds every parameter of All that the project does not hold yet, through Torbelio's own shared-parameter
+        /// file; the engineer's own file is set back as Revit had it. Runs inside a transaction.
+        /// </summary>
+        public static void Ensure(Document doc)
+        {
+            var missing = All.Where(d => !Bound(doc, d)).ToList();
+            if (missing.Count == 0) return;
+
+            var app = doc.Application;
+            string before = app.SharedParametersFilename;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
+                if (!File.Exists(FilePath)) File.WriteAllText(FilePath, "");   // Revit opens a file that is there, and writes its head itself
+                app.SharedParametersFilename = FilePath;
+                DefinitionFile file = app.OpenSharedParameterFile()
+                    ?? throw new InvalidOperationException("Revit could not open the shared-parameter file " + FilePath + ".");
+                DefinitionGroup group = file.Groups.get_Item(Group) ?? file.Groups.Create(Group);
+
+                foreach (var d in missing)
+                {
+                    // by GUID: the file may hold it from an earlier project, perhaps renamed
+                    Definition def = group.Definitions.OfType<ExternalDefinition>().FirstOrDefault(x => x.GUID == d.Guid)
+                        ?? group.Definitions.Create(new ExternalDefinitionCreationOptions(d.Name, d.Spec!) { GUID = d.Guid, Description = d.Tip });
+
+                    CategorySet cats = app.Create.NewCategorySet();
+                    foreach (var c in d.Cats ?? Members)
+                    {
+                        Category? cat = Category.GetCategory(doc, c);
+                        if (cat != null && cat.AllowsBoundParameters) cats.Insert(cat);
+                    }
+                    var binding = app.Create.NewInstanceBinding(cats);
+                    if (!doc.ParameterBindings.Insert(def, binding, GroupTypeId.Data))
+                        doc.ParameterBindings.ReInsert(def, binding, GroupTypeId.Data);
+                }
+            }
+            finally
+            {
+                app.SharedParametersFilename = before;
+            }
+        }
+
         public static void Set(Element e, Def d, string value)
         {
             Parameter p = e.get_Parameter(d.Guid);
