@@ -73,4 +73,18 @@ namespace Torbelio.Structure
       public double Avs { get; set; }
       public double Shear { get; set; }            // enveloped joint shear (kN)
    }
+
+   /// <summary>One concrete column's design result: a check of its own bars (Option "check") or the steel a design asks for.</summary>
+   public sealed class ColumnDesign
+   {
+      public string Key { get; set; }              // matches Member.Key
+      public string Option { get; set; }           // "check" or "design"
+      public string Combo { get; set; }            // load combo governing the P-M-M ratio
+      public double As { get; set; }               // longitudinal area needed (m²)
+      public double AvMajor { get; set; }          // shear reinforcing along the major axis (m²/m)
+      public double AvMinor { get; set; }          // and along the minor axis (m²/m)
+      public double Ratio { get; set; }            // P-M-M ratio of the check
+      public List<string> Warnings { get; set; } = new List<string>();
+      public List<string> Errors { get; set; } = new List<string>();
+   }
 }

@@ -242,4 +242,34 @@ namespace Torbelio.Structure
       public Point3 At { get; set; }               // resolved position
       public bool[] Restraint { get; set; }        // [U1 U2 U3 R1 R2 R3]
    }
+
+   /// <summary>A story: its name and the elevation of its top (metres).</summary>
+   public sealed class Story
+   {
+      public string Name { get; set; }
+      public double Elevation { get; set; }
+   }
+
+   /// <summary>A grid line. "X" and "Y" grids stand at their ordinate; a general "G" grid runs from X1,Y1 to X2,Y2.</summary>
+   public sealed class GridLine
+   {
+      public string Label { get; set; }
+      public string Axis { get; set; }             // X | Y | G
+      public double Ordinate { get; set; }         // metres, the X or Y grid's coordinate
+      public double X1 { get; set; }
+      public double Y1 { get; set; }
+      public double X2 { get; set; }
+      public double Y2 { get; set; }
+   }
+
+   /// <summary>A point in the model, metres. A class, so a member's missing end or offset reads as null.</summary>
+   public sealed class Point3
+   {
+      public double X { get; set; }
+      public double Y { get; set; }
+      public double Z { get; set; }
+
+      public Point3() { }
+      public Point3(double x, double y, double z) { X = x; Y = y; Z = z; }
+   }
 }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Torbelio.Structure.Frames;
+using static Torbelio.Structure.Detailing.Frames;
 
 namespace Torbelio.Structure.Detailing;
 
