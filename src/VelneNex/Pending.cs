@@ -45,53 +45,6 @@ internal sealed class Progress : IDisposable
     public void Dispose() => throw new NotImplementedException();
 }
 
-// ---- Drawings ----
-
-internal static class Standards
-{
-    public static void Import(Document doc, string template, List<string> issues) => throw new NotImplementedException();
-    public static Set Ensure(Document doc, List<string> issues, double scale) => throw new NotImplementedException();
-
-    public sealed class Set
-    {
-        public ElementId Text(double size, bool bold) => throw new NotImplementedException();
-        public ElementId Dimension => throw new NotImplementedException();
-        public ElementId FramingPlan => throw new NotImplementedException();
-        public ElementId SlabPlan => throw new NotImplementedException();
-    }
-}
-
-internal static class TitleBlock
-{
-    public static List<(double, double, double, double)> KeepOut => throw new NotImplementedException();
-    public static ElementId Ensure(Document doc) => throw new NotImplementedException();
-    public static void Fill(Document doc, ViewSheet sheet, XYZ origin, TitleInfo info, SheetFacts facts, Styles styles) => throw new NotImplementedException();
-    public static string Number(TitleInfo info, SheetFacts facts) => throw new NotImplementedException();
-}
-
-internal static class PlanDrawing
-{
-    public static (double X0, double Y0, double X1, double Y1) Extent(Document doc, Detail detail) => throw new NotImplementedException();
-    public static ViewPlan Plan(Document doc, Level level, string name, (double X0, double Y0, double X1, double Y1) extent, ElementId template, Func<double, bool, ElementId> text) => throw new NotImplementedException();
-    public static void Dimensions(Document doc, View view, Detail detail, ElementId dimensionType) => throw new NotImplementedException();
-    public static void ColumnMarks(Document doc, View view, Detail detail, double elevation, Styles styles, Func<double, bool, ElementId> text) => throw new NotImplementedException();
-    public static void BeamMarks(Document doc, View view, Detail detail, double top, Styles styles, Func<double, bool, ElementId> text) => throw new NotImplementedException();
-    public static void SlabMarks(Document doc, View view, SlabMesh mesh, Styles styles, Func<double, bool, ElementId> text) => throw new NotImplementedException();
-    public static void SlabExtras(Document doc, View view, IEnumerable<SlabExtra> extras, Styles styles, Func<double, bool, ElementId> text) => throw new NotImplementedException();
-    public static void Title(Document doc, View view, string name, Styles styles, Standards.Set std, Detail detail) => throw new NotImplementedException();
-    public static List<(bool Head, string[] Cells)> SlabNotes(IEnumerable<SlabMesh> meshes, List<SlabExtra> extras) => throw new NotImplementedException();
-}
-
-internal static class TemplateStore
-{
-    public static string? Load(Document doc) => throw new NotImplementedException();
-}
-
-internal static class TextSizeStore
-{
-    public static int Load(Document doc) => throw new NotImplementedException();
-}
-
 // ---- The title block and the template, on the ribbon ----
 
 public sealed class TitleWindow : System.Windows.Window

@@ -47,15 +47,20 @@ internal static class TitleBlock
         {
             var app = doc.Application;
             var family = app.NewFamilyDocument(Path.Combine(app.FamilyTemplatePath, "Titleblocks", "A1 metric.rft"));
+            // the family goes into the project through a family file of its own, named as the family is
+            var folder = Path.Combine(Path.GetTempPath(), "Torbelio", Guid.NewGuid().ToString("N"));
+            var file = Path.Combine(folder, FamilyName + ".rfa");
             try
             {
                 using (var t = new Transaction(family, FamilyName)) { t.Start(); Draw(family); t.Commit(); }
-                var loaded = family.LoadFamily(doc);
-                loaded.Name = FamilyName;
-                symbol = (FamilySymbol)doc.GetElement(loaded.GetFamilySymbolIds().First());
-                symbol.Name = "A1";
+                Directory.CreateDirectory(folder);
+                family.SaveAs(file);
             }
             finally { family.Close(false); }
+            if (!doc.LoadFamily(file, out var loaded) || loaded == null)
+                throw new ArgError("the title block «" + FamilyName + "» could not be loaded into the project.");
+            symbol = (FamilySymbol)doc.GetElement(loaded.GetFamilySymbolIds().First());
+            symbol.Name = "A1";
         }
         if (!symbol.IsActive) symbol.Activate();
         return symbol.Id;
