@@ -28,7 +28,10 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        private readonly SortedDictionary<long, Element> _elements = new();
+        private readonly Dictionary<long, Element> _elements = new();
+        /// <summary>The elements in id order; entries deleted since are skipped when the snapshot is next taken.</summary>
+        private List<Element> _order = new();
+        private List<Element> _snapshot;
         private long _nextId = 100000;
 
         internal Document(Application application, string title)
@@ -55,8 +58,19 @@ namespace Autodesk.Revit.DB
 
         // ---- the element table --------------------------------------------------------------------------------------
 
-        /// <summary>The elements now, in id order (a copy: the caller may change the document while walking it).</summary>
-        internal List<Element> All => _elements.Values.ToList();
+        /// <summary>The elements now, in id order (a snapshot: the caller may change the document while walking it).</summary>
+        internal List<Element> All
+        {
+            get
+            {
+                if (_snapshot == null)
+                {
+                    _snapshot = _order.Where(e => _elements.TryGetValue(e.Id.Value, out var there) && ReferenceEquals(there, e)).ToList();
+                    _order = _snapshot.ToList();
+                }
+                return _snapshot;
+            }
+        }
 
         internal bool Has(Element e) => e != null && _elements.TryGetValue(e.Id.Value, out var there) && ReferenceEquals(there, e);
 
@@ -65,10 +79,35 @@ namespace Autodesk.Revit.DB
         /// <summary>Puts a new element in the document (inside a transaction).</summary>
         internal T Add<T>(T e) where T : Element
         {
-            Changing(() => _elements.Remove(e.Id.Value));
+            Changing(() => Remove(e));
             if (e.Id == ElementId.InvalidElementId) e._id = new ElementId(NewId());
-            _elements[e.Id.Value] = e;
+            Put(e);
             return e;
+        }
+
+        private void Put(Element e)
+        {
+            _elements[e.Id.Value] = e;
+            if (_order.Count == 0 || _order[^1].Id.Value < e.Id.Value) _order.Add(e);
+            else
+            {
+                int low = 0, high = _order.Count - 1;   // the first entry at or after the id
+                while (low < high)
+                {
+                    int mid = (low + high) / 2;
+                    if (_order[mid].Id.Value < e.Id.Value) low = mid + 1; else high = mid;
+                }
+                int at = low;
+                if (_order[at].Id.Value == e.Id.Value) _order[at] = e;
+                else _order.Insert(at, e);
+            }
+            _snapshot = null;
+        }
+
+        private void Remove(Element e)
+        {
+            _elements.Remove(e.Id.Value);
+            _snapshot = null;
         }
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
@@ -85,7 +124,7 @@ namespace Autodesk.Revit.DB
 
             var doomed = new HashSet<ElementId>(elementIds);
             var needers = new Dictionary<ElementId, List<Element>>();
-            foreach (var e in _elements.Values)
+            foreach (var e in All)
                 foreach (var need in e.Needs())
                     if (need != null && need != ElementId.InvalidElementId)
                     {
@@ -105,10 +144,10 @@ namespace Autodesk.Revit.DB
             foreach (var e in gone)
             {
                 var element = e;
-                Changing(() => _elements[element.Id.Value] = element);
-                _elements.Remove(e.Id.Value);
+                Changing(() => Put(element));
+                Remove(e);
             }
-            foreach (var e in _elements.Values)
+            foreach (var e in All)
                 e.Forget(doomed);
             Joins.Forget(doomed);
             var stale = Warnings.Where(w => w.Ids.Count > 0 && w.Ids.All(doomed.Contains)).ToList();

@@ -193,6 +193,12 @@ namespace Autodesk.Revit.DB.Structure
     }
 }
 
+namespace Autodesk.Revit.DB.Structure.StructuralSections
+{
+    /// <summary>Revit's structural section shapes live here; the add-in imports the namespace and names none of them.</summary>
+    internal static class Sections { }
+}
+
 namespace Autodesk.Revit.Creation
 {
     using Autodesk.Revit.DB;

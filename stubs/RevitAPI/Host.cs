@@ -1,5 +1,5 @@
-// Stands in for Revit itself (not part of Revit's API): what starts the stand-in application with a project open,
-// and pumps the add-in's external events the way Revit's idle loop does.
+// Stands in for Revit's API host, Revit itself (this class is not part of the API): it starts the stand-in application with
+// a project open, and pumps the add-in's external events the way Revit's idle loop does.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;

@@ -5,7 +5,7 @@ using System.Globalization;
 
 namespace Autodesk.Revit.DB
 {
-    public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
+    public enum StorageType { Integer = 1, Double = 2, String = 3, ElementId = 4 }
 
     public enum BuiltInParameter
     {

@@ -1,5 +1,5 @@
-// Stands in for Revit's default project template: the plain content a new project starts with, only what the add-in
-// looks up (levels and their plans, wall, floor and ceiling types, a concrete column and beam family, a title block,
+// Stands in for Revit's API (RevitAPI.dll): a new project's default content, as Revit's template gives it — only what the
+// add-in looks up (levels and their plans, wall, floor and ceiling types, a concrete column and beam family, a title block,
 // view, text, dimension and viewport types, line styles, fill patterns, a phase, materials).
 using Autodesk.Revit.ApplicationServices;
 
@@ -88,7 +88,7 @@ namespace Autodesk.Revit.DB
             var second = doc.Add(new Level(doc, 10) { _name = "Level 2" });
             var plan = ViewPlan.Create(doc, viewTypes[ViewFamily.FloorPlan].Id, first.Id);
             ViewPlan.Create(doc, viewTypes[ViewFamily.FloorPlan].Id, second.Id);
-            View3D.CreateIsometric(doc, viewTypes[ViewFamily.ThreeDimensional].Id).Name = "{3D}";
+            View3D.CreateIsometric(doc, viewTypes[ViewFamily.ThreeDimensional].Id)._name = "{3D}";   // Revit's own name, braces and all
             doc.ActiveView = plan;
         }
 
