@@ -198,11 +198,13 @@ namespace Autodesk.Revit.DB
 
         public bool HasStarted() => _status == TransactionStatus.Started;
 
+        /// <summary>A group left open is rolled back, with whatever is still open inside it.</summary>
         public void Dispose()
         {
             if (_status != TransactionStatus.Started) return;
-            if (_doc.Open != null) throw new Exceptions.InvalidOperationException("A transaction inside the group is still open.");
-            if (_doc.Groups.Count > 0 && _doc.Groups[^1] == this) RollBack();
+            _doc.Open?.Dispose();
+            while (_doc.Groups.Count > 0 && _doc.Groups[^1] != this) _doc.Groups[^1].Dispose();
+            RollBack();
         }
 
         private void Closing()

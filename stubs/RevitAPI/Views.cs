@@ -63,7 +63,8 @@ namespace Autodesk.Revit.DB
             _typeId = type?.Id ?? ElementId.InvalidElementId;
             _viewType = viewType;
             _name = name;
-            Derived(BuiltInParameter.VIEWPORT_SHEET_NUMBER, e => ((View)e).Sheet()?.SheetNumber);
+            if (viewType != ViewTypes.DrawingSheet)
+                Derived(BuiltInParameter.VIEWPORT_SHEET_NUMBER, e => ((View)e).Sheet()?.SheetNumber);
         }
 
         public Level GenLevel => Doc.GetElement(GenLevelId()) as Level;
