@@ -32,7 +32,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Built-in categories the add-in never names, which its elements still belong to.</summary>
-    internal static class Cat
+    internal static partial class Cat
     {
         internal const BuiltInCategory Levels = (BuiltInCategory)(-2000240);
         internal const BuiltInCategory Grids = (BuiltInCategory)(-2000220);
@@ -48,7 +48,7 @@ namespace Autodesk.Revit.DB
 
     public enum CategoryType { Model = 1 }
 
-    internal static class Kinds
+    internal static partial class Kinds
     {
         internal const CategoryType Annotation = (CategoryType)2;
         internal const CategoryType Internal = (CategoryType)3;

@@ -18,7 +18,7 @@ namespace Autodesk.Revit.Exceptions
     }
 
     /// <summary>What Revit throws for an operation the document's state does not allow (outside a transaction, read-only...).</summary>
-    internal sealed class InvalidOperationException : ApplicationException
+    internal sealed partial class InvalidOperationException : ApplicationException
     {
         internal InvalidOperationException(string message) : base(message) { }
     }
@@ -140,6 +140,9 @@ namespace Autodesk.Revit.DB
             if (ActiveView != null && doomed.Contains(ActiveView.Id))
                 throw new Exceptions.ArgumentException($"«{ActiveView.Name}» is the active view, and the active view of a document cannot be deleted.");
 
+            // what stays forgets what goes, while what goes can still be read (a wall's top level, for its height)
+            foreach (var e in All)
+                if (!doomed.Contains(e.Id)) e.Forget(doomed);
             var gone = doomed.Select(GetElement).Where(e => e != null).OrderBy(e => e.Id.Value).ToList();
             foreach (var e in gone)
             {
@@ -147,8 +150,6 @@ namespace Autodesk.Revit.DB
                 Changing(() => Put(element));
                 Remove(e);
             }
-            foreach (var e in All)
-                e.Forget(doomed);
             Joins.Forget(doomed);
             var stale = Warnings.Where(w => w.Ids.Count > 0 && w.Ids.All(doomed.Contains)).ToList();
             foreach (var w in stale) Unwarn(w);
@@ -286,7 +287,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Which elements are joined, and which of each pair cuts the other.</summary>
-    internal sealed class Joins
+    internal sealed partial class Joins
     {
         /// <summary>(cutting, cut) pairs.</summary>
         internal readonly List<(ElementId Cutting, ElementId Cut)> Pairs = new();

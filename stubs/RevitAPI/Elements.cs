@@ -23,7 +23,7 @@ namespace Autodesk.Revit.DB
     public enum ElementTypeGroup { WallType = 0, FloorType = 1, CeilingType = 3 }
 
     /// <summary>The names Revit takes: not empty, none of its reserved characters.</summary>
-    internal static class Naming
+    internal static partial class Naming
     {
         private const string Reserved = "\\:{}[]|;<>?`~";
 

@@ -7,7 +7,7 @@ namespace Autodesk.Revit.DB
 {
     public enum FamilyPlacementType { OneLevelBased = 0, OneLevelBasedHosted = 1, WorkPlaneBased = 4 }
 
-    internal static class Placements
+    internal static partial class Placements
     {
         internal const FamilyPlacementType TwoLevelsBased = (FamilyPlacementType)2;
         internal const FamilyPlacementType ViewBased = (FamilyPlacementType)3;
@@ -196,7 +196,7 @@ namespace Autodesk.Revit.DB.Structure
 namespace Autodesk.Revit.DB.Structure.StructuralSections
 {
     /// <summary>Revit's structural section shapes live here; the add-in imports the namespace and names none of them.</summary>
-    internal static class Sections { }
+    internal static partial class Sections { }
 }
 
 namespace Autodesk.Revit.Creation
@@ -298,7 +298,16 @@ namespace Autodesk.Revit.Creation
         {
             if (level == null || !_doc.Has(level)) throw new Exceptions.ArgumentException("The level is not in this document.");
             var room = _doc.Add(new Room(_doc, level, new XYZ(point.U, point.V, level.Elevation), Room.NextNumber(_doc)));
-            if (room.Area <= 0) _doc.Warn("Room is not in a properly enclosed region", room.Id);
+            var area = room.Rings();
+            if (area == null) _doc.Warn("Room is not in a properly enclosed region", room.Id);
+            else
+            {
+                var others = _doc.All.OfType<Room>().Where(r => r != room && r.LevelOf() == level.Id && r.Location is LocationPoint p &&
+                                                                Enclosure.Contains(area, p.Point)).Select(r => r.Id).ToList();
+                if (others.Count > 0)
+                    _doc.Warn("Multiple Rooms are in the same enclosed region. The correct area and perimeter will be assigned to one Room and the others will display \"Redundant Room.\"",
+                              others.Append(room.Id).ToArray());
+            }
             return room;
         }
 

@@ -6,7 +6,7 @@ using Autodesk.Revit.UI;
 
 namespace Autodesk.Revit.StandIn
 {
-    public sealed class RevitHost
+    public sealed partial class RevitHost
     {
         private static readonly AsyncLocal<RevitHost> Ambient = new();
         private static RevitHost _last;

@@ -40,7 +40,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Built-in parameters the add-in never names, carried by the elements all the same.</summary>
-    internal static class Bip
+    internal static partial class Bip
     {
         internal const BuiltInParameter Invalid = (BuiltInParameter)(-1);
         internal const BuiltInParameter Mark = (BuiltInParameter)(-1001203);
@@ -69,7 +69,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>What each built-in parameter is called, what it stores, and its spec.</summary>
-    internal static class Builtins
+    internal static partial class Builtins
     {
         private static readonly Dictionary<BuiltInParameter, InternalDefinition> Defs = new();
 
@@ -140,7 +140,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>One parameter an element carries: its value, or how it is worked out, and what it may be set to.</summary>
-    internal sealed class Slot
+    internal sealed partial class Slot
     {
         internal Definition Def;
         internal StorageType Storage;

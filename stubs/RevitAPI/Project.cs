@@ -5,7 +5,7 @@ using Autodesk.Revit.ApplicationServices;
 
 namespace Autodesk.Revit.DB
 {
-    internal static class NewProjectContent
+    internal static partial class NewProjectContent
     {
         private static double Mm(double mm) => mm / 304.8;
 

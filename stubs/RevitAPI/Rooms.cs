@@ -68,7 +68,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>The areas the walls of a level close off: a planar arrangement of the wall lines, walked face by face.</summary>
-    internal static class Enclosure
+    internal static partial class Enclosure
     {
         private const double Tolerance = 1e-6;
 

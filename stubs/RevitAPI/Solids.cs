@@ -167,7 +167,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    internal static class Booleans
+    internal static partial class Booleans
     {
         /// <summary>Decimal places of a foot Clipper keeps.</summary>
         internal const int Digits = 6;

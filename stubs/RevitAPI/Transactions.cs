@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
 {
     public enum TransactionStatus { Started = 1, Committed = 3 }
 
-    internal static class Statuses
+    internal static partial class Statuses
     {
         internal const TransactionStatus Uninitialized = 0;
         internal const TransactionStatus RolledBack = (TransactionStatus)2;

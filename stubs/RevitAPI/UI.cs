@@ -266,7 +266,7 @@ namespace Autodesk.Revit.UI
 
     public enum ExternalEventRequest { }
 
-    internal static class Requests
+    internal static partial class Requests
     {
         internal const ExternalEventRequest Accepted = 0;
         internal const ExternalEventRequest Pending = (ExternalEventRequest)1;
@@ -308,7 +308,7 @@ namespace Autodesk.Revit.UI
     [Flags]
     public enum TaskDialogCommonButtons { Close = 32 }
 
-    internal static class Dialogs
+    internal static partial class Dialogs
     {
         internal const TaskDialogResult Close = (TaskDialogResult)8;
     }

@@ -53,9 +53,9 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>What a measurable spec is shown in: its unit, how many feet-based internal units one of it is, its symbol and decimals.</summary>
-    internal sealed record UnitOf(ForgeTypeId Unit, double Internal, string Symbol, int Decimals, string Label);
+    internal sealed partial record UnitOf(ForgeTypeId Unit, double Internal, string Symbol, int Decimals, string Label);
 
-    internal static class Measures
+    internal static partial class Measures
     {
         private static readonly Dictionary<ForgeTypeId, UnitOf> BySpec = new()
         {

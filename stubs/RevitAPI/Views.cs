@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType { FloorPlan = 1, ThreeD = 4, ProjectBrowser = 7, SystemBrowser = 12, Internal = 214 }
 
-    internal static class ViewTypes
+    internal static partial class ViewTypes
     {
         internal const ViewType CeilingPlan = (ViewType)2;
         internal const ViewType Elevation = (ViewType)3;
@@ -17,7 +17,7 @@ namespace Autodesk.Revit.DB
 
     public enum ViewFamily { ThreeDimensional = 101, StructuralPlan = 111, Elevation = 112, FloorPlan = 115, CeilingPlan = 117, Drafting = 119 }
 
-    internal static class ViewFamilies
+    internal static partial class ViewFamilies
     {
         internal const ViewFamily Section = (ViewFamily)113;
     }
@@ -528,7 +528,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>The fields a category's schedule offers.</summary>
-    internal static class Schedulable
+    internal static partial class Schedulable
     {
         private static readonly Dictionary<BuiltInCategory, BuiltInParameter[]> ByCategory = new()
         {
