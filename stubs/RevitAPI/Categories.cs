@@ -211,7 +211,7 @@ namespace Autodesk.Revit.DB
 
         public bool Contains(Category item) => item != null && _categories.Any(c => c.Id == item.Id);
 
-        internal bool Insert(Category item)
+        public bool Insert(Category item)
         {
             if (Contains(item)) return false;
             _categories.Add(item);
