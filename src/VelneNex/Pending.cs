@@ -22,29 +22,6 @@ internal static class FamilyLoader
     public static Family Load(Document doc, BuiltInCategory category, List<string> log) => throw new NotImplementedException();
 }
 
-// ---- Reinforce ----
-
-internal sealed class StructureRebar
-{
-    public StructureRebar(Document doc) => throw new NotImplementedException();
-    public Progress Progress { get; set; } = null!;
-    public RebarReport Run(Detail detail, RebarOptions options) => throw new NotImplementedException();
-    public static Detail DetailFor(Document doc) => throw new NotImplementedException();
-    public static void Marks(Document doc, Detail detail, Dictionary<string, Element> linked) => throw new NotImplementedException();
-    public static (string Stage, double Weight)[] Stages(bool saving) => throw new NotImplementedException();
-}
-
-internal sealed class Progress : IDisposable
-{
-    public static Progress None => throw new NotImplementedException();
-    public static Progress Show(string title, string headline, nint owner, (string Stage, double Weight)[] stages) => throw new NotImplementedException();
-    public void Begin(string stage, double items, double extra = 0, bool canStop = true) => throw new NotImplementedException();
-    public void Item(string text) => throw new NotImplementedException();
-    public void Say(string text) => throw new NotImplementedException();
-    public string Times() => throw new NotImplementedException();
-    public void Dispose() => throw new NotImplementedException();
-}
-
 // ---- Drawings ----
 
 internal static class Standards

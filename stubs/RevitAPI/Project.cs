@@ -58,6 +58,7 @@ namespace Autodesk.Revit.DB
                               "300 x 600mm", Mm(300), Mm(600), concrete.Id);
             doc.FamilyDefaults[(long)BuiltInCategory.OST_StructuralColumns] = column.Id;
             doc.FamilyDefaults[(long)BuiltInCategory.OST_StructuralFraming] = beam.Id;
+            Structure.RebarContent.Fill(doc);
 
             var blocks = doc.Add(new Family(doc, "A1 metric", categories.Of(BuiltInCategory.OST_TitleBlocks), Placements.ViewBased));
             var a1 = doc.Add(new FamilySymbol(doc, blocks, "A1"));
