@@ -1,75 +1,120 @@
 using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
+using Autodesk.Revit.StandIn;
 using VelneNex;
+using Xunit;
 
 namespace Torbelio.Tests;
 
-/// <summary>
-/// Reinforce, on a stand-in project with a one-storey frame imported from ETABS's JSON with its design: four
-/// columns on grids A/B × 1/2, four beams between them and a slab over them.
-/// </summary>
+/// <summary>Reinforce, on a stand-in project with StructureTests' two-storey building imported through the «etabs» op.</summary>
 public class RebarTests
 {
-    // ETABS's model of the frame, as the Torbelio Link sends it: 5 × 4 m, one storey of 3.2 m.
-    private const string Frame = """
+    private static (RevitHost Host, Document Doc) Imported()
     {
-      "schema": "torbelio.structure/1",
-      "source": { "program": "CSI ETABS", "version": "21.0", "title": "rebar frame", "kind": "live" },
-      "baseName": "Base", "baseElevation": 0,
-      "stories": [ { "name": "Story1", "elevation": 3.2 } ],
-      "grids": [ { "label": "A", "axis": "X", "ordinate": 0 }, { "label": "B", "axis": "X", "ordinate": 5 },
-                 { "label": "1", "axis": "Y", "ordinate": 0 }, { "label": "2", "axis": "Y", "ordinate": 4 } ],
-      "materials": [ { "name": "C25", "kind": "concrete", "fc": 25, "unitWeight": 24 }, { "name": "A400", "kind": "rebar", "fy": 400 } ],
-      "sections": [
-        { "name": "C40", "material": "C25", "shape": "rect", "depth": 0.4, "width": 0.4, "concrete": { "role": "Column", "longMaterial": "A400", "toBeDesigned": true } },
-        { "name": "B30x50", "material": "C25", "shape": "rect", "depth": 0.5, "width": 0.3, "concrete": { "role": "Beam", "longMaterial": "A400", "toBeDesigned": true } } ],
-      "areaProperties": [ { "name": "S15", "kind": "slab", "material": "C25", "thickness": 0.15 } ],
-      "members": [
-        { "key": "C1@Story1", "label": "C1", "story": "Story1", "kind": "column", "section": "C40", "i": { "x": 0, "y": 0, "z": 0 }, "j": { "x": 0, "y": 0, "z": 3.2 } },
-        { "key": "C2@Story1", "label": "C2", "story": "Story1", "kind": "column", "section": "C40", "i": { "x": 5, "y": 0, "z": 0 }, "j": { "x": 5, "y": 0, "z": 3.2 } },
-        { "key": "C3@Story1", "label": "C3", "story": "Story1", "kind": "column", "section": "C40", "i": { "x": 0, "y": 4, "z": 0 }, "j": { "x": 0, "y": 4, "z": 3.2 } },
-        { "key": "C4@Story1", "label": "C4", "story": "Story1", "kind": "column", "section": "C40", "i": { "x": 5, "y": 4, "z": 0 }, "j": { "x": 5, "y": 4, "z": 3.2 } },
-        { "key": "B1@Story1", "label": "B1", "story": "Story1", "kind": "beam", "section": "B30x50", "cardinal": 8, "i": { "x": 0, "y": 0, "z": 3.2 }, "j": { "x": 5, "y": 0, "z": 3.2 } },
-        { "key": "B2@Story1", "label": "B2", "story": "Story1", "kind": "beam", "section": "B30x50", "cardinal": 8, "i": { "x": 0, "y": 4, "z": 3.2 }, "j": { "x": 5, "y": 4, "z": 3.2 } },
-        { "key": "B3@Story1", "label": "B3", "story": "Story1", "kind": "beam", "section": "B30x50", "cardinal": 8, "i": { "x": 0, "y": 0, "z": 3.2 }, "j": { "x": 0, "y": 4, "z": 3.2 } },
-        { "key": "B4@Story1", "label": "B4", "story": "Story1", "kind": "beam", "section": "B30x50", "cardinal": 8, "i": { "x": 5, "y": 0, "z": 3.2 }, "j": { "x": 5, "y": 4, "z": 3.2 } } ],
-      "areas": [ { "key": "F1@Story1", "label": "F1", "story": "Story1", "kind": "floor", "property": "S15",
-                   "points": [ { "x": 0, "y": 0, "z": 3.2 }, { "x": 5, "y": 0, "z": 3.2 }, { "x": 5, "y": 4, "z": 3.2 }, { "x": 0, "y": 4, "z": 3.2 } ] } ],
-      "design": {
-        "code": "ACI318-14",
-        "beams": [ BEAMS ],
-        "columns": [ { "key": "C1@Story1", "option": "design", "as": 0.0020, "ratio": 0.6 }, { "key": "C2@Story1", "option": "design", "as": 0.0020, "ratio": 0.6 },
-                     { "key": "C3@Story1", "option": "design", "as": 0.0020, "ratio": 0.6 }, { "key": "C4@Story1", "option": "design", "as": 0.0020, "ratio": 0.6 } ]
-      }
-    }
-    """;
-
-    // Each beam's stations: top steel over the supports, bottom steel in the span, the shear heaviest at the ends.
-    private static string Beam(string key, double span) => $$"""
-        { "key": "{{key}}", "stations": [
-          { "x": 0, "asTop": 0.0009, "asBottom": 0.0003, "avs": 0.0006 },
-          { "x": {{F(span / 4)}}, "asTop": 0.0004, "asBottom": 0.0004, "avs": 0.0004 },
-          { "x": {{F(span / 2)}}, "asTop": 0.0002, "asBottom": 0.0007, "avs": 0.0002 },
-          { "x": {{F(3 * span / 4)}}, "asTop": 0.0004, "asBottom": 0.0004, "avs": 0.0004 },
-          { "x": {{F(span)}}, "asTop": 0.0009, "asBottom": 0.0003, "avs": 0.0006 } ] }
-        """;
-
-    private static string F(double v) => v.ToString(System.Globalization.CultureInfo.InvariantCulture);
-
-    private static string FrameFile()
-    {
-        var beams = string.Join(",", Beam("B1@Story1", 5), Beam("B2@Story1", 5), Beam("B3@Story1", 4), Beam("B4@Story1", 4));
+        var host = new RevitHost();
         var path = Path.Combine(Path.GetTempPath(), "torbelio-rebar-" + Guid.NewGuid().ToString("N") + ".json");
-        File.WriteAllText(path, Frame.Replace("BEAMS", beams));
-        return path;
+        File.WriteAllText(path, JsonSerializer.Serialize(StructureTests.Building(), Wire.Options));
+        var reply = Edit(host, new { op = "etabs", source = path });
+        Assert.True(reply.Ok, string.Join(" ", reply.Problems));
+        return (host, host.Document);
     }
 
-    // The rebar reinforcing made: every Rebar and AreaReinforcement with its member, label and position.
+    // An edit as the chat sends it.
+    private static EditReply Edit(RevitHost host, params object[] ops) =>
+        new EditRunner(host.UIApplication, null).Run(JsonSerializer.Deserialize<EditRequest>(JsonSerializer.Serialize(new { ops }), Wire.Options));
+
+    // Every bar set in the project, with what it says it is.
     private static List<(Element Bars, string Member, string Label, string Position)> Made(Document doc) =>
         new FilteredElementCollector(doc).OfClass(typeof(Rebar)).Cast<Element>()
             .Concat(new FilteredElementCollector(doc).OfClass(typeof(AreaReinforcement)))
             .Select(e => (e, StructureParams.Get(e, StructureParams.BarMember), StructureParams.Get(e, StructureParams.BarLabel),
                           StructureParams.Get(e, StructureParams.BarPosition)))
             .ToList();
+
+    [Fact]
+    public void Reinforce_makes_the_beams_columns_and_slabs_rebar_and_made_again_none_doubled()
+    {
+        var (_, doc) = Imported();
+        var first = StructureSteps.Reinforce(doc, new RebarOptions(), Progress.None);
+        var detail = StructureRebar.DetailFor(doc);
+        var made = Made(doc);
+
+        Assert.Empty(first.Warnings);
+        Assert.Equal(first.Made, made.Count);
+        Assert.Equal(made.Select(m => m.Bars.Id.Value).OrderBy(x => x), first.Created.OrderBy(x => x));
+        // Every beam line, column type and slab mesh has its bars, each set named as the schedule has it.
+        Assert.Equal(detail.Beams.Select(b => b.Mark).Concat(detail.ColumnTypes.Select(t => t.Mark)).Concat(detail.Slabs.Select(s => s.Mark)).Distinct().Order(),
+                     made.Select(m => m.Member).Distinct().Order());
+        foreach (var run in detail.Beams.SelectMany(b => b.Bars.Select(r => (b.Mark, r))))
+            Assert.Contains(made, m => m.Bars is Rebar && m.Member == run.Mark && m.Label == run.r.Text && m.Position == run.r.Pos);
+        foreach (var zone in detail.Columns.SelectMany(c => c.Ties.Select(z => (c.Mark, z))))
+            Assert.Contains(made, m => m.Bars is Rebar && m.Member == zone.Mark && m.Label == zone.z.Text && m.Position == zone.z.Pos);
+        Assert.All(detail.Columns.SelectMany(c => c.Bars), r => Assert.Contains(made, m => m.Label == r.Text && m.Position == r.Pos));
+        Assert.Equal(detail.Slabs.Select(s => s.Mark).Order(), made.Where(m => m.Bars is AreaReinforcement).Select(m => m.Member).Order());
+        // In the building and nowhere else: 10 × 6 m on plan, from the foundation to the roof at 6.4 m, in feet.
+        Assert.All(made, m =>
+        {
+            var box = m.Bars.get_BoundingBox(null);
+            Assert.InRange(Geo.M(box.Min.X), -0.5, 10.5); Assert.InRange(Geo.M(box.Max.X), -0.5, 10.5);
+            Assert.InRange(Geo.M(box.Min.Y), -0.5, 6.5); Assert.InRange(Geo.M(box.Max.Y), -0.5, 6.5);
+            Assert.InRange(Geo.M(box.Min.Z), -1.5, 6.5); Assert.InRange(Geo.M(box.Max.Z), -1.5, 6.5);
+        });
+        // The beams and columns carry their marks for the tables.
+        var linked = StructureParams.Linked(doc);
+        var beam = detail.Beams[0];
+        Assert.Equal((beam.Mark, beam.Section), (StructureParams.Get(linked["beam|" + beam.Members[0]], StructureParams.MemberMark),
+                                                 StructureParams.Get(linked["beam|" + beam.Members[0]], StructureParams.MemberSize)));
+        var column = linked["column|" + detail.Columns[0].Segments[0].Key];
+        Assert.Equal((detail.Columns[0].Mark, "400x400"), (StructureParams.Get(column, StructureParams.MemberMark), StructureParams.Get(column, StructureParams.MemberSize)));
+
+        var again = StructureSteps.Reinforce(doc, new RebarOptions(), Progress.None);
+        Assert.Equal((first.Made, first.Made, first.Made), (again.Deleted, again.Made, Made(doc).Count));
+        Assert.Empty(first.Created.Intersect(again.Created));
+    }
+
+    [Fact]
+    public void Only_one_beam_mark_makes_that_line_alone_and_remakes_only_it()
+    {
+        var (_, doc) = Imported();
+        var mark = StructureRebar.DetailFor(doc).Beams[1].Mark;
+        var only = StructureSteps.Reinforce(doc, new RebarOptions { Only = { mark.ToLowerInvariant() } }, Progress.None);
+        Assert.True(only.Made > 0);
+        Assert.All(Made(doc), m => Assert.Equal(mark, m.Member));
+
+        StructureSteps.Reinforce(doc, new RebarOptions(), Progress.None);
+        var others = Made(doc).Where(m => m.Member != mark).Select(m => m.Bars.Id).ToList();
+        var again = StructureSteps.Reinforce(doc, new RebarOptions { Only = { mark } }, Progress.None);
+        Assert.Equal(only.Made, again.Deleted);
+        Assert.Equal(others, Made(doc).Where(m => m.Member != mark).Select(m => m.Bars.Id));
+
+        // A mark that names nothing takes nothing away.
+        var none = StructureSteps.Reinforce(doc, new RebarOptions { Only = { "B99" } }, Progress.None);
+        Assert.Equal((0, 0), (none.Made, none.Deleted));
+        Assert.Contains(none.Log, l => l.Contains("«only» B99 names no beam line"));
+        Assert.Equal(others.Count + again.Made, Made(doc).Count);
+    }
+
+    [Fact]
+    public void Reinforce_preview_lists_the_detail_through_the_op()
+    {
+        var (host, doc) = Imported();
+        var reply = Edit(host, new { op = "reinforce", preview = true });
+        Assert.True(reply.Ok, string.Join(" ", reply.Problems));
+        var detail = StructureRebar.DetailFor(doc);
+        Assert.Contains(reply.Log, l => l.Contains("10 beam lines, 6 column stacks in " + detail.ColumnTypes.Count + " types, 2 slab meshes"));
+        Assert.Contains(reply.Log, l => l.Contains(detail.Beams[0].Mark + "  300x500"));
+        Assert.Empty(Made(doc));
+    }
+
+    [Fact]
+    public void A_project_with_no_structure_imported_is_told_to_import_it_first()
+    {
+        var host = new RevitHost();
+        var error = Assert.Throws<ArgError>(() => StructureSteps.Reinforce(host.Document, new RebarOptions(), Progress.None));
+        Assert.Contains("no structure imported from ETABS", error.Message);
+        var reply = Edit(host, new { op = "reinforce", preview = true });
+        Assert.False(reply.Ok);
+        Assert.Contains(reply.Problems, p => p.Contains("Import it first"));
+    }
 }
