@@ -115,6 +115,6 @@ public class RebarTests
         Assert.Contains("no structure imported from ETABS", error.Message);
         var reply = Edit(host, new { op = "reinforce", preview = true });
         Assert.False(reply.Ok);
-        Assert.Contains(reply.Problems, p => p.Contains("Import it first"));
+        Assert.Contains(reply.Problems, p => p.Contains("import it first"));
     }
 }

@@ -145,19 +145,26 @@ internal sealed class ProgressWindow : Window
     public static Action Open(Progress progress, string title, string headline, nint owner)
     {
         ProgressWindow? window = null;
+        Exception? failed = null;
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            window = new ProgressWindow(progress, title, headline);
-            if (owner != 0) new WindowInteropHelper(window).Owner = owner;
-            window.Show();
-            ready.Set();
-            System.Windows.Threading.Dispatcher.Run();
+            try
+            {
+                window = new ProgressWindow(progress, title, headline);
+                if (owner != 0) new WindowInteropHelper(window).Owner = owner;
+                window.Show();
+            }
+            catch (Exception e) { failed = e; }
+            finally { ready.Set(); }
+            if (failed == null) System.Windows.Threading.Dispatcher.Run();
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.IsBackground = true;
         thread.Start();
         ready.Wait();
+        // A window that could not open is the job's error, not a wait that never ends.
+        if (failed != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(failed);
         return () => window!.Dispatcher.BeginInvoke(() =>
         {
             window.Close();

@@ -51,7 +51,7 @@ internal sealed class StructureRebar
     {
         var (model, align, _) = ModelStore.Load(doc);
         if (model == null)
-            throw new ArgError("this project has no structure imported from ETABS. Import it first (ETABS → Revit on the ribbon, or «etabs» in the chat), then ask again.");
+            throw new ArgError("This project has no structure imported from ETABS: import it first (ETABS → Revit on the ribbon, or «etabs» in the chat).");
         Alignment alignment;
         try { alignment = Alignment.Compute(model, StructureImport.Order(doc), align); }
         catch (ArgumentException e) { throw new ArgError(e.Message); }
