@@ -2,6 +2,8 @@ using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.StandIn;
+using Torbelio.Structure;
+using Torbelio.Structure.Detailing;
 using VelneNex;
 using Xunit;
 
@@ -10,11 +12,11 @@ namespace Torbelio.Tests;
 /// <summary>Reinforce, on a stand-in project with StructureTests' two-storey building imported through the «etabs» op.</summary>
 public class RebarTests
 {
-    private static (RevitHost Host, Document Doc) Imported()
+    private static (RevitHost Host, Document Doc) Imported(StructureModel model = null)
     {
         var host = new RevitHost();
         var path = Path.Combine(Path.GetTempPath(), "torbelio-rebar-" + Guid.NewGuid().ToString("N") + ".json");
-        File.WriteAllText(path, JsonSerializer.Serialize(StructureTests.Building(), Wire.Options));
+        File.WriteAllText(path, JsonSerializer.Serialize(model ?? StructureTests.Building(), Wire.Options));
         var reply = Edit(host, new { op = "etabs", source = path });
         Assert.True(reply.Ok, string.Join(" ", reply.Problems));
         return (host, host.Document);
@@ -93,6 +95,25 @@ public class RebarTests
         Assert.Equal((0, 0), (none.Made, none.Deleted));
         Assert.Contains(none.Log, l => l.Contains("«only» B99 names no beam line"));
         Assert.Equal(others.Count + again.Made, Made(doc).Count);
+    }
+
+    [Fact]
+    public void A_bent_beam_line_is_left_out_with_a_warning()
+    {
+        // The second bay of the first X line ends 300 mm off its grid, and the rules join beams up to 10° apart.
+        var model = StructureTests.Building();
+        foreach (var b in model.Members.Where(m => m.Kind == Member.Beam && m.I.X == 5 && m.I.Y == 0 && m.J.Y == 0))
+            b.J = new Point3(b.J.X, 0.3, b.J.Z);
+        var (_, doc) = Imported(model);
+        using (var t = new Transaction(doc, "rules")) { t.Start(); ModelStore.SaveRules(doc, new DetailingRules { BeamJoinAngle = 10 }); t.Commit(); }
+
+        var report = StructureSteps.Reinforce(doc, new RebarOptions(), Progress.None);
+        var detail = StructureRebar.DetailFor(doc);
+        var bent = detail.Beams.Where(b => b.Bent).Select(b => b.Mark).ToList();
+        Assert.NotEmpty(bent);
+        Assert.All(bent, m => Assert.Contains(report.Warnings, w => w.StartsWith(m + " bends along its way")));
+        Assert.DoesNotContain(Made(doc), m => bent.Contains(m.Member));
+        Assert.Contains(Made(doc), m => m.Member == detail.Beams.First(b => !b.Bent).Mark);
     }
 
     [Fact]
