@@ -18,7 +18,7 @@ namespace Autodesk.Revit.Exceptions
     }
 
     /// <summary>What Revit throws for an operation the document's state does not allow (outside a transaction, read-only...).</summary>
-    internal sealed class InvalidOperationException : ApplicationException
+    internal sealed partial class InvalidOperationException : ApplicationException
     {
         internal InvalidOperationException(string message) : base(message) { }
     }
@@ -28,7 +28,10 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        private readonly SortedDictionary<long, Element> _elements = new();
+        private readonly Dictionary<long, Element> _elements = new();
+        /// <summary>The elements in id order; entries deleted since are skipped when the snapshot is next taken.</summary>
+        private List<Element> _order = new();
+        private List<Element> _snapshot;
         private long _nextId = 100000;
 
         internal Document(Application application, string title)
@@ -55,8 +58,19 @@ namespace Autodesk.Revit.DB
 
         // ---- the element table --------------------------------------------------------------------------------------
 
-        /// <summary>The elements now, in id order (a copy: the caller may change the document while walking it).</summary>
-        internal List<Element> All => _elements.Values.ToList();
+        /// <summary>The elements now, in id order (a snapshot: the caller may change the document while walking it).</summary>
+        internal List<Element> All
+        {
+            get
+            {
+                if (_snapshot == null)
+                {
+                    _snapshot = _order.Where(e => _elements.TryGetValue(e.Id.Value, out var there) && ReferenceEquals(there, e)).ToList();
+                    _order = _snapshot.ToList();
+                }
+                return _snapshot;
+            }
+        }
 
         internal bool Has(Element e) => e != null && _elements.TryGetValue(e.Id.Value, out var there) && ReferenceEquals(there, e);
 
@@ -65,10 +79,35 @@ namespace Autodesk.Revit.DB
         /// <summary>Puts a new element in the document (inside a transaction).</summary>
         internal T Add<T>(T e) where T : Element
         {
-            Changing(() => _elements.Remove(e.Id.Value));
+            Changing(() => Remove(e));
             if (e.Id == ElementId.InvalidElementId) e._id = new ElementId(NewId());
-            _elements[e.Id.Value] = e;
+            Put(e);
             return e;
+        }
+
+        private void Put(Element e)
+        {
+            _elements[e.Id.Value] = e;
+            if (_order.Count == 0 || _order[^1].Id.Value < e.Id.Value) _order.Add(e);
+            else
+            {
+                int low = 0, high = _order.Count - 1;   // the first entry at or after the id
+                while (low < high)
+                {
+                    int mid = (low + high) / 2;
+                    if (_order[mid].Id.Value < e.Id.Value) low = mid + 1; else high = mid;
+                }
+                int at = low;
+                if (_order[at].Id.Value == e.Id.Value) _order[at] = e;
+                else _order.Insert(at, e);
+            }
+            _snapshot = null;
+        }
+
+        private void Remove(Element e)
+        {
+            _elements.Remove(e.Id.Value);
+            _snapshot = null;
         }
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
@@ -85,7 +124,7 @@ namespace Autodesk.Revit.DB
 
             var doomed = new HashSet<ElementId>(elementIds);
             var needers = new Dictionary<ElementId, List<Element>>();
-            foreach (var e in _elements.Values)
+            foreach (var e in All)
                 foreach (var need in e.Needs())
                     if (need != null && need != ElementId.InvalidElementId)
                     {
@@ -101,15 +140,16 @@ namespace Autodesk.Revit.DB
             if (ActiveView != null && doomed.Contains(ActiveView.Id))
                 throw new Exceptions.ArgumentException($"«{ActiveView.Name}» is the active view, and the active view of a document cannot be deleted.");
 
+            // what stays forgets what goes, while what goes can still be read (a wall's top level, for its height)
+            foreach (var e in All)
+                if (!doomed.Contains(e.Id)) e.Forget(doomed);
             var gone = doomed.Select(GetElement).Where(e => e != null).OrderBy(e => e.Id.Value).ToList();
             foreach (var e in gone)
             {
                 var element = e;
-                Changing(() => _elements[element.Id.Value] = element);
-                _elements.Remove(e.Id.Value);
+                Changing(() => Put(element));
+                Remove(e);
             }
-            foreach (var e in _elements.Values)
-                e.Forget(doomed);
             Joins.Forget(doomed);
             var stale = Warnings.Where(w => w.Ids.Count > 0 && w.Ids.All(doomed.Contains)).ToList();
             foreach (var w in stale) Unwarn(w);
@@ -247,7 +287,7 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>Which elements are joined, and which of each pair cuts the other.</summary>
-    internal sealed class Joins
+    internal sealed partial class Joins
     {
         /// <summary>(cutting, cut) pairs.</summary>
         internal readonly List<(ElementId Cutting, ElementId Cut)> Pairs = new();
