@@ -38,7 +38,7 @@ namespace VelneNex
             ["schedule"] = new[] { "category", "name", "fields", "sort", "filter", "open" },
             ["tag"]      = new[] { "select", "category", "view", "leader" },
             // ── structural: ETABS import, reinforcement, drawings ──
-            ["etabs"]    = new[] { "source", "preview", "stories", "grids", "only", "orderWins", "design", "merge", "deleteMissing", "confirm" },
+            ["etabs"]    = new[] { "source", "preview", "stories", "grids", "only", "orderWins", "design", "merge", "deleteMissing", "confirm", "slabs" },
             ["reinforce"]= new[] { "preview", "only", "beams", "columns", "slabs" },
             ["drawings"] = new[] { "pdf", "plans", "columns", "beams", "slabs", "schedules", "title" },
         };
