@@ -291,16 +291,17 @@ namespace Torbelio.Structure
                   _m.Problems.Add($"Frame «{label}» at «{story}» is a {line.Kind}; only columns, beams and braces are read.");
                   return;
                }
+               var i = At(line.I, story, line.Below);
+               var j = i == null ? null : At(line.J, story, 0);
+               if (j == null) return;
                var member = new Member
                {
                   Key = Member.MakeKey(label, story), Label = label, Story = story, Kind = line.Kind,
-                  Section = p.GetValueOrDefault("SECTION"),
-                  I = At(line.I, story, line.Below), J = At(line.J, story, 0),
+                  Section = p.GetValueOrDefault("SECTION"), I = i, J = j,
                   Angle = p.ContainsKey("ANG") ? Num(p, "ANG") : 0,
                   OffsetI = Offset(p, "I"), OffsetJ = Offset(p, "J"),
                };
                if (p.ContainsKey("CARDINALPT")) member.Cardinal = Count(p, "CARDINALPT");
-               if (member.I == null || member.J == null) return;
                if (_m.FindSection(member.Section) == null)
                   _m.Problems.Add($"Frame {member.Key} has section «{member.Section}», which the file does not define.");
                _m.Members.Add(member);

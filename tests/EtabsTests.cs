@@ -1,0 +1,169 @@
+using Torbelio.Structure;
+using VelneNex;
+
+namespace Torbelio.Tests;
+
+public class EtabsTests
+{
+    // Two storeys in N and mm: four columns, four beams and a slab with an opening on Story1, a wall under beam B1, and
+    // column C1 going on to Story2 under a second slab.
+    internal const string E2k = """
+        $ File C:\Models\Two.e2k saved 5/6/2024 10:11:12 AM
+        $ PROGRAM INFORMATION
+          PROGRAM  "ETABS"  VERSION "21.0.0"
+        $ CONTROLS
+          UNITS  "N"  "MM"  "C"
+          TITLE1  "Two storeys"
+        $ STORIES - IN SEQUENCE FROM TOP
+          STORY "Story2"  HEIGHT 3000  MASTERSTORY "Yes"
+          STORY "Story1"  HEIGHT 3500  SIMILARTO "Story2"
+          STORY "Base"  ELEV 0
+        $ GRIDS
+          GRID "G1"  LABEL "A"  DIR "X"  COORD 0
+          GRID "G1"  LABEL "B"  DIR "X"  COORD 6000
+          GRID "G1"  LABEL "1"  DIR "Y"  COORD 0
+          GRID "G1"  LABEL "2"  DIR "Y"  COORD 5000
+        $ MATERIAL PROPERTIES
+          MATERIAL  "C25"  TYPE "Concrete"  WEIGHTPERVOLUME 2.4E-05
+          MATERIAL  "C25"  SYMTYPE "Isotropic"  E 25000  U 0.2
+          MATERIAL  "C25"  FC 25
+          MATERIAL  "B500"  TYPE "Rebar"  WEIGHTPERVOLUME 7.7E-05
+          MATERIAL  "B500"  FY 500  FU 550
+        $ REBAR DEFINITIONS
+          REBARDEFINITION  "16"  AREA 201  DIA 16
+          REBARDEFINITION  "10"  AREA 78.5  DIA 10
+        $ FRAME SECTIONS
+          FRAMESECTION  "C400X300"  MATERIAL "C25"  SHAPE "Concrete Rectangular"  D 400  B 300
+          FRAMESECTION  "B250X500"  MATERIAL "C25"  SHAPE "Concrete Rectangular"  D 500  B 250
+        $ CONCRETE SECTIONS
+          CONCRETESECTION  "C400X300"  LONGBARMATERIAL "B500"  CONFINEBARMATERIAL "B500"  TYPE "Column"  PATTERN "Rectangular"  COVER 40  NUMBARS3DIR 3  NUMBARS2DIR 2  BARSIZE "16"  SPACINGC 150  CONFINEBARSIZE "10"  NUMCBARS2 2  NUMCBARS3 2  REINF "Check"
+          CONCRETESECTION  "B250X500"  LONGBARMATERIAL "B500"  CONFINEBARMATERIAL "B500"  TYPE "Beam"  COVERTOP 40  COVERBOTTOM 40
+        $ SLAB PROPERTIES
+          SHELLPROP  "S200"  PROPTYPE  "Slab"  MATERIAL "C25"  MODELINGTYPE "ShellThin"  SLABTHICKNESS 200
+        $ WALL PROPERTIES
+          SHELLPROP  "W250"  PROPTYPE  "Wall"  MATERIAL "C25"  WALLTHICKNESS 250
+        $ POINT COORDINATES
+          POINT "1"  0  0
+          POINT "2"  6000  0
+          POINT "3"  6000  5000
+          POINT "4"  0  5000
+          POINT "5"  2000  2000
+          POINT "6"  3000  2000
+          POINT "7"  3000  3000
+          POINT "8"  2000  3000
+        $ LINE CONNECTIVITIES
+          LINE  "C1"  COLUMN  "1"  "1"  1
+          LINE  "C2"  COLUMN  "2"  "2"  1
+          LINE  "C3"  COLUMN  "3"  "3"  1
+          LINE  "C4"  COLUMN  "4"  "4"  1
+          LINE  "B1"  BEAM  "1"  "2"  0
+          LINE  "B2"  BEAM  "2"  "3"  0
+          LINE  "B3"  BEAM  "3"  "4"  0
+          LINE  "B4"  BEAM  "4"  "1"  0
+        $ AREA CONNECTIVITIES
+          AREA "F1"  FLOOR  4  "1"  "2"  "3"  "4"  0  0  0  0
+          AREA "F2"  FLOOR  4  "5"  "6"  "7"  "8"  0  0  0  0
+          AREA "W1"  PANEL  4  "1"  "2"  "2"  "1"  1  1  0  0
+        $ POINT ASSIGNS
+          POINTASSIGN  "1"  "Base"  RESTRAINT "UX UY UZ RX RY RZ"
+          POINTASSIGN  "2"  "Base"  RESTRAINT "UX UY UZ"
+        $ LINE ASSIGNS
+          LINEASSIGN  "C1"  "Story1"  SECTION "C400X300"  ANG 90
+          LINEASSIGN  "C2"  "Story1"  SECTION "C400X300"
+          LINEASSIGN  "C3"  "Story1"  SECTION "C400X300"
+          LINEASSIGN  "C4"  "Story1"  SECTION "C400X300"
+          LINEASSIGN  "C1"  "Story2"  SECTION "C400X300"
+          LINEASSIGN  "B1"  "Story1"  SECTION "B250X500"  CARDINALPT 8
+          LINEASSIGN  "B2"  "Story1"  SECTION "B250X500"  CARDINALPT 8
+          LINEASSIGN  "B3"  "Story1"  SECTION "B250X500"  CARDINALPT 8
+          LINEASSIGN  "B4"  "Story1"  SECTION "B250X500"  CARDINALPT 8
+        $ AREA ASSIGNS
+          AREAASSIGN  "F1"  "Story1"  SECTION "S200"
+          AREAASSIGN  "F2"  "Story1"  SECTION "None"  OPENING "Yes"
+          AREAASSIGN  "W1"  "Story1"  SECTION "W250"
+          AREAASSIGN  "F1"  "Story2"  SECTION "S200"
+        $ END OF MODEL FILE
+        """;
+
+    internal static string Write(string text, string name = "model.e2k")
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "torbelio-etabs-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        string path = Path.Combine(folder, name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    [Fact]
+    public void ReadsTheModelInKilonewtonsAndMetres()
+    {
+        var m = E2kReader.ReadFile(Write(E2k));
+
+        Assert.Empty(m.Problems);
+        Assert.Equal(("ETABS", "21.0.0", "Two storeys"), (m.Source.Program, m.Source.Version, m.Source.Title));
+        Assert.NotEqual("live", m.Source.Kind);
+
+        // Stories from the top, each at the heights under it added up.
+        Assert.Equal(new[] { "Story2", "Story1" }, m.Stories.Select(s => s.Name));
+        Assert.Equal(new[] { 6.5, 3.5 }, m.Stories.Select(s => Math.Round(s.Elevation, 6)));
+        Assert.Equal(("Base", 0.0), (m.BaseName, m.BaseElevation));
+        Assert.Equal(6, m.Grids.Single(g => g.Label == "B").Ordinate, 6);
+
+        var column = m.FindSection("C400X300");
+        Assert.Equal(("rect", 0.4, 0.3), (column.Shape, Math.Round(column.Depth, 6), Math.Round(column.Width, 6)));
+        Assert.Equal((0.04, 0.016, 6), (Math.Round(column.Concrete.Cover, 6), Math.Round(column.Concrete.BarDiameter, 6), column.Concrete.TotalBars()));
+        Assert.Equal(25, m.FindMaterial("C25").Fc, 6);
+        Assert.Equal(24, m.FindMaterial("C25").UnitWeight, 6);
+        Assert.True(m.IsConcreteSlab(m.FindAreaProperty("W250")));
+
+        // Every member and panel is its label at its story; a column stands from the story under it.
+        Assert.Equal(9, m.Members.Select(x => x.Key).Distinct().Count());
+        var c1 = m.Members.Single(x => x.Key == "C1@Story2");
+        Assert.Equal((3.5, 6.5, "column"), (Math.Round(c1.I.Z, 6), Math.Round(c1.J.Z, 6), c1.Kind));
+        Assert.Equal(90, m.Members.Single(x => x.Key == "C1@Story1").Angle);
+        Assert.Equal(8, m.Members.Single(x => x.Key == "B1@Story1").Cardinal);
+        Assert.True(m.Areas.Single(a => a.Key == "F2@Story1").Opening);
+        var wall = m.Areas.Single(a => a.Key == "W1@Story1");
+        Assert.Equal(("wall", 0.0, 3.5), (wall.Kind, wall.Points.Min(p => p.Z), Math.Round(wall.Points.Max(p => p.Z), 6)));
+        Assert.Equal(new[] { true, true, true, false, false, false }, m.Supports.Single(s => s.Point == "2").Restraint);
+    }
+
+    [Theory]
+    [InlineData("KGF", "CM", 350, 254.929)]
+    [InlineData("KIP", "FT", 11.48294, 522.136)]
+    public void ConvertsTheFilesUnits(string force, string length, double height, double fc)
+    {
+        var m = E2kReader.ReadFile(Write($"""
+            $ CONTROLS
+              UNITS  "{force}"  "{length}"  "C"
+            $ STORIES - IN SEQUENCE FROM TOP
+              STORY "Story1"  HEIGHT {height}
+              STORY "Base"  ELEV 0
+            $ MATERIAL PROPERTIES
+              MATERIAL  "C25"  TYPE "Concrete"  FC {fc}
+            """));
+
+        Assert.Equal(3.5, m.Stories[0].Elevation, 4);
+        Assert.Equal(25, m.FindMaterial("C25").Fc, 2);
+    }
+
+    [Fact]
+    public void WhatCannotBeReadIsAProblemAndANonModelIsRefused()
+    {
+        var m = E2kReader.ReadFile(Write("""
+              UNITS  "KN"  "FURLONG"
+              STORY "Story1"  HEIGHT 3
+              STORY "Base"  ELEV 0
+              POINT "1"  0  zero
+              LINE  "C1"  COLUMN  "1"  "1"  1
+              LINE  "C2"  COLUMN  "9"  "9"  1
+              LINEASSIGN  "C2"  "Story1"  SECTION "C400"
+              LINEASSIGN  "C3"  "Story1"  SECTION "C400"
+            """));
+        Assert.Empty(m.Members);
+        Assert.Equal(4, m.Problems.Count);
+
+        var error = Assert.Throws<ArgError>(() => E2kReader.ReadFile(Write("Dear reader,\nthis is a letter.", "letter.e2k")));
+        Assert.Contains("is not an ETABS model", error.Message);
+    }
+}
