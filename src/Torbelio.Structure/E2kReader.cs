@@ -140,7 +140,7 @@ namespace Torbelio.Structure
                try { elevation = p.ContainsKey("ELEV") || n == records.Count - 1 ? Length(p, "ELEV") : below + Length(p, "HEIGHT"); }
                catch (FormatException) { _m.Problems.Add($"Story «{records[n].Words[1]}» (line {records[n].Line}) has no elevation that can be read; it is taken as level with the one below."); }
                if (n == records.Count - 1) { _m.BaseElevation = below = elevation; continue; }
-               up.Add(new Story { Name = records[n].Words[1], Elevation = elevation, Height = elevation - below });
+               up.Add(new Story { Name = records[n].Words[1], Elevation = elevation });
                below = elevation;
             }
             up.Reverse();
