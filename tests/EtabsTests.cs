@@ -1,5 +1,6 @@
 using Torbelio.Structure;
 using VelneNex;
+using Xunit;
 
 namespace Torbelio.Tests;
 
