@@ -104,7 +104,7 @@ internal static class Standards
         var plan = ViewPlan.Create(doc, family.Id, level.Id);
         plan.Scale = PlanScale;
         plan.DetailLevel = ViewDetailLevel.Fine;
-        foreach (var bars in new[] { BuiltInCategory.OST_Rebar, BuiltInCategory.OST_AreaRein, BuiltInCategory.OST_PathRein })
+        foreach (var bars in new[] { BuiltInCategory.OST_Rebar, BuiltInCategory.OST_AreaRein })
             plan.SetCategoryHidden(new ElementId(bars), !rebar);
         var template = plan.CreateViewTemplate();
         template.Name = name;
@@ -136,12 +136,11 @@ internal static class Standards
             Take(source, doc, "text styles", Types(source, typeof(TextNoteType)), said);
             LineStyles(source, doc, said);
             Take(source, doc, "dimension styles", Types(source, typeof(DimensionType)), said);
-            Take(source, doc, "grid bubbles", Types(source, typeof(GridType))
-                .Concat(Symbols(source, BuiltInCategory.OST_GridHeads)).ToList(), said);
-            Take(source, doc, "tags", Tags.SelectMany(c => Symbols(source, c)).ToList(), said);
+            Take(source, doc, "grid bubbles", Types(source, typeof(GridType)).Concat(Symbols(source, BuiltInCategory.OST_GridHeads)), said);
+            Take(source, doc, "tags", Tags.SelectMany(c => Symbols(source, c)), said);
             Take(source, doc, "title block", Symbols(source, BuiltInCategory.OST_TitleBlocks), said);
             Take(source, doc, "plan view templates", new FilteredElementCollector(source).OfClass(typeof(ViewPlan))
-                .Cast<View>().Where(v => v.IsTemplate).Cast<Element>().ToList(), said);
+                .Cast<View>().Where(v => v.IsTemplate), said);
             if (said.Count == 0) issues.Add("The template «" + file + "» has no styles the drawings use; Torbelio's own settings were used.");
             foreach (var line in said) issues.Add("From the template «" + file + "»: " + line);
         }
@@ -154,15 +153,15 @@ internal static class Standards
         BuiltInCategory.OST_FloorTags, BuiltInCategory.OST_RebarTags, BuiltInCategory.OST_AreaReinTags,
     };
 
-    private static List<Element> Types(Document doc, Type type) =>
-        new FilteredElementCollector(doc).OfClass(type).ToElements().ToList();
+    private static IEnumerable<Element> Types(Document doc, Type type) => new FilteredElementCollector(doc).OfClass(type).ToElements();
 
     private static IEnumerable<Element> Symbols(Document doc, BuiltInCategory category) =>
         new FilteredElementCollector(doc).OfClass(typeof(FamilySymbol)).OfCategory(category).ToElements();
 
     // copies what the project has no element of the same kind and name of, and gives the ones it has the template's values
-    private static void Take(Document source, Document doc, string what, List<Element> items, List<string> said)
+    private static void Take(Document source, Document doc, string what, IEnumerable<Element> found, List<string> said)
     {
+        var items = found.ToList();
         if (items.Count == 0) return;
         var copy = new List<ElementId>();
         foreach (var item in items)

@@ -47,9 +47,9 @@ namespace Autodesk.Revit.DB
         public Creation.Document Create { get; }
         public Application Application { get; }
         public View ActiveView { get; internal set; }
-        public string PathName => "";
+        public string PathName => _path ?? "";
         public string Title { get; }
-        public bool IsFamilyDocument => false;
+        public bool IsFamilyDocument => _family != null;
         public bool IsReadOnly => false;
         public bool IsWorkshared => false;
         public Settings Settings { get; }

@@ -42,7 +42,7 @@ namespace Autodesk.Revit.DB
 
     public partial class Element
     {
-        internal readonly Document Doc;
+        internal Document Doc;
         internal ElementId _id = ElementId.InvalidElementId;
         internal string _name = "";
         internal Category _category;

@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB
 
             doc.Add(new TextNoteType(doc, "2.5mm Arial", Mm(2.5)));
             doc.Add(new TextNoteType(doc, "3.5mm Arial", Mm(3.5)));
-            doc.Add(new ElementType(doc, categories.Of(Cat.Dimensions), "Linear Dimension Style", "Diagonal - 2.5mm Arial"));
+            doc.Add(new DimensionType(doc, "Linear Dimension Style", "Diagonal - 2.5mm Arial", DimensionStyleType.Linear));
             var viewport = doc.Add(new ElementType(doc, categories.Of(Cat.Viewports), "Viewport", "Title w Line"));
             viewport.Add(BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL, 1);
 

@@ -94,7 +94,11 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public BoundingBoxXYZ CropBox => _crop != null ? new BoundingBoxXYZ { Min = _crop.Min, Max = _crop.Max, Transform = _crop.Transform } : Extent();
+        public BoundingBoxXYZ CropBox
+        {
+            get => _crop != null ? new BoundingBoxXYZ { Min = _crop.Min, Max = _crop.Max, Transform = _crop.Transform } : Extent();
+            set => Crop(value);
+        }
 
         public ViewDetailLevel DetailLevel { get => _detail; set => Change(_detail, v => _detail = v, value); }
         public DisplayStyle DisplayStyle { get => _style; set => Change(_style, v => _style = v, value); }
