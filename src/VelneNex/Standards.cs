@@ -201,12 +201,11 @@ internal static class Standards
         }
     }
 
-    // line styles are the Lines category's subcategories, the ones made for the template (Revit's own have ids below
-    // zero): made in the project with the template's weight and colour
+    // line styles are the Lines category's subcategories: made in the project where it lacks them, and given the
+    // template's weight and colour
     private static void LineStyles(Document source, Document doc, List<string> said)
     {
-        var theirs = Category.GetCategory(source, BuiltInCategory.OST_Lines).SubCategories.Cast<Category>()
-            .Where(c => c.Id.Value > 0).ToList();
+        var theirs = Category.GetCategory(source, BuiltInCategory.OST_Lines).SubCategories.Cast<Category>().ToList();
         if (theirs.Count == 0) return;
         var lines = Category.GetCategory(doc, BuiltInCategory.OST_Lines);
         foreach (var c in theirs)
