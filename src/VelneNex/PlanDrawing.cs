@@ -48,7 +48,7 @@ internal static class PlanDrawing
         view.CropBoxActive = true;
         view.CropBoxVisible = false;
         Write(doc, view, new XYZ(extent.X0 + Paper(view, 4), extent.Y1 - Paper(view, 4), 0),
-            "LEVEL «" + level.Name + "»  ELE. " + Labels.Elev(Geo.M(level.Elevation)), text(2.5, false), HorizontalTextAlignment.Left, 0, true);
+            level.Name.ToUpperInvariant() + "  ·  ELE. " + Labels.Elev(Geo.M(level.Elevation)), text(2.5, false), HorizontalTextAlignment.Left, 0, true);
         return view;
     }
 
@@ -151,7 +151,7 @@ internal static class PlanDrawing
         }
     }
 
-    /// <summary>The plan's title, underlined, with its scale, and the materials under it, at the foot of the crop.</summary>
+    /// <summary>The plan's title, underlined, with its scale, and the grades of concrete and bars under it, at the foot of the crop.</summary>
     public static void Title(Document doc, View view, string name, Styles styles, Standards.Set std, Detail detail)
     {
         var crop = view.CropBox;
@@ -163,8 +163,9 @@ internal static class PlanDrawing
             .LineStyle = styles.Line("medium");
         Write(doc, view, new XYZ(x + half + Paper(view, 1), y - Paper(view, 1), 0), "SCALE 1:" + view.Scale, std.Text(2, false),
             HorizontalTextAlignment.Left, 0, false);
+        // the grades in the office's own unit, kg/cm², as its rules are set
         var r = detail.Rules;
-        Write(doc, view, new XYZ(x, y - Paper(view, 2.5), 0), "CONCRETE f'c = " + Number(r.Fc) + " MPa  ·  BARS fy = " + Number(r.Fy) + " MPa",
+        Write(doc, view, new XYZ(x, y - Paper(view, 2.5), 0), "CONCRETE f'c = " + Kg(r.Fc) + " kg/cm²  ·  BARS fy = " + Kg(r.Fy) + " kg/cm²",
             std.Text(2, false), HorizontalTextAlignment.Center, 0, true);
     }
 
@@ -185,7 +186,6 @@ internal static class PlanDrawing
             foreach (var x in mine)
                 rows.Add((false, new[] { x.Mark, x.Text, x.Count + " BARS L=" + Bars.Mm(x.Length) + "  ·  OVER " + x.Mesh }));
         }
-        rows.Add((false, new[] { "EXTRA BARS ARE LAID BESIDE THE MESH'S BARS, IN THE SAME LAYER." }));
         return rows;
     }
 
@@ -193,7 +193,7 @@ internal static class PlanDrawing
 
     private static double Paper(View view, double mm) => Geo.Ft(mm / 1000.0 * view.Scale);
 
-    private static string Number(double value) => value.ToString("0.#", CultureInfo.InvariantCulture);
+    private static string Kg(double mpa) => Math.Round(mpa / 0.0980665).ToString("0", CultureInfo.InvariantCulture);
 
     private static void Write(Document doc, View view, XYZ at, string text, ElementId type, HorizontalTextAlignment align,
         double angle, bool below)

@@ -16,7 +16,7 @@ internal static class Standards
     public const int PlanScale = 75;
 
     // the sizes the plans write in, in paper millimetres, before the engineer's scale
-    private static readonly (double Size, bool Bold)[] Office = { (2, false), (2.5, false), (2.5, true), (3.5, true), (5, true) };
+    private static readonly (double Size, bool Bold)[] Office = { (2, false), (2.5, false), (2.5, true), (5, true) };
     private const double DimensionText = 2.5;
 
     public sealed class Set

@@ -278,8 +278,6 @@ namespace Autodesk.Revit.DB
             Change(_hidden, v => _hidden = v, next);
         }
 
-        public bool GetCategoryHidden(ElementId categoryId) => _hidden.Contains(categoryId);
-
         /// <summary>A view template with this view's settings: scale, detail level, display style, hidden categories.</summary>
         public View CreateViewTemplate()
         {
@@ -355,8 +353,6 @@ namespace Autodesk.Revit.DB
             _references = references.ToList();
             _location = new LocationCurve(this, line);
         }
-
-        internal IReadOnlyList<ElementId> References => _references;
 
         internal override IEnumerable<ElementId> Needs() => base.Needs().Concat(_references);
 
