@@ -28,6 +28,7 @@ internal sealed class Link
     internal readonly Reader.Cache Cache = new();
 
     internal long Changes => Interlocked.Read(ref _changes);
+    internal string? Title => _title;
 
     internal void OnDocumentChanged(object? sender, DocumentChangedEventArgs e) => Interlocked.Increment(ref _changes);
     internal void Touch(Document? doc) => _title = doc?.Title;
