@@ -1,11 +1,24 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.StandIn;
 using Torbelio.Structure;
 using VelneNex;
 using Xunit;
+using LinkStandIn = Torbelio.EtabsLink.Link;
 
 namespace Torbelio.Tests;
 
 public class EtabsTests
 {
+    // The pairing file and the shared parameters go to a folder of the tests' own, not the user's.
+    static EtabsTests()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORBELIO_FOLDER")))
+            Environment.SetEnvironmentVariable("TORBELIO_FOLDER", Path.Combine(Path.GetTempPath(), "torbelio-tests-" + Environment.ProcessId));
+    }
+
     // Two storeys in N and mm: four columns, four beams and a slab with an opening on Story1, a wall under beam B1, and
     // column C1 going on to Story2 under a second slab.
     internal const string E2k = """
@@ -166,5 +179,113 @@ public class EtabsTests
 
         var error = Assert.Throws<ArgError>(() => E2kReader.ReadFile(Write("Dear reader,\nthis is a letter.", "letter.e2k")));
         Assert.Contains("is not an ETABS model", error.Message);
+    }
+
+    // ------------------------------------------------------------------ the «etabs» op, as the chat sends it
+
+    private static EditReply Edit(RevitHost host, string op)
+        => new EditRunner(host.UIApplication, null).Run(JsonSerializer.Deserialize<EditRequest>("{\"ops\":[" + op + "]}", Wire.Options));
+
+    private static string Etabs(string source, string more = "")
+        => "{\"op\":\"etabs\",\"source\":" + JsonSerializer.Serialize(source) + more + "}";
+
+    private static List<Element> Made(Document doc, BuiltInCategory category)
+        => new FilteredElementCollector(doc).OfCategory(category).WhereElementIsNotElementType().ToElements().ToList();
+
+    [Fact]
+    public void ImportsTheE2kAndKeepsItUpToDate()
+    {
+        var host = new RevitHost();
+        var doc = host.Document;
+        string path = Write(E2k);
+        int before = new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount();
+
+        var preview = Edit(host, Etabs(path, ",\"preview\":true"));
+        Assert.True(preview.Ok, string.Join(" ", preview.Problems));
+        Assert.Contains(preview.Log, l => l.Contains("ETABS has 5 concrete columns, 4 concrete beams, 2 slab panels and 1 walls"));
+        Assert.Equal(before, new FilteredElementCollector(doc).WhereElementIsNotElementType().GetElementCount());
+
+        var run = Edit(host, Etabs(path));
+        Assert.True(run.Ok, string.Join(" ", run.Problems));
+        Assert.Contains(run.Log, l => l.EndsWith("Columns: 5 made."));
+        Assert.Contains(run.Log, l => l.EndsWith("Beams: 4 made."));
+        var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().Select(l => Math.Round(Geo.M(l.Elevation), 3)).ToList();
+        Assert.Contains(3.5, levels);
+        Assert.Contains(6.5, levels);
+        Assert.Equal(new[] { "1", "2", "A", "B" }, new FilteredElementCollector(doc).OfClass(typeof(Grid)).Select(g => g.Name).Order());
+        Assert.Equal((5, 4, 2, 1), (Made(doc, BuiltInCategory.OST_StructuralColumns).Count, Made(doc, BuiltInCategory.OST_StructuralFraming).Count,
+            Made(doc, BuiltInCategory.OST_Floors).Count, Made(doc, BuiltInCategory.OST_Walls).Count));
+
+        var again = Edit(host, Etabs(path));
+        Assert.Contains(again.Log, l => l.EndsWith("Columns: 5 unchanged."));
+        Assert.Contains(again.Log, l => l.Contains("Slabs: 2 unchanged"));
+
+        // Column C4 taken out of ETABS: deleting what it made is asked first.
+        File.WriteAllText(path, E2k.Replace("  LINEASSIGN  \"C4\"  \"Story1\"  SECTION \"C400X300\"\n", ""));
+        var asked = Edit(host, Etabs(path, ",\"deleteMissing\":true"));
+        Assert.False(asked.Ok);
+        Assert.StartsWith("1 element(s) made from ETABS before are no longer in ETABS.", asked.Confirm);
+        Assert.Equal(5, Made(doc, BuiltInCategory.OST_StructuralColumns).Count);
+
+        var deleted = Edit(host, Etabs(path, ",\"deleteMissing\":true,\"confirm\":true"));
+        Assert.True(deleted.Ok, string.Join(" ", deleted.Problems));
+        Assert.DoesNotContain(Made(doc, BuiltInCategory.OST_StructuralColumns), e => StructureParams.Get(e, StructureParams.Key) == "C4@Story1");
+        Assert.Equal(4, Made(doc, BuiltInCategory.OST_StructuralColumns).Count);
+    }
+
+    [Fact]
+    public void ReadsTheDesignAndTheSlabForcesFromTheLink()
+    {
+        var model = E2kReader.ReadFile(Write(E2k));
+        model.Source.Kind = "live";
+        model.Design = new DesignResults
+        {
+            Columns = { new ColumnDesign { Key = "C1@Story1", Option = "check", Combo = "DCon2", Ratio = 0.62, As = 0.0012 } },
+            Beams = { new BeamDesign { Key = "B1@Story1", Ends = { new BeamEnd { Location = "I", AsTop = 0.0009 }, new BeamEnd { Location = "J", AsTop = 0.0007 } } } },
+        };
+        var slabs = new SlabForces
+        {
+            Source = new SourceInfo { Title = "Two storeys" }, Combos = { "DCon2" },
+            Elements = { new SlabElement { X = 1, Y = 1, Z = 3.5, Size = 0.5, M11Max = 12, M22Max = 8 } },
+        };
+        string structure = Write(JsonSerializer.Serialize(model, Wire.Options), "structure.json");
+        string forces = Write(JsonSerializer.Serialize(slabs, Wire.Options), "slabs.json");
+
+        using var link = new LinkStandIn(structure, forces, VelneNex.Settings.Folder, 0);
+        var host = new RevitHost();
+        var doc = host.Document;
+
+        var reply = Edit(host, "{\"op\":\"etabs\"}");
+        Assert.True(reply.Ok, string.Join(" ", reply.Problems));
+        Assert.Contains(reply.Log, l => l.Contains("with its concrete design"));
+        var column = Made(doc, BuiltInCategory.OST_StructuralColumns).Single(e => StructureParams.Get(e, StructureParams.Key) == "C1@Story1");
+        Assert.StartsWith("check of 6Ø16: P-M-M ratio 0.62 (DCon2)", StructureParams.Get(column, StructureParams.Summary));
+        var beam = Made(doc, BuiltInCategory.OST_StructuralFraming).Single(e => StructureParams.Get(e, StructureParams.Key) == "B1@Story1");
+        Assert.Equal(0.0009, beam.get_Parameter(StructureParams.TopI.Guid).AsDouble() * 0.09290304, 6);
+
+        var read = Edit(host, "{\"op\":\"etabs\",\"slabs\":true}");
+        Assert.True(read.Ok, string.Join(" ", read.Problems));
+        Assert.Single(ModelStore.LoadSlabs(doc).slabs.Elements);
+        Assert.True(Edit(host, "{\"op\":\"etabs\",\"slabs\":\"forget\"}").Ok);
+        Assert.Null(ModelStore.LoadSlabs(doc).slabs);
+    }
+
+    [Fact]
+    public void AFileThatIsNoModelAndALinkThatDoesNotAnswerEndInPlainMessages()
+    {
+        var host = new RevitHost();
+
+        var letter = Edit(host, Etabs(Write("Dear reader,\nthis is a letter.", "letter.e2k")));
+        Assert.StartsWith("«letter.e2k» is not an ETABS model", Assert.Single(letter.Problems));
+
+        // A pairing file from a link that has since stopped.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        File.WriteAllText(EtabsSource.SettingsPath, JsonSerializer.Serialize(new { token = "gone", port }));
+
+        var silent = Edit(host, "{\"op\":\"etabs\"}");
+        Assert.StartsWith("ETABS did not answer.", Assert.Single(silent.Problems));
     }
 }
