@@ -10,6 +10,8 @@ using LinkStandIn = Torbelio.EtabsLink.Link;
 
 namespace Torbelio.Tests;
 
+// Other tests that move TORBELIO_FOLDER must not run beside these.
+[Collection("TORBELIO_FOLDER")]
 public class EtabsTests
 {
     // The pairing file and the shared parameters go to a folder of the tests' own, not the user's.
