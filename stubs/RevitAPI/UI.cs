@@ -214,6 +214,8 @@ namespace Autodesk.Revit.UI
     public partial class DockablePaneProviderData
     {
         internal DockablePaneProviderData() { }
+
+        public System.Windows.FrameworkElement FrameworkElement { get; set; }
     }
 
     public interface IDockablePaneProvider
