@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using Autodesk.Revit.StandIn;
 using VelneNex;
+using Xunit;
 
 namespace Torbelio.Tests;
 
@@ -72,7 +73,8 @@ public class StartTests(Started s) : IClassFixture<Started>
     {
         var (status, body) = s.Send(HttpMethod.Get, "model");
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.Equal(JsonValueKind.Object, body.ValueKind);
+        Assert.Equal(s.Host.Document.Title, body.GetProperty("title").GetString());
+        Assert.NotEmpty(body.GetProperty("levels").EnumerateArray());
     }
 
     [Fact]

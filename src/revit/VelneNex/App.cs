@@ -158,8 +158,8 @@ public sealed class App : IExternalApplication
             AvailabilityClassName = typeof(ProjectOpen).FullName,
         };
 
-    private static readonly Brush Blue = new SolidColorBrush(Color.FromRgb(31, 95, 191));   // #1F5FBF
-    private static readonly Brush Grey = new SolidColorBrush(Color.FromRgb(107, 114, 128)); // #6B7280
+    private static Brush Blue => new SolidColorBrush(Color.FromRgb(31, 95, 191));   // #1F5FBF
+    private static Brush Grey => new SolidColorBrush(Color.FromRgb(107, 114, 128)); // #6B7280
     private static BitmapSource TemplateIcon(int size) => Draw(size, (g, s) =>
     {
         var grey = new Pen(Grey, 1.8 * s);

@@ -48,7 +48,7 @@ internal sealed class BridgeServer
         {
             HttpListenerContext context;
             try { context = listener.GetContext(); }
-            catch (Exception) when (!listener.IsListening) { return; }   // stopped
+            catch (Exception) { return; }   // stopped: the listener throws while it closes
             // Each on its own thread: a health check must not wait behind an edit.
             ThreadPool.QueueUserWorkItem(_ => Answer(context));
         }
