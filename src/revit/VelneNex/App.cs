@@ -158,6 +158,7 @@ public sealed class App : IExternalApplication
             AvailabilityClassName = typeof(ProjectOpen).FullName,
         };
 
+    // Made when an icon is drawn, not when App is first touched: the link starts before anything of WPF is needed.
     private static Brush Blue => new SolidColorBrush(Color.FromRgb(31, 95, 191));   // #1F5FBF
     private static Brush Grey => new SolidColorBrush(Color.FromRgb(107, 114, 128)); // #6B7280
     private static BitmapSource TemplateIcon(int size) => Draw(size, (g, s) =>
