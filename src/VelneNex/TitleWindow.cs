@@ -51,7 +51,8 @@ public sealed class TitleWindow : Window
             row++;
         }
 
-        foreach (var field in typeof(TitleInfo).GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite))
+        foreach (var field in typeof(TitleInfo).GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            .Where(p => p.CanWrite && (p.PropertyType == typeof(string) || p.PropertyType == typeof(List<string>))))
         {
             var list = field.PropertyType == typeof(List<string>);
             var box = new TextBox { Margin = new Thickness(0, 2, 0, 2), AcceptsReturn = list, Height = list ? 90 : double.NaN,
@@ -88,7 +89,9 @@ public sealed class TitleWindow : Window
 
     private void Ok()
     {
-        var info = new TitleInfo();
+        // A copy of what the window was given, so that whatever has no box here stays as it was.
+        var info = System.Text.Json.JsonSerializer.Deserialize<TitleInfo>(System.Text.Json.JsonSerializer.Serialize(Info, Wire.Options), Wire.Options)
+            ?? new TitleInfo();
         foreach (var (field, box) in _boxes)
             field.SetValue(info, field.PropertyType == typeof(List<string>)
                 ? box.Text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToList()
