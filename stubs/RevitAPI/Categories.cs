@@ -8,23 +8,29 @@ namespace Autodesk.Revit.DB
     {
         INVALID = -1,
         OST_AreaRein = -2009003,
+        OST_AreaReinTags = -2009011,
         OST_Casework = -2001000,
         OST_Ceilings = -2000038,
         OST_Columns = -2000100,
         OST_DetailComponents = -2002000,
         OST_Doors = -2000023,
         OST_Floors = -2000032,
+        OST_FloorTags = -2000652,
         OST_Furniture = -2000080,
         OST_GenericModel = -2000151,
+        OST_GridHeads = -2000026,
         OST_Lines = -2000051,
         OST_Mass = -2003400,
         OST_Rebar = -2009000,
+        OST_RebarTags = -2009020,
         OST_Roofs = -2000035,
         OST_RoomTags = -2000480,
         OST_Rooms = -2000160,
         OST_Stairs = -2000120,
+        OST_StructuralColumnTags = -2005018,
         OST_StructuralColumns = -2001330,
         OST_StructuralFraming = -2001320,
+        OST_StructuralFramingTags = -2005015,
         OST_TextNotes = -2000300,
         OST_TitleBlocks = -2000280,
         OST_Walls = -2000011,
@@ -211,7 +217,7 @@ namespace Autodesk.Revit.DB
 
         public bool Contains(Category item) => item != null && _categories.Any(c => c.Id == item.Id);
 
-        internal bool Insert(Category item)
+        public bool Insert(Category item)
         {
             if (Contains(item)) return false;
             _categories.Add(item);

@@ -58,6 +58,7 @@ namespace Autodesk.Revit.DB
                               "300 x 600mm", Mm(300), Mm(600), concrete.Id);
             doc.FamilyDefaults[(long)BuiltInCategory.OST_StructuralColumns] = column.Id;
             doc.FamilyDefaults[(long)BuiltInCategory.OST_StructuralFraming] = beam.Id;
+            Structure.RebarContent.Fill(doc);
 
             var blocks = doc.Add(new Family(doc, "A1 metric", categories.Of(BuiltInCategory.OST_TitleBlocks), Placements.ViewBased));
             var a1 = doc.Add(new FamilySymbol(doc, blocks, "A1"));
@@ -80,7 +81,7 @@ namespace Autodesk.Revit.DB
 
             doc.Add(new TextNoteType(doc, "2.5mm Arial", Mm(2.5)));
             doc.Add(new TextNoteType(doc, "3.5mm Arial", Mm(3.5)));
-            doc.Add(new ElementType(doc, categories.Of(Cat.Dimensions), "Linear Dimension Style", "Diagonal - 2.5mm Arial"));
+            doc.Add(new DimensionType(doc, "Linear Dimension Style", "Diagonal - 2.5mm Arial", DimensionStyleType.Linear));
             var viewport = doc.Add(new ElementType(doc, categories.Of(Cat.Viewports), "Viewport", "Title w Line"));
             viewport.Add(BuiltInParameter.VIEWPORT_ATTR_SHOW_LABEL, 1);
 
