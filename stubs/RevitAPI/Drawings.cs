@@ -136,6 +136,7 @@ namespace Autodesk.Revit.DB
                 throw new Exceptions.ArgumentException($"«{Path.GetFileName(filename)}» is not a family file.");
             var name = Path.GetFileNameWithoutExtension(full);
             if (All.OfType<Family>().Any(f => Naming.Same(f._name, name))) return false;
+            if (saved.All.OfType<Family>().FirstOrDefault() is Family edited) { family = LoadEdited(edited, name); return true; }
             var category = saved._family.Value;
             family = Add(new Family(this, name, Settings.Categories.Of(category),
                                     category == BuiltInCategory.OST_TitleBlocks ? Placements.ViewBased : FamilyPlacementType.OneLevelBased));
