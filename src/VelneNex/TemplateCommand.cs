@@ -22,7 +22,7 @@ public sealed class TemplateCommand : IExternalCommand
         using (var t = new Transaction(doc, "Torbelio: template"))
         {
             t.Start();
-            TemplateStore.Save(doc, window.Template);
+            TemplateStore.Save(doc, window.TemplatePath);
             TextSizeStore.Save(doc, window.Percent);
             t.Commit();
         }

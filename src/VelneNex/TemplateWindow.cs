@@ -20,7 +20,7 @@ internal sealed class TemplateWindow : Window
     private readonly TextBlock _status = new() { Foreground = Brushes.DimGray, TextWrapping = TextWrapping.Wrap, FontSize = 11.5 };
 
     /// <summary>The chosen template's path; blank for Torbelio's own standards.</summary>
-    public string Template { get; private set; } = "";
+    public string TemplatePath { get; private set; } = "";
     /// <summary>The drawings' text size, in per cent of the office's own.</summary>
     public int Percent { get; private set; } = 100;
 
@@ -125,7 +125,7 @@ internal sealed class TemplateWindow : Window
             _error.Text = "The text size is a whole number of per cent, like 100 or 80 — not «" + _percent.Text.Trim() + "».";
             return;
         }
-        Template = path;
+        TemplatePath = path;
         Percent = percent;
         DialogResult = true;
     }
