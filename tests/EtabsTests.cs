@@ -14,8 +14,9 @@ namespace Torbelio.Tests;
 [Collection("TORBELIO_FOLDER")]
 public class EtabsTests
 {
-    // The pairing file and the shared parameters go to a folder of the tests' own, not the user's.
-    static EtabsTests()
+    // The pairing file and the shared parameters of every test go to a folder of the tests' own, not the user's.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void UseTestFolder()
     {
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("TORBELIO_FOLDER")))
             Environment.SetEnvironmentVariable("TORBELIO_FOLDER", Path.Combine(Path.GetTempPath(), "torbelio-tests-" + Environment.ProcessId));
