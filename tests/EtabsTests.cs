@@ -112,7 +112,7 @@ public class EtabsTests
     }
 
     [Fact]
-    public void ReadsTheModelInKilonewtonsAndMetres()
+    public void Reads_the_model_in_kilonewtons_and_metres()
     {
         var m = E2kReader.ReadFile(Write(E2k));
 
@@ -148,7 +148,7 @@ public class EtabsTests
     [Theory]
     [InlineData("KGF", "CM", 350, 254.929)]
     [InlineData("KIP", "FT", 11.48294, 522.136)]
-    public void ConvertsTheFilesUnits(string force, string length, double height, double fc)
+    public void Converts_the_file_s_units(string force, string length, double height, double fc)
     {
         var m = E2kReader.ReadFile(Write($"""
             $ CONTROLS
@@ -165,7 +165,7 @@ public class EtabsTests
     }
 
     [Fact]
-    public void WhatCannotBeReadIsAProblemAndANonModelIsRefused()
+    public void What_cannot_be_read_is_a_problem_and_a_non_model_is_refused()
     {
         var m = E2kReader.ReadFile(Write("""
               UNITS  "KN"  "FURLONG"
@@ -196,7 +196,7 @@ public class EtabsTests
         => new FilteredElementCollector(doc).OfCategory(category).WhereElementIsNotElementType().ToElements().ToList();
 
     [Fact]
-    public void ImportsTheE2kAndKeepsItUpToDate()
+    public void Imports_the_e2k_and_keeps_it_up_to_date()
     {
         var host = new RevitHost();
         var doc = host.Document;
@@ -237,7 +237,7 @@ public class EtabsTests
     }
 
     [Fact]
-    public void ReadsTheDesignAndTheSlabForcesFromTheLink()
+    public void Reads_the_design_and_the_slab_forces_from_the_link()
     {
         var model = E2kReader.ReadFile(Write(E2k));
         model.Source.Kind = "live";
@@ -274,7 +274,7 @@ public class EtabsTests
     }
 
     [Fact]
-    public void AFileThatIsNoModelAndALinkThatDoesNotAnswerEndInPlainMessages()
+    public void A_file_that_is_no_model_and_a_link_that_does_not_answer_end_in_plain_messages()
     {
         var host = new RevitHost();
 
