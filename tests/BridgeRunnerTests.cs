@@ -83,11 +83,22 @@ public sealed class BridgeRunnerTests
     [InlineData("""{"select":{"category":"Wndoes"}}""", "«Windows»")]
     [InlineData("""{"select":{"category":"Walls"},"fields":["Comentz"]}""", "«Comments»")]
     [InlineData("""{"select":{"category":"Walls","level":"Levle 9"}}""", "Level 1, Level 2")]
+    [InlineData("""{"list":"params"}""", "Walls")]
     public void A_misspelt_name_is_answered_with_the_real_ones(string query, string named)
     {
         Box();
         var reply = Query(query);
         Assert.Contains(named, Assert.Single(reply.Notes));
+    }
+
+    [Fact]
+    public void A_room_in_the_box_says_its_area()
+    {
+        Box();
+        var reply = Edit("""{"ops":[{"op":"rooms","level":"Level 1","at":[[6,2.5]],"name":"Hall","number":"1"}]}""");
+
+        Assert.True(reply.Ok, string.Join(" / ", reply.Problems));
+        Assert.Equal("1. rooms: 1 room on «Level 1»: «Hall 1» 1 60.00 m²", Assert.Single(reply.Log));
     }
 
     [Fact]

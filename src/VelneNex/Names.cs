@@ -44,7 +44,7 @@ internal static class Names
 
     private static int Grade(string name, string want, string n)
     {
-        if (string.Equals(name.Trim(), n.Trim(), StringComparison.OrdinalIgnoreCase)) return Same;
+        if (string.Equals(name?.Trim(), n.Trim(), StringComparison.OrdinalIgnoreCase)) return Same;
         var have = Loose(n);
         if (want.Length == 0 || have.Length == 0) return Unlike;
         if (want == have) return Loosely;

@@ -803,7 +803,7 @@ internal static class ModelOps
         foreach (var room in made) c.Created(room);
         var empty = made.Count(r => r.Area <= 1e-9);   // rooms with no area: not enclosed
         c.Log($"{made.Count} room{(made.Count == 1 ? "" : "s")} on «{level.Name}»: " +
-              string.Join(", ", made.Take(6).Select(r => $"«{r.Name}» {r.Number} {r.get_Parameter(BuiltInParameter.ROOM_AREA)?.AsString()}")) +
+              string.Join(", ", made.Take(6).Select(r => $"«{r.Name}» {r.Number} {r.get_Parameter(BuiltInParameter.ROOM_AREA)?.AsValueString()}")) +
               (made.Count > 6 ? " …" : "") +
               (empty > 0 ? $" — {empty} not enclosed (area 0): check the walls round them" : ""));
     }

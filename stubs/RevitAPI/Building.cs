@@ -5,7 +5,7 @@ namespace Autodesk.Revit.DB
     {
         internal Level(Document doc, double elevation) : base(doc)
         {
-            _category = doc.Settings.Categories.Of(Cat.Levels);
+            _category = doc.Settings.Categories.Of(BuiltInCategory.OST_Levels);
             Add(Bip.LevelElevation, elevation);
             Add(BuiltInParameter.LEVEL_IS_STRUCTURAL, 0);
         }
@@ -57,7 +57,7 @@ namespace Autodesk.Revit.DB
 
         internal Grid(Document doc, Curve curve, double bottom, double top) : base(doc)
         {
-            _category = doc.Settings.Categories.Of(Cat.Grids);
+            _category = doc.Settings.Categories.Of(BuiltInCategory.OST_Grids);
             _curve = curve; _bottom = bottom; _top = top;
         }
 

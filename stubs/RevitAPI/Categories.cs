@@ -13,12 +13,15 @@ namespace Autodesk.Revit.DB
         OST_Ceilings = -2000038,
         OST_Columns = -2000100,
         OST_DetailComponents = -2002000,
+        OST_Dimensions = -2000260,
         OST_Doors = -2000023,
         OST_Floors = -2000032,
         OST_FloorTags = -2000652,
         OST_Furniture = -2000080,
         OST_GenericModel = -2000151,
         OST_GridHeads = -2000026,
+        OST_Grids = -2000220,
+        OST_Levels = -2000240,
         OST_Lines = -2000051,
         OST_Mass = -2003400,
         OST_Rebar = -2009000,
@@ -26,13 +29,17 @@ namespace Autodesk.Revit.DB
         OST_Roofs = -2000035,
         OST_RoomTags = -2000480,
         OST_Rooms = -2000160,
+        OST_Sheets = -2003100,
         OST_Stairs = -2000120,
+        OST_StairsRailing = -2000126,
         OST_StructuralColumnTags = -2005018,
         OST_StructuralColumns = -2001330,
+        OST_StructuralFoundation = -2001300,
         OST_StructuralFraming = -2001320,
         OST_StructuralFramingTags = -2005015,
         OST_TextNotes = -2000300,
         OST_TitleBlocks = -2000280,
+        OST_Views = -2000279,
         OST_Walls = -2000011,
         OST_Windows = -2000014,
     }
@@ -40,15 +47,10 @@ namespace Autodesk.Revit.DB
     /// <summary>Built-in categories the add-in never names, which its elements still belong to.</summary>
     internal static partial class Cat
     {
-        internal const BuiltInCategory Levels = (BuiltInCategory)(-2000240);
-        internal const BuiltInCategory Grids = (BuiltInCategory)(-2000220);
-        internal const BuiltInCategory Views = (BuiltInCategory)(-2000279);
-        internal const BuiltInCategory Sheets = (BuiltInCategory)(-2003100);
         internal const BuiltInCategory Schedules = (BuiltInCategory)(-2000573);
         internal const BuiltInCategory ScheduleGraphics = (BuiltInCategory)(-2000570);
         internal const BuiltInCategory Materials = (BuiltInCategory)(-2000700);
         internal const BuiltInCategory Viewports = (BuiltInCategory)(-2000510);
-        internal const BuiltInCategory Dimensions = (BuiltInCategory)(-2000260);
         internal const BuiltInCategory Tags = (BuiltInCategory)(-2008028);
     }
 
@@ -147,21 +149,23 @@ namespace Autodesk.Revit.DB
             C(BuiltInCategory.OST_RoomTags, "Room Tags", Kinds.Annotation, false);
             C(BuiltInCategory.OST_Rooms, "Rooms", model, true);
             C(BuiltInCategory.OST_Stairs, "Stairs", model, true);
+            C(BuiltInCategory.OST_StairsRailing, "Railings", model, true);
             C(BuiltInCategory.OST_StructuralColumns, "Structural Columns", model, true);
+            C(BuiltInCategory.OST_StructuralFoundation, "Structural Foundations", model, true);
             C(BuiltInCategory.OST_StructuralFraming, "Structural Framing", model, true);
             C(BuiltInCategory.OST_TextNotes, "Text Notes", Kinds.Annotation, false);
             C(BuiltInCategory.OST_TitleBlocks, "Title Blocks", Kinds.Annotation, true);
             C(BuiltInCategory.OST_Walls, "Walls", model, true);
             C(BuiltInCategory.OST_Windows, "Windows", model, true);
-            C(Cat.Levels, "Levels", Kinds.Annotation, false);
-            C(Cat.Grids, "Grids", Kinds.Annotation, false);
-            C(Cat.Views, "Views", Kinds.Annotation, true);
-            C(Cat.Sheets, "Sheets", Kinds.Annotation, true);
+            C(BuiltInCategory.OST_Levels, "Levels", Kinds.Annotation, false);
+            C(BuiltInCategory.OST_Grids, "Grids", Kinds.Annotation, false);
+            C(BuiltInCategory.OST_Views, "Views", Kinds.Annotation, true);
+            C(BuiltInCategory.OST_Sheets, "Sheets", Kinds.Annotation, true);
             C(Cat.Schedules, "Schedules", Kinds.Annotation, false);
             C(Cat.ScheduleGraphics, "Schedule Graphics", Kinds.Annotation, false);
             C(Cat.Materials, "Materials", Kinds.Internal, false);
             C(Cat.Viewports, "Viewports", Kinds.Annotation, false);
-            C(Cat.Dimensions, "Dimensions", Kinds.Annotation, false);
+            C(BuiltInCategory.OST_Dimensions, "Dimensions", Kinds.Annotation, false);
             C(Cat.Tags, "Multi-Category Tags", Kinds.Annotation, false);
         }
 

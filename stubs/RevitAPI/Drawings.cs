@@ -139,7 +139,7 @@ namespace Autodesk.Revit.DB
             if (saved.All.OfType<Family>().FirstOrDefault() is Family edited) { family = LoadEdited(edited, name); return true; }
             var category = saved._family.Value;
             family = Add(new Family(this, name, Settings.Categories.Of(category),
-                                    category == BuiltInCategory.OST_TitleBlocks ? Placements.ViewBased : FamilyPlacementType.OneLevelBased));
+                                    category == BuiltInCategory.OST_TitleBlocks ? FamilyPlacementType.ViewBased : FamilyPlacementType.OneLevelBased));
             var symbol = new FamilySymbol(this, family, name);
             if (category == BuiltInCategory.OST_TitleBlocks)
             {
@@ -314,7 +314,7 @@ namespace Autodesk.Revit.DB
     public partial class DimensionType : ElementType
     {
         internal DimensionType(Document doc, string familyName, string name, DimensionStyleType style)
-            : base(doc, doc.Settings.Categories.Of(Cat.Dimensions), familyName, name)
+            : base(doc, doc.Settings.Categories.Of(BuiltInCategory.OST_Dimensions), familyName, name)
         {
             StyleType = style;
             Add(BuiltInParameter.TEXT_SIZE, 2.5 / 304.8).Accept = (_, v) => v is double d && d > 0;
@@ -327,7 +327,7 @@ namespace Autodesk.Revit.DB
     /// <summary>A grid's type: its bubble and its line.</summary>
     public partial class GridType : ElementType
     {
-        internal GridType(Document doc, string name) : base(doc, doc.Settings.Categories.Of(Cat.Grids), "Grid", name) { }
+        internal GridType(Document doc, string name) : base(doc, doc.Settings.Categories.Of(BuiltInCategory.OST_Grids), "Grid", name) { }
     }
 
     public partial class ReferenceArray
@@ -348,7 +348,7 @@ namespace Autodesk.Revit.DB
 
         internal Dimension(Document doc, View view, Line line, IEnumerable<ElementId> references, ElementId type) : base(doc)
         {
-            _category = doc.Settings.Categories.Of(Cat.Dimensions);
+            _category = doc.Settings.Categories.Of(BuiltInCategory.OST_Dimensions);
             _owner = view.Id;
             _typeId = type;
             _references = references.ToList();

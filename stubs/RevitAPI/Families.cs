@@ -5,14 +5,7 @@ using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.DB
 {
-    public enum FamilyPlacementType { OneLevelBased = 0, OneLevelBasedHosted = 1, WorkPlaneBased = 4 }
-
-    internal static partial class Placements
-    {
-        internal const FamilyPlacementType TwoLevelsBased = (FamilyPlacementType)2;
-        internal const FamilyPlacementType ViewBased = (FamilyPlacementType)3;
-        internal const FamilyPlacementType CurveDrivenStructural = (FamilyPlacementType)7;
-    }
+    public enum FamilyPlacementType { OneLevelBased = 0, OneLevelBasedHosted = 1, TwoLevelsBased = 2, ViewBased = 3, WorkPlaneBased = 4, CurveDrivenStructural = 7 }
 
     public partial class Family : Element
     {
@@ -222,7 +215,7 @@ namespace Autodesk.Revit.Creation
             Ready(symbol, level);
             var instance = new FamilyInstance(_doc, symbol, structuralType);
             instance._location = new LocationPoint(instance, location);
-            if (structuralType == StructuralType.Column || symbol.Family.FamilyPlacementType == Placements.TwoLevelsBased)
+            if (structuralType == StructuralType.Column || symbol.Family.FamilyPlacementType == FamilyPlacementType.TwoLevelsBased)
                 Column(instance, level, location.Z - level.Elevation, level.Above(), null);
             else
             {

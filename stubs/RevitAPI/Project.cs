@@ -52,15 +52,15 @@ namespace Autodesk.Revit.DB
             var ceiling = doc.Add(new HostObjAttributes(doc, categories.Of(BuiltInCategory.OST_Ceilings), "Compound Ceiling", "Generic Ceiling", Mm(20), plain.Id));
             doc.Defaults[ElementTypeGroup.CeilingType] = ceiling.Id;
 
-            var column = Family(doc, "Concrete-Rectangular-Column", BuiltInCategory.OST_StructuralColumns, Placements.TwoLevelsBased,
+            var column = Family(doc, "Concrete-Rectangular-Column", BuiltInCategory.OST_StructuralColumns, FamilyPlacementType.TwoLevelsBased,
                                 "300 x 450mm", Mm(300), Mm(450), concrete.Id);
-            var beam = Family(doc, "Concrete-Rectangular Beam", BuiltInCategory.OST_StructuralFraming, Placements.CurveDrivenStructural,
+            var beam = Family(doc, "Concrete-Rectangular Beam", BuiltInCategory.OST_StructuralFraming, FamilyPlacementType.CurveDrivenStructural,
                               "300 x 600mm", Mm(300), Mm(600), concrete.Id);
             doc.FamilyDefaults[(long)BuiltInCategory.OST_StructuralColumns] = column.Id;
             doc.FamilyDefaults[(long)BuiltInCategory.OST_StructuralFraming] = beam.Id;
             Structure.RebarContent.Fill(doc);
 
-            var blocks = doc.Add(new Family(doc, "A1 metric", categories.Of(BuiltInCategory.OST_TitleBlocks), Placements.ViewBased));
+            var blocks = doc.Add(new Family(doc, "A1 metric", categories.Of(BuiltInCategory.OST_TitleBlocks), FamilyPlacementType.ViewBased));
             var a1 = doc.Add(new FamilySymbol(doc, blocks, "A1"));
             a1.Add(Bip.SheetWidth, Mm(841));
             a1.Add(Bip.SheetHeight, Mm(594));

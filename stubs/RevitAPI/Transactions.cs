@@ -2,13 +2,7 @@
 // document's undo log where it starts; rolling back runs the log back to that mark.
 namespace Autodesk.Revit.DB
 {
-    public enum TransactionStatus { Started = 1, Committed = 3 }
-
-    internal static partial class Statuses
-    {
-        internal const TransactionStatus Uninitialized = 0;
-        internal const TransactionStatus RolledBack = (TransactionStatus)2;
-    }
+    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3 }
 
     public partial class FailureHandlingOptions
     {
@@ -27,7 +21,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _doc;
         private readonly string _name;
-        private TransactionStatus _status = Statuses.Uninitialized;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
         private FailureHandlingOptions _options = new();
         private int _mark;
 
@@ -63,7 +57,7 @@ namespace Autodesk.Revit.DB
                 if (result == FailureProcessingResult.ProceedWithRollBack || _doc.Pending.Any(f => f.Severity != FailureSeverity.Warning))
                 {
                     End();
-                    return _status = Statuses.RolledBack;
+                    return _status = TransactionStatus.RolledBack;
                 }
                 foreach (var warning in _doc.Pending.ToList()) _doc.Keep(warning);
             }
@@ -92,14 +86,14 @@ namespace Autodesk.Revit.DB
             _doc.RollBackTo(_mark);
             _doc.Open = null;
             _doc.Pending.Clear();
-            _status = Statuses.RolledBack;
+            _status = TransactionStatus.RolledBack;
         }
     }
 
     public partial class SubTransaction : IDisposable
     {
         private readonly Document _doc;
-        private TransactionStatus _status = Statuses.Uninitialized;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
         private int _mark, _failures;
 
         public SubTransaction(Document document) { _doc = document ?? throw new Exceptions.ArgumentException("The document is null."); }
@@ -143,7 +137,7 @@ namespace Autodesk.Revit.DB
             _doc.Subs.Remove(this);
             _doc.RollBackTo(_mark);
             if (_doc.Pending.Count > _failures) _doc.Pending.RemoveRange(_failures, _doc.Pending.Count - _failures);
-            _status = Statuses.RolledBack;
+            _status = TransactionStatus.RolledBack;
         }
 
         private void Innermost()
@@ -157,7 +151,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Document _doc;
         private readonly string _name;
-        private TransactionStatus _status = Statuses.Uninitialized;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
         private int _mark;
 
         public TransactionGroup(Document document, string name)
@@ -191,7 +185,7 @@ namespace Autodesk.Revit.DB
             var changed = _doc.Undo.Count > _mark;
             _doc.RollBackTo(_mark);
             _doc.Settle();
-            _status = Statuses.RolledBack;
+            _status = TransactionStatus.RolledBack;
             if (changed) _doc.Changed();
             return _status;
         }

@@ -2,17 +2,10 @@
 // shows, viewports, schedule definitions, overrides and the PDF options. What Revit renders is not drawn here.
 namespace Autodesk.Revit.DB
 {
-    public enum ViewType { FloorPlan = 1, ThreeD = 4, ProjectBrowser = 7, SystemBrowser = 12, Internal = 214 }
-
-    internal static partial class ViewTypes
+    public enum ViewType
     {
-        internal const ViewType CeilingPlan = (ViewType)2;
-        internal const ViewType Elevation = (ViewType)3;
-        internal const ViewType Schedule = (ViewType)5;
-        internal const ViewType DrawingSheet = (ViewType)6;
-        internal const ViewType DraftingView = (ViewType)10;
-        internal const ViewType EngineeringPlan = (ViewType)115;
-        internal const ViewType Section = (ViewType)117;
+        FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6, ProjectBrowser = 7,
+        DraftingView = 10, SystemBrowser = 12, EngineeringPlan = 115, Section = 117, Internal = 214
     }
 
     public enum ViewFamily { ThreeDimensional = 101, StructuralPlan = 111, Elevation = 112, FloorPlan = 115, CeilingPlan = 117, Drafting = 119 }
@@ -63,7 +56,7 @@ namespace Autodesk.Revit.DB
             _typeId = type?.Id ?? ElementId.InvalidElementId;
             _viewType = viewType;
             _name = name;
-            if (viewType != ViewTypes.DrawingSheet)
+            if (viewType != ViewType.DrawingSheet)
                 Derived(BuiltInParameter.VIEWPORT_SHEET_NUMBER, e => ((View)e).Sheet()?.SheetNumber);
         }
 
@@ -238,7 +231,7 @@ namespace Autodesk.Revit.DB
         internal ElementId _level;
 
         internal ViewPlan(Document doc, ViewFamilyType type, ViewType viewType, Level level)
-            : base(doc, type, viewType, Next(doc, viewType, level.Name, false), Cat.Views)
+            : base(doc, type, viewType, Next(doc, viewType, level.Name, false), BuiltInCategory.OST_Views)
         {
             _level = level.Id;
         }
@@ -248,7 +241,7 @@ namespace Autodesk.Revit.DB
             var type = TypeOf(document, viewFamilyTypeId, ViewFamily.FloorPlan, ViewFamily.CeilingPlan, ViewFamily.StructuralPlan);
             var level = document.GetElement(levelId) as Level ?? throw new Exceptions.ArgumentException($"Element {levelId} is not a level.");
             var kind = type.ViewFamily == ViewFamily.FloorPlan ? ViewType.FloorPlan
-                     : type.ViewFamily == ViewFamily.CeilingPlan ? ViewTypes.CeilingPlan : ViewTypes.EngineeringPlan;
+                     : type.ViewFamily == ViewFamily.CeilingPlan ? ViewType.CeilingPlan : ViewType.EngineeringPlan;
             return document.Add(new ViewPlan(document, type, kind, level));
         }
 
@@ -266,16 +259,16 @@ namespace Autodesk.Revit.DB
             var box = e.get_BoundingBox(this);
             if (box == null) return false;
             double low, high;
-            if (_viewType == ViewTypes.EngineeringPlan) { low = level.Below()?.Elevation ?? double.MinValue; high = level.Elevation + 4; }
+            if (_viewType == ViewType.EngineeringPlan) { low = level.Below()?.Elevation ?? double.MinValue; high = level.Elevation + 4; }
             else { low = level.Elevation; high = level.Above()?.Elevation ?? double.MaxValue; }
-            return box.Max.Z >= low - 1e-6 && box.Min.Z <= high + 1e-6;
+            return box.Max.Z >= low - 1e-6 && box.Min.Z < high - 1e-6;
         }
     }
 
     public partial class ViewSection : View
     {
         internal ViewSection(Document doc, ViewFamilyType type, BoundingBoxXYZ box)
-            : base(doc, type, ViewTypes.Section, Next(doc, ViewTypes.Section, "Section", true), Cat.Views)
+            : base(doc, type, ViewType.Section, Next(doc, ViewType.Section, "Section", true), BuiltInCategory.OST_Views)
         {
             _crop = new BoundingBoxXYZ { Min = box.Min, Max = box.Max, Transform = box.Transform };
             _scale = 50;
@@ -305,7 +298,7 @@ namespace Autodesk.Revit.DB
         private bool _boxActive;
         private BoundingBoxXYZ _sectionBox;
 
-        internal View3D(Document doc, ViewFamilyType type) : base(doc, type, ViewType.ThreeD, Next(doc, ViewType.ThreeD, "3D View", true), Cat.Views) { }
+        internal View3D(Document doc, ViewFamilyType type) : base(doc, type, ViewType.ThreeD, Next(doc, ViewType.ThreeD, "3D View", true), BuiltInCategory.OST_Views) { }
 
         public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
         {
@@ -339,7 +332,7 @@ namespace Autodesk.Revit.DB
 
     public partial class ViewDrafting : View
     {
-        internal ViewDrafting(Document doc, ViewFamilyType type) : base(doc, type, ViewTypes.DraftingView, Next(doc, ViewTypes.DraftingView, "Drafting", true), Cat.Views) { }
+        internal ViewDrafting(Document doc, ViewFamilyType type) : base(doc, type, ViewType.DraftingView, Next(doc, ViewType.DraftingView, "Drafting", true), BuiltInCategory.OST_Views) { }
 
         public static ViewDrafting Create(Document document, ElementId viewFamilyTypeId)
         {
@@ -350,7 +343,7 @@ namespace Autodesk.Revit.DB
 
     public partial class ViewSheet : View
     {
-        internal ViewSheet(Document doc, string number) : base(doc, null, ViewTypes.DrawingSheet, "Unnamed", Cat.Sheets)
+        internal ViewSheet(Document doc, string number) : base(doc, null, ViewType.DrawingSheet, "Unnamed", BuiltInCategory.OST_Sheets)
         {
             _scale = 1;
             var numbered = Add(Bip.SheetNumber, number);
@@ -574,7 +567,7 @@ namespace Autodesk.Revit.DB
     public partial class ViewSchedule : View
     {
         internal ViewSchedule(Document doc, Category category)
-            : base(doc, null, ViewTypes.Schedule, Next(doc, ViewTypes.Schedule, (category?.Name ?? "Multi-Category") + " Schedule", false), Cat.Schedules)
+            : base(doc, null, ViewType.Schedule, Next(doc, ViewType.Schedule, (category?.Name ?? "Multi-Category") + " Schedule", false), Cat.Schedules)
         {
             Definition = new ScheduleDefinition(this, category?.Id ?? ElementId.InvalidElementId);
         }
