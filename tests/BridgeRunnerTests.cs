@@ -104,6 +104,8 @@ public sealed class BridgeRunnerTests
     [Fact]
     public void An_edit_of_many_ops_is_one_group_named_for_undo()
     {
+        var said = new List<string>();
+        _link.Said += said.Add;
         var reply = Edit("""
             {"label":"A frame","ops":[
               {"op":"levels","count":1,"height":3.5},
@@ -122,6 +124,7 @@ public sealed class BridgeRunnerTests
         Assert.True(reply.Ok, string.Join(" / ", reply.Problems));
         Assert.Equal(11, reply.Applied);
         Assert.Equal("Torbelio: A frame", reply.Undo);
+        Assert.Equal(["Torbelio: A frame"], said);
         Assert.Equal(11, reply.Log.Count(l => char.IsDigit(l[0])));
         Assert.Equal(["Level 1", "Level 2", "Roof"], new FilteredElementCollector(Doc).OfClass(typeof(Level)).Cast<Level>()
             .OrderBy(l => l.Elevation).Select(l => l.Name));

@@ -21,7 +21,7 @@ public class DrawingTests
 
     // An edit as the chat sends it.
     private static EditReply Edit(RevitHost host, params object[] ops) =>
-        new EditRunner(host.UIApplication, null).Run(JsonSerializer.Deserialize<EditRequest>(JsonSerializer.Serialize(new { ops }), Wire.Options));
+        new EditRunner(host.UIApplication, new Link(new App())).Run(JsonSerializer.Deserialize<EditRequest>(JsonSerializer.Serialize(new { ops }), Wire.Options));
 
     private static List<ViewSheet> Sheets(Document doc) =>
         new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(s => s.SheetNumber, StringComparer.Ordinal).ToList();

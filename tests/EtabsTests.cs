@@ -187,7 +187,7 @@ public class EtabsTests
     // ------------------------------------------------------------------ the «etabs» op, as the chat sends it
 
     private static EditReply Edit(RevitHost host, string op)
-        => new EditRunner(host.UIApplication, null).Run(JsonSerializer.Deserialize<EditRequest>("{\"ops\":[" + op + "]}", Wire.Options));
+        => new EditRunner(host.UIApplication, new Link(new App())).Run(JsonSerializer.Deserialize<EditRequest>("{\"ops\":[" + op + "]}", Wire.Options));
 
     private static string Etabs(string source, string more = "")
         => "{\"op\":\"etabs\",\"source\":" + JsonSerializer.Serialize(source) + more + "}";

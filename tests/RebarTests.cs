@@ -24,7 +24,7 @@ public class RebarTests
 
     // An edit as the chat sends it.
     private static EditReply Edit(RevitHost host, params object[] ops) =>
-        new EditRunner(host.UIApplication, null).Run(JsonSerializer.Deserialize<EditRequest>(JsonSerializer.Serialize(new { ops }), Wire.Options));
+        new EditRunner(host.UIApplication, new Link(new App())).Run(JsonSerializer.Deserialize<EditRequest>(JsonSerializer.Serialize(new { ops }), Wire.Options));
 
     // Every bar set in the project, with what it says it is.
     private static List<(Element Bars, string Member, string Label, string Position)> Made(Document doc) =>

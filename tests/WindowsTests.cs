@@ -11,7 +11,7 @@ public class WindowsTests
 {
     // An edit as the chat sends it.
     private static EditReply Edit(RevitHost host, params object[] ops) =>
-        new EditRunner(host.UIApplication, null).Run(JsonSerializer.Deserialize<EditRequest>(JsonSerializer.Serialize(new { ops }), Wire.Options));
+        new EditRunner(host.UIApplication, new Link(new App())).Run(JsonSerializer.Deserialize<EditRequest>(JsonSerializer.Serialize(new { ops }), Wire.Options));
 
     private static string Folder()
     {

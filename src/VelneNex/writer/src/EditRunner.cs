@@ -75,6 +75,7 @@ internal sealed class EditRunner
         {
           group.Assimilate();
           reply.Undo = name;
+          _link.Say(name);   // the pane lists what the assistant changed, by its name in Undo
         }
         reply.Ok = true;
         reply.Applied = modelOps.Count;
