@@ -258,6 +258,9 @@ public class EtabsTests
         var host = new RevitHost();
         var doc = host.Document;
 
+        // the slab moments may be read before the structure is imported
+        var read = Edit(host, "{\"op\":\"etabs\",\"slabs\":true}");
+        Assert.True(read.Ok, string.Join(" ", read.Problems));
         var reply = Edit(host, "{\"op\":\"etabs\"}");
         Assert.True(reply.Ok, string.Join(" ", reply.Problems));
         Assert.Contains(reply.Log, l => l.Contains("with its concrete design"));
@@ -266,8 +269,6 @@ public class EtabsTests
         var beam = Made(doc, BuiltInCategory.OST_StructuralFraming).Single(e => StructureParams.Get(e, StructureParams.Key) == "B1@Story1");
         Assert.Equal(0.0009, beam.get_Parameter(StructureParams.TopI.Guid).AsDouble() * 0.09290304, 6);
 
-        var read = Edit(host, "{\"op\":\"etabs\",\"slabs\":true}");
-        Assert.True(read.Ok, string.Join(" ", read.Problems));
         Assert.Single(ModelStore.LoadSlabs(doc).slabs.Elements);
         Assert.True(Edit(host, "{\"op\":\"etabs\",\"slabs\":\"forget\"}").Ok);
         Assert.Null(ModelStore.LoadSlabs(doc).slabs);

@@ -129,6 +129,19 @@ public class RebarTests
     }
 
     [Fact]
+    public void Rules_saved_before_the_first_import_are_no_import_and_outlive_it()
+    {
+        var host = new RevitHost();
+        var doc = host.Document;
+        using (var t = new Transaction(doc, "rules")) { t.Start(); ModelStore.SaveRules(doc, new DetailingRules { BeamPrefix = "G" }); t.Commit(); }
+        Assert.Null(ModelStore.Load(doc).model);
+        var path = Path.Combine(Path.GetTempPath(), "torbelio-rebar-" + Guid.NewGuid().ToString("N") + ".json");
+        File.WriteAllText(path, JsonSerializer.Serialize(StructureTests.Building(), Wire.Options));
+        Assert.True(Edit(host, new { op = "etabs", source = path }).Ok);
+        Assert.All(StructureRebar.DetailFor(doc).Beams, b => Assert.StartsWith("G", b.Mark));
+    }
+
+    [Fact]
     public void A_project_with_no_structure_imported_is_told_to_import_it_first()
     {
         var host = new RevitHost();

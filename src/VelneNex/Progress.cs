@@ -198,6 +198,8 @@ internal sealed class ProgressWindow : Window
 
         _stop.Click += (_, _) =>
         {
+            // The button greys out only at the next tick: a stage that cannot be stopped may already have begun.
+            if (!_progress.CanStop) return;
             _progress.Stop();
             _stop.IsEnabled = false;
             _stop.Content = "Stopping…";

@@ -42,7 +42,7 @@ internal static class ModelStore
     {
         var found = new FilteredElementCollector(doc).OfClass(typeof(DataStorage))
             .Cast<DataStorage>()
-            .FirstOrDefault(d => d.GetEntitySchemaGuids().Contains(SchemaId));
+            .FirstOrDefault(d => d.GetEntitySchemaGuids().Any(g => g == SchemaId || g == SlabSchemaId));
         if (found != null || !make) return found;
         return DataStorage.Create(doc);
     }
