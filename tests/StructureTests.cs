@@ -129,6 +129,17 @@ public class StructureTests
         Assert.Contains("S1  slab 150", report);
     }
 
+    [Fact]
+    public void A_slab_mesh_that_carries_the_slab_model_s_moments_is_said_to_be_enough()
+    {
+        var model = Building();
+        var slabs = new SlabForces { Combos = { "DCon2" }, Elements = { new SlabElement { X = 2.5, Y = 3, Z = 3.2, Size = 1, M11Max = 1, M22Max = 1 } } };
+        var detail = Detailer.Run(model, new DetailingRules(), grids: Grids(model), slabs: slabs);
+        var note = Assert.Single(detail.Notes, n => n.StartsWith("S1 at +3.20 checked with"));
+        Assert.EndsWith("cm²/m — enough.", note);
+        Assert.DoesNotContain("was not enough", DetailText.Report(detail));
+    }
+
     [Theory]
     // f'c 25, fy 400: l_d = fy / (1.1 √f'c) · ψs / 1.5 · d_b, top bars × 1.3, laps × 1.3, all up to 50 mm.
     [InlineData(20, 1.00, 1.30, 1.30, 1.65, 0.30, 0.25)]

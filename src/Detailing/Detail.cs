@@ -304,7 +304,7 @@ public sealed class SlabCheck
     public double BottomX { get; set; }
     public double BottomY { get; set; }
     public double Typical { get; set; }
-    public string RulesMesh { get; set; } = "";
+    public string? RulesMesh { get; set; }
     public int TooThin { get; set; }
 }
 
