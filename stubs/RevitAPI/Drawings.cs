@@ -59,10 +59,11 @@ namespace Autodesk.Revit.DB
         public bool OverwriteExistingFile { get; set; }
     }
 
-    /// <summary>The documents saved to files while this Revit runs: a file is opened as the document it was saved from.</summary>
+    /// <summary>The documents saved to files while this Revit runs: a file is opened as the document it was saved from.
+    /// Several stand-in Revits in one process (tests side by side) save and open at once.</summary>
     internal static partial class DocumentFiles
     {
-        internal static readonly Dictionary<string, Document> Saved = new(StringComparer.OrdinalIgnoreCase);
+        internal static readonly System.Collections.Concurrent.ConcurrentDictionary<string, Document> Saved = new(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>A family document with what a family template gives: its category, a view, line styles and a text type.</summary>
         internal static Document NewFamily(ApplicationServices.Application app, string title, BuiltInCategory category)
