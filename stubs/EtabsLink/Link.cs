@@ -79,11 +79,12 @@ public sealed class Link : IDisposable
         string path = request.Url?.AbsolutePath ?? "";
         if (request.HttpMethod == "GET" && path == "/structure")
         {
-            string json = File.ReadAllText(_structure);
-            if (request.QueryString["design"] != "0") return (200, json);
+            var structure = JsonNode.Parse(File.ReadAllText(_structure))!.AsObject();
+            // What the link sends is read from the running program, whatever file it was started with.
+            (structure["source"] ??= new JsonObject())["kind"] = "live";
+            if (request.QueryString["design"] != "0") return (200, structure.ToJsonString());
 
             // Without design the structure goes as it is, less its design results.
-            var structure = JsonNode.Parse(json)!.AsObject();
             foreach (var key in structure.Select(p => p.Key).Where(k => k.Equals("design", StringComparison.OrdinalIgnoreCase)).ToList())
                 structure.Remove(key);
             return (200, structure.ToJsonString());
