@@ -66,7 +66,7 @@ internal static class TitleBlock
         return symbol.Id;
     }
 
-    private static XYZ At(double x, double y) => new XYZ(x / 304.8, y / 304.8, 0);
+    private static XYZ At(double x, double y) => new XYZ(Geo.Ft(x / 1000), Geo.Ft(y / 1000), 0);
 
     // the frame, the panel's lines and its captions, in the family's own view
     private static void Draw(Document family)
