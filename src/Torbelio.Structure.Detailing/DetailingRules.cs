@@ -13,7 +13,7 @@ namespace Torbelio.Structure.Detailing;
 public sealed class DetailingRules
 {
     /// <summary>Kilograms of force per square centimetre, in megapascals: the office's strengths are round in them.</summary>
-    private const double Kg = 0.0980665;
+    public const double Kg = 0.0980665;
 
     public DetailingRules()
     {

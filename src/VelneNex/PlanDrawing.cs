@@ -193,7 +193,7 @@ internal static class PlanDrawing
 
     private static double Paper(View view, double mm) => Geo.Ft(mm / 1000.0 * view.Scale);
 
-    private static string Kg(double mpa) => Math.Round(mpa / 0.0980665).ToString("0", CultureInfo.InvariantCulture);
+    private static string Kg(double mpa) => Math.Round(mpa / DetailingRules.Kg).ToString("0", CultureInfo.InvariantCulture);
 
     private static void Write(Document doc, View view, XYZ at, string text, ElementId type, HorizontalTextAlignment align,
         double angle, bool below)
