@@ -28,8 +28,7 @@ internal static class TemplateStore
     /// <summary>The chosen template's path, or null when none was chosen.</summary>
     public static string? Load(Document doc)
     {
-        var store = new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).Cast<DataStorage>()
-            .FirstOrDefault(d => d.GetEntitySchemaGuids().Contains(SchemaId));
+        var store = Storage(doc);
         if (store == null) return null;
         var e = store.GetEntity(Schema());
         var path = e.IsValid() ? e.Get<string>("Path") : null;
@@ -39,11 +38,13 @@ internal static class TemplateStore
     /// <summary>Keeps <paramref name="path"/> as the template; null or blank goes back to Torbelio's own settings.</summary>
     public static void Save(Document doc, string? path)
     {
-        var store = new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).Cast<DataStorage>()
-            .FirstOrDefault(d => d.GetEntitySchemaGuids().Contains(SchemaId));
-        store ??= DataStorage.Create(doc);
+        var store = Storage(doc) ?? DataStorage.Create(doc);
         var entity = new Entity(Schema());
         entity.Set("Path", path ?? "");
         store.SetEntity(entity);
     }
+
+    private static DataStorage? Storage(Document doc) =>
+        new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).Cast<DataStorage>()
+            .FirstOrDefault(d => d.GetEntitySchemaGuids().Contains(SchemaId));
 }

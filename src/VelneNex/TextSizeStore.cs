@@ -27,8 +27,7 @@ internal static class TextSizeStore
 
     public static int Load(Document doc)
     {
-        var store = new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).Cast<DataStorage>()
-            .FirstOrDefault(d => d.GetEntitySchemaGuids().Contains(SchemaId));
+        var store = Storage(doc);
         if (store == null) return 100;
         var e = store.GetEntity(Schema());
         var percent = e.IsValid() ? e.Get<int>("Percent") : 0;
@@ -37,11 +36,13 @@ internal static class TextSizeStore
 
     public static void Save(Document doc, int percent)
     {
-        var store = new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).Cast<DataStorage>()
-            .FirstOrDefault(d => d.GetEntitySchemaGuids().Contains(SchemaId));
-        store ??= DataStorage.Create(doc);
+        var store = Storage(doc) ?? DataStorage.Create(doc);
         var entity = new Entity(Schema());
         entity.Set("Percent", percent);
         store.SetEntity(entity);
     }
+
+    private static DataStorage? Storage(Document doc) =>
+        new FilteredElementCollector(doc).OfClass(typeof(DataStorage)).Cast<DataStorage>()
+            .FirstOrDefault(d => d.GetEntitySchemaGuids().Contains(SchemaId));
 }
