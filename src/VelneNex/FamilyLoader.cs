@@ -21,12 +21,9 @@ internal static class FamilyLoader
         {
             try
             {
-                // A family goes from one document to another through a family file of its own.
-                var folder = Path.Combine(Path.GetTempPath(), "Torbelio", Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(folder);
-                var rfa = Path.Combine(folder, family.Name + ".rfa");
                 var own = template.EditFamily(family);
-                try { own.SaveAs(rfa); }
+                string rfa;
+                try { rfa = SaveApart(own, family.Name); }
                 finally { own.Close(false); }
 
                 if (!doc.LoadFamily(rfa, out var loaded) || loaded == null)
@@ -44,6 +41,17 @@ internal static class FamilyLoader
                 return null;
             }
         });
+    }
+
+    /// <summary>A family document saved as a file of its own, named as the family is, in a new folder: a family goes
+    /// from one document to another only through such a file.</summary>
+    internal static string SaveApart(Document family, string name)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "Torbelio", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var file = Path.Combine(folder, name + ".rfa");
+        family.SaveAs(file);
+        return file;
     }
 
     /// <summary>

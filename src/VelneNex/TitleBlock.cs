@@ -47,14 +47,11 @@ internal static class TitleBlock
         {
             var app = doc.Application;
             var family = app.NewFamilyDocument(Path.Combine(app.FamilyTemplatePath, "Titleblocks", "A1 metric.rft"));
-            // the family goes into the project through a family file of its own, named as the family is
-            var folder = Path.Combine(Path.GetTempPath(), "Torbelio", Guid.NewGuid().ToString("N"));
-            var file = Path.Combine(folder, FamilyName + ".rfa");
+            string file;
             try
             {
                 using (var t = new Transaction(family, FamilyName)) { t.Start(); Draw(family); t.Commit(); }
-                Directory.CreateDirectory(folder);
-                family.SaveAs(file);
+                file = FamilyLoader.SaveApart(family, FamilyName);
             }
             finally { family.Close(false); }
             if (!doc.LoadFamily(file, out var loaded) || loaded == null)
