@@ -40,13 +40,13 @@ public sealed class Selector
             switch (p.Name.ToLowerInvariant())
             {
                 case "ids": case "id":
-                    foreach (var one in x.ValueKind == JsonValueKind.Array ? x.EnumerateArray().ToList() : [x])
+                    foreach (var one in OneOrMany(x))
                         s.Ids.Add(Whole(one, p.Name, fail));
                     break;
                 case "selected": s.Selected = Flag(x, p.Name, fail); break;
                 case "made":
                     if (x.ValueKind is JsonValueKind.True or JsonValueKind.False) s.MadeAll = x.GetBoolean();
-                    else foreach (var one in x.ValueKind == JsonValueKind.Array ? x.EnumerateArray().ToList() : [x])
+                    else foreach (var one in OneOrMany(x))
                         s.Made.Add((int)Whole(one, p.Name, fail));
                     break;
                 case "view": s.View = Text(x, p.Name, fail); break;
@@ -59,7 +59,7 @@ public sealed class Selector
                 case "where":
                     if (x.ValueKind is not (JsonValueKind.Object or JsonValueKind.Array))
                         throw fail("«where» is a test {\"param\":…,\"op\":…,\"value\":…} or a list of them.");
-                    foreach (var one in x.ValueKind == JsonValueKind.Array ? x.EnumerateArray().ToList() : [x])
+                    foreach (var one in OneOrMany(x))
                         s.Where.Add(Condition.Parse(one, m => fail("«where»: " + m)));
                     break;
                 default:
@@ -74,9 +74,8 @@ public sealed class Selector
     /// <summary>A name or a list of names, as text.</summary>
     public static List<string> Strings(JsonElement v, Func<string, Exception> fail, string key)
     {
-        var items = v.ValueKind == JsonValueKind.Array ? v.EnumerateArray().ToList() : [v];
         var list = new List<string>();
-        foreach (var x in items)
+        foreach (var x in OneOrMany(v))
         {
             var s = x.ValueKind switch
             {
@@ -88,6 +87,8 @@ public sealed class Selector
         }
         return list;
     }
+
+    private static List<JsonElement> OneOrMany(JsonElement x) => x.ValueKind == JsonValueKind.Array ? x.EnumerateArray().ToList() : [x];
 
     private static string Text(JsonElement x, string key, Func<string, Exception> fail) => x.ValueKind switch
     {
