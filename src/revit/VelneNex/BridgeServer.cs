@@ -33,7 +33,7 @@ internal sealed class BridgeServer
         catch (Exception e)
         {
             return $"The link could not listen on 127.0.0.1:{_settings.Port} ({e.Message}). "
-                + $"Another program may hold that port: choose another «port» in {Path.Combine(Settings.Folder, "settings.json")} and restart Revit.";
+                + $"Another program may hold that port: choose another «port» in {Settings.FilePath} and restart Revit.";
         }
         _listener = listener;
         new Thread(() => Listen(listener)) { IsBackground = true, Name = "Torbelio link" }.Start();
@@ -82,7 +82,7 @@ internal sealed class BridgeServer
         {
             if (!_settings.Origins.Contains(origin, StringComparer.OrdinalIgnoreCase))
                 return (403, new Refusal(Refusal.Origin,
-                    $"This link does not answer pages from «{origin}». Add it to «origins» in {Path.Combine(Settings.Folder, "settings.json")} and restart Revit."));
+                    $"This link does not answer pages from «{origin}». Add it to «origins» in {Settings.FilePath} and restart Revit."));
             response.AddHeader("Access-Control-Allow-Origin", origin);
             response.AddHeader("Vary", "Origin");
             // The browser asks first whether it may send the pairing code and a JSON body.

@@ -35,7 +35,7 @@ internal sealed class Settings
         }
     }
 
-    private static string FilePath => Path.Combine(Folder, "settings.json");
+    public static string FilePath => Path.Combine(Folder, "settings.json");
 
     public static Settings Load()
     {
