@@ -115,7 +115,10 @@ namespace Torbelio.Structure
             {
                "KN" => 1, "N" => 0.001, "KGF" => 0.00980665, "TONF" => 9.80665, "LB" => 0.0044482216, "KIP" => 4.4482216, _ => null,
             };
-            double? length = VelneNex.Quantity.LengthUnit(r.Words[2].ToLowerInvariant());
+            double? length = r.Words[2].ToUpperInvariant() switch
+            {
+               "M" => 1, "CM" => 0.01, "MM" => 0.001, "IN" => 0.0254, "FT" => 0.3048, _ => null,
+            };
             if (force == null || length == null)
                _m.Problems.Add($"The units «{r.Words[1]} {r.Words[2]}» are not known; the numbers are read as kN and metres.");
             _force = force ?? 1;
