@@ -141,7 +141,6 @@ namespace Autodesk.Revit.DB
         }
 
         internal double Width => _layers.Sum(l => l.Width);
-        internal IReadOnlyList<CompoundStructureLayer> Layers => _layers;
         internal CompoundStructure Clone() => new(_layers.ToList(), _structural);
     }
 

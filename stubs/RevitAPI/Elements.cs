@@ -243,7 +243,6 @@ namespace Autodesk.Revit.DB
 
         internal object ValueOf(BuiltInParameter bip) => SlotOf(bip)?.Current(this);
         internal double Double(BuiltInParameter bip) => ValueOf(bip) is double d ? d : 0;
-        internal int Int(BuiltInParameter bip) => ValueOf(bip) is int i ? i : 0;
         internal string Str(BuiltInParameter bip) => ValueOf(bip) as string;
         internal ElementId IdOf(BuiltInParameter bip) => ValueOf(bip) as ElementId ?? ElementId.InvalidElementId;
 
@@ -267,8 +266,6 @@ namespace Autodesk.Revit.DB
             Add(Bip.Mark);
             Add(Bip.Comments);
         }
-
-        internal Level LevelElement => Doc.GetElement(LevelOf()) as Level;
     }
 
     public partial class ElementType : Element

@@ -30,8 +30,6 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal void RaiseDocumentChanged(Document doc) => DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(doc));
         internal void RaiseDocumentCreated(Document doc) => DocumentCreated?.Invoke(this, new DocumentCreatedEventArgs(doc));
-        internal void RaiseDocumentOpened(Document doc) => DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(doc));
-        internal void RaiseDocumentClosed() => DocumentClosed?.Invoke(this, new DocumentClosedEventArgs());
     }
 }
 

@@ -4,9 +4,9 @@ namespace Autodesk.Revit.DB.Structure
 {
     public enum RebarStyle { Standard = 0, StirrupTie = 1 }
 
-    public enum RebarHookOrientation { Right = -1, Left = 1 }
+    public enum RebarHookOrientation { Right = -1 }
 
-    internal enum RebarLayoutRule { Single = 0, FixedNumber = 1, MaximumSpacing = 2, NumberWithSpacing = 3 }
+    internal enum RebarLayoutRule { Single = 0, FixedNumber = 1, NumberWithSpacing = 3 }
 
     /// <summary>A bar size: its nominal diameter, and the one it is drawn at.</summary>
     public partial class RebarBarType : ElementType

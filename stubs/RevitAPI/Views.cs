@@ -4,7 +4,7 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewType
     {
-        FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6, ProjectBrowser = 7,
+        FloorPlan = 1, CeilingPlan = 2, ThreeD = 4, Schedule = 5, DrawingSheet = 6, ProjectBrowser = 7,
         DraftingView = 10, SystemBrowser = 12, EngineeringPlan = 115, Section = 117, Internal = 214
     }
 
