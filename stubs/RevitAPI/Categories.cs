@@ -210,7 +210,7 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 
-    public partial class CategorySet : IEnumerable
+    public partial class CategorySet
     {
         private readonly List<Category> _categories = new();
 
@@ -227,8 +227,6 @@ namespace Autodesk.Revit.DB
             _categories.Add(item);
             return true;
         }
-
-        public IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 
     /// <summary>A category's line style: what a detail line is drawn with.</summary>

@@ -277,13 +277,9 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _phases.GetEnumerator();
     }
 
-    public partial class ElementSet : IEnumerable
+    public partial class ElementSet
     {
-        private readonly List<Element> _elements = new();
-
         internal ElementSet() { }
-
-        public IEnumerator GetEnumerator() => _elements.GetEnumerator();
     }
 
     /// <summary>Which elements are joined, and which of each pair cuts the other.</summary>
