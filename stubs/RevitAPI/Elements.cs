@@ -197,6 +197,16 @@ namespace Autodesk.Revit.DB
             return c;
         }
 
+        /// <summary>A copy under a name no sibling has, added to the document.</summary>
+        internal T CopyNamed<T>(string name) where T : Element
+        {
+            Naming.Check(name);
+            if (NameTaken(name)) throw new Exceptions.ArgumentException($"The name «{name}» is already in use: it must be unique.");
+            var copy = (T)Copy();
+            copy._name = name;
+            return Doc.Add(copy);
+        }
+
         /// <summary>Makes the copy's own collections its own.</summary>
         internal virtual void Copied() { }
 
@@ -283,14 +293,7 @@ namespace Autodesk.Revit.DB
 
         public string FamilyName => FamilyNameOf();
 
-        public ElementType Duplicate(string name)
-        {
-            Naming.Check(name);
-            if (NameTaken(name)) throw new Exceptions.ArgumentException($"The name «{name}» is already in use: it must be unique.");
-            var copy = (ElementType)Copy();
-            copy._name = name;
-            return Doc.Add(copy);
-        }
+        public ElementType Duplicate(string name) => CopyNamed<ElementType>(name);
 
         internal virtual string FamilyNameOf() => _familyName ?? "";
 
@@ -398,14 +401,7 @@ namespace Autodesk.Revit.DB
             return document.Add(new Material(document, name, "")).Id;
         }
 
-        public Material Duplicate(string name)
-        {
-            Naming.Check(name);
-            if (NameTaken(name)) throw new Exceptions.ArgumentException($"The name «{name}» is already in use: it must be unique.");
-            var copy = (Material)Copy();
-            copy._name = name;
-            return Doc.Add(copy);
-        }
+        public Material Duplicate(string name) => CopyNamed<Material>(name);
 
         internal override bool Nameable => true;
         internal override bool NameTaken(string name) => Doc.All.OfType<Material>().Any(m => m != this && Naming.Same(m._name, name));
