@@ -76,8 +76,6 @@ namespace Autodesk.Revit.DB
         internal const BuiltInParameter SheetWidth = (BuiltInParameter)(-1007403);
         internal const BuiltInParameter SheetHeight = (BuiltInParameter)(-1007404);
         internal const BuiltInParameter DetailNumber = (BuiltInParameter)(-1005401);
-        internal const BuiltInParameter ViewName = (BuiltInParameter)(-1005402);
-        internal const BuiltInParameter ViewScale = (BuiltInParameter)(-1005403);
     }
 
     /// <summary>What each built-in parameter is called, what it stores, and its spec.</summary>
@@ -144,8 +142,6 @@ namespace Autodesk.Revit.DB
             D(Bip.SheetWidth, "Sheet Width", StorageType.Double, len);
             D(Bip.SheetHeight, "Sheet Height", StorageType.Double, len);
             D(Bip.DetailNumber, "Detail Number", StorageType.String, text);
-            D(Bip.ViewName, "View Name", StorageType.String, text);
-            D(Bip.ViewScale, "View Scale", StorageType.Integer, whole);
         }
 
         internal static InternalDefinition Of(BuiltInParameter bip) => Defs[bip];
