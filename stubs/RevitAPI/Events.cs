@@ -24,9 +24,10 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionBuild => "25.0.0.0 (stand-in)";
 
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
-        public event EventHandler<DocumentClosedEventArgs> DocumentClosed;
         public event EventHandler<DocumentCreatedEventArgs> DocumentCreated;
-        public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
+        // The stand-in opens and closes no documents: these never fire, so they keep no handlers.
+        public event EventHandler<DocumentClosedEventArgs> DocumentClosed { add { } remove { } }
+        public event EventHandler<DocumentOpenedEventArgs> DocumentOpened { add { } remove { } }
 
         internal void RaiseDocumentChanged(Document doc) => DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(doc));
         internal void RaiseDocumentCreated(Document doc) => DocumentCreated?.Invoke(this, new DocumentCreatedEventArgs(doc));
