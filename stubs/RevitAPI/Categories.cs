@@ -214,10 +214,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Category> _categories = new();
 
-        internal CategorySet(IEnumerable<Category> categories = null)
-        {
-            if (categories != null) _categories.AddRange(categories);
-        }
+        internal CategorySet() { }
 
         public bool Contains(Category item) => item != null && _categories.Any(c => c.Id == item.Id);
 
