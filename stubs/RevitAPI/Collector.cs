@@ -43,19 +43,18 @@ namespace Autodesk.Revit.DB
 
     public partial class FilteredElementCollector : IEnumerable<Element>
     {
-        private readonly Document _doc;
         private readonly Func<IEnumerable<Element>> _pool;
         private readonly List<Func<Element, bool>> _tests = new();
 
         public FilteredElementCollector(Document document)
         {
-            _doc = document ?? throw new Exceptions.ArgumentException("The document is null.");
+            if (document == null) throw new Exceptions.ArgumentException("The document is null.");
             _pool = () => document.All;
         }
 
         public FilteredElementCollector(Document document, ElementId viewId)
         {
-            _doc = document ?? throw new Exceptions.ArgumentException("The document is null.");
+            if (document == null) throw new Exceptions.ArgumentException("The document is null.");
             var view = document.GetElement(viewId) as View ?? throw new Exceptions.ArgumentException($"Element {viewId} is not a view.");
             if (view.IsTemplate) throw new Exceptions.ArgumentException("A view template shows nothing to collect.");
             _pool = () => document.All.Where(view.Shows);
@@ -63,7 +62,7 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector(Document document, ICollection<ElementId> elementIds)
         {
-            _doc = document ?? throw new Exceptions.ArgumentException("The document is null.");
+            if (document == null) throw new Exceptions.ArgumentException("The document is null.");
             if (elementIds == null || elementIds.Count == 0) throw new Exceptions.ArgumentException("The input element id collection is empty.");
             var ids = elementIds.ToList();
             _pool = () => ids.Select(document.GetElement).Where(e => e != null).Distinct().OrderBy(e => e.Id.Value).ToList();

@@ -150,14 +150,12 @@ namespace Autodesk.Revit.DB
     public partial class TransactionGroup : IDisposable
     {
         private readonly Document _doc;
-        private readonly string _name;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         private int _mark;
 
         public TransactionGroup(Document document, string name)
         {
             _doc = document ?? throw new Exceptions.ArgumentException("The document is null.");
-            _name = name;
         }
 
         public TransactionStatus Start()

@@ -648,14 +648,12 @@ namespace Autodesk.Revit.DB
     public partial class ScheduleSheetInstance : Element
     {
         internal ElementId _schedule;
-        private XYZ _origin;
 
         internal ScheduleSheetInstance(Document doc, ViewSheet sheet, ViewSchedule schedule, XYZ origin) : base(doc)
         {
             _category = doc.Settings.Categories.Of(Cat.ScheduleGraphics);
             _owner = sheet.Id;
             _schedule = schedule.Id;
-            _origin = origin;
             _location = new LocationPoint(this, origin);
         }
 
