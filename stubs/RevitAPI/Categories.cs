@@ -210,14 +210,11 @@ namespace Autodesk.Revit.DB
         public IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 
-    public partial class CategorySet : IEnumerable
+    public partial class CategorySet
     {
         private readonly List<Category> _categories = new();
 
-        internal CategorySet(IEnumerable<Category> categories = null)
-        {
-            if (categories != null) _categories.AddRange(categories);
-        }
+        internal CategorySet() { }
 
         public bool Contains(Category item) => item != null && _categories.Any(c => c.Id == item.Id);
 
@@ -227,8 +224,6 @@ namespace Autodesk.Revit.DB
             _categories.Add(item);
             return true;
         }
-
-        public IEnumerator GetEnumerator() => _categories.GetEnumerator();
     }
 
     /// <summary>A category's line style: what a detail line is drawn with.</summary>

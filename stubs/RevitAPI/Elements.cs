@@ -197,6 +197,16 @@ namespace Autodesk.Revit.DB
             return c;
         }
 
+        /// <summary>A copy under a name no sibling has, added to the document.</summary>
+        internal T CopyNamed<T>(string name) where T : Element
+        {
+            Naming.Check(name);
+            if (NameTaken(name)) throw new Exceptions.ArgumentException($"The name «{name}» is already in use: it must be unique.");
+            var copy = (T)Copy();
+            copy._name = name;
+            return Doc.Add(copy);
+        }
+
         /// <summary>Makes the copy's own collections its own.</summary>
         internal virtual void Copied() { }
 
@@ -243,7 +253,6 @@ namespace Autodesk.Revit.DB
 
         internal object ValueOf(BuiltInParameter bip) => SlotOf(bip)?.Current(this);
         internal double Double(BuiltInParameter bip) => ValueOf(bip) is double d ? d : 0;
-        internal int Int(BuiltInParameter bip) => ValueOf(bip) is int i ? i : 0;
         internal string Str(BuiltInParameter bip) => ValueOf(bip) as string;
         internal ElementId IdOf(BuiltInParameter bip) => ValueOf(bip) as ElementId ?? ElementId.InvalidElementId;
 
@@ -267,8 +276,6 @@ namespace Autodesk.Revit.DB
             Add(Bip.Mark);
             Add(Bip.Comments);
         }
-
-        internal Level LevelElement => Doc.GetElement(LevelOf()) as Level;
     }
 
     public partial class ElementType : Element
@@ -286,14 +293,7 @@ namespace Autodesk.Revit.DB
 
         public string FamilyName => FamilyNameOf();
 
-        public ElementType Duplicate(string name)
-        {
-            Naming.Check(name);
-            if (NameTaken(name)) throw new Exceptions.ArgumentException($"The name «{name}» is already in use: it must be unique.");
-            var copy = (ElementType)Copy();
-            copy._name = name;
-            return Doc.Add(copy);
-        }
+        public ElementType Duplicate(string name) => CopyNamed<ElementType>(name);
 
         internal virtual string FamilyNameOf() => _familyName ?? "";
 
@@ -401,14 +401,7 @@ namespace Autodesk.Revit.DB
             return document.Add(new Material(document, name, "")).Id;
         }
 
-        public Material Duplicate(string name)
-        {
-            Naming.Check(name);
-            if (NameTaken(name)) throw new Exceptions.ArgumentException($"The name «{name}» is already in use: it must be unique.");
-            var copy = (Material)Copy();
-            copy._name = name;
-            return Doc.Add(copy);
-        }
+        public Material Duplicate(string name) => CopyNamed<Material>(name);
 
         internal override bool Nameable => true;
         internal override bool NameTaken(string name) => Doc.All.OfType<Material>().Any(m => m != this && Naming.Same(m._name, name));
