@@ -8,13 +8,14 @@ using VelneNex;
 using Xunit;
 using LinkStandIn = Torbelio.EtabsLink.Link;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Torbelio.Tests;
 
-// Other tests that move TORBELIO_FOLDER must not run beside these.
-[Collection("TORBELIO_FOLDER")]
 public class EtabsTests
 {
-    // The pairing file and the shared parameters of every test go to a folder of the tests' own, not the user's.
+    // The pairing file and the shared parameters of every test go to a folder of the tests' own, not the user's; the
+    // tests run one at a time, since they share that folder's files and the start's tests move it.
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void UseTestFolder()
     {

@@ -57,8 +57,6 @@ public sealed class Started : IDisposable
     }
 }
 
-// It moves TORBELIO_FOLDER, so it does not run beside the others that read it.
-[Collection("TORBELIO_FOLDER")]
 public class StartTests(Started s) : IClassFixture<Started>
 {
     [Fact]
