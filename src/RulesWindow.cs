@@ -226,7 +226,7 @@ internal sealed class RulesWindow : Window
         Text("Names", "Beam numbers start at", r => r.BeamStart.ToString(CultureInfo.InvariantCulture), (r, s) => r.BeamStart = Int(s));
         Check("Names", "Similar beams on other levels take one mark (drawn once)", r => r.SameMarkForSimilar, (r, v) => r.SameMarkForSimilar = v);
         Text("Names", "Beams distinguish angle (°)", r => N(r.BeamJoinAngle), (r, s) => r.BeamJoinAngle = Num(s),
-            "Beams meeting end to end at a smaller angle are one line. The office's: 0.5 (straight lines only). A bent line is detailed and drawn; Reinforce leaves it out of Revit's rebar for now.");
+            "Beams meeting end to end at a smaller angle are one line. The office's: 0.5 (straight lines only). A bent line is detailed, drawn and reinforced along its bends.");
         Text("Names", "Column type prefix", r => r.ColumnPrefix, (r, s) => r.ColumnPrefix = s);
         Choice("Names", "Section names", new[] { "letters", "letters1", "numbers" },
             r => r.SectionNames, (r, s) => r.SectionNames = s, "letters: A … Z, AA …; letters1: A … Z, A1 …; numbers: 1, 2, 3 …");

@@ -92,6 +92,24 @@ public sealed class BridgeRunnerTests
     }
 
     [Fact]
+    public void Place_puts_a_door_and_a_window_in_the_walls_and_a_desk_on_the_level()
+    {
+        Box();
+        var reply = Edit("""
+            {"ops":[{"op":"place","category":"doors","at":[2,0],"level":"Level 1"},
+                    {"op":"place","category":"windows","at":[6,5],"level":"Level 1","sill":1.2},
+                    {"op":"place","category":"furniture","at":[6,2.5],"level":"Level 1","rotation":90}]}
+            """);
+
+        Assert.True(reply.Ok, string.Join(" / ", reply.Problems));
+        Assert.EndsWith("on «Level 1», hosted in walls", reply.Log[0]);
+        Assert.IsType<Wall>(((FamilyInstance)Assert.Single(Of(BuiltInCategory.OST_Doors))).Host);
+        Assert.Equal(1.2, Geo.M(Assert.Single(Of(BuiltInCategory.OST_Windows)).get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM).AsDouble()), 6);
+        Assert.EndsWith("rotated 90°", reply.Log[2]);
+        Assert.Single(Query("""{"select":{"category":"doors"}}""").Rows);
+    }
+
+    [Fact]
     public void A_room_in_the_box_says_its_area()
     {
         Box();

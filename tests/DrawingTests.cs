@@ -106,27 +106,27 @@ public class DrawingTests
     }
 
     [Fact]
-    public void A_chosen_template_s_styles_are_taken_in_and_a_text_size_of_80_percent_scales_the_plans_text()
+    public void Torbelio_s_template_saved_changed_and_chosen_gives_its_styles_and_a_text_size_of_80_percent_scales_the_plans_text()
     {
         var (host, doc) = Imported();
-        // the office's template: Torbelio's standards with the plans' text in another font, a text type and a line style of its own
-        var office = host.NewProject();
-        using (var t = new Transaction(office, "the office's look"))
-        {
-            t.Start();
-            Standards.Ensure(office, new List<string>(), 1);
-            var types = new FilteredElementCollector(office).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().ToList();
-            types.Single(x => x.Name == "Torbelio Plan 2.5").get_Parameter(BuiltInParameter.TEXT_FONT).Set("Times New Roman");
-            types[0].Duplicate("Office 3.0");
-            var lines = Category.GetCategory(office, BuiltInCategory.OST_Lines);
-            office.Settings.Categories.NewSubcategory(lines, "Office Hidden").SetLineWeight(2, GraphicsStyleType.Projection);
-            t.Commit();
-        }
+        // the office's template: Torbelio's, saved by the Template window, with the plans' text in another font, a text type and a line style of its own
         var folder = Folder();
         Directory.CreateDirectory(folder);
         var file = Path.Combine(folder, "Office.rte");
-        office.SaveAs(file);
-        office.Close(false);
+        Assert.Empty(TemplateCommand.SaveTemplate(host.Application, file));
+        var office = host.Application.OpenDocumentFile(file);
+        var lines = Category.GetCategory(office, BuiltInCategory.OST_Lines);
+        Assert.All(new[] { "thin", "medium", "wide", "bar" }, w => Assert.Contains(lines.SubCategories.Cast<Category>(), c => c.Name == "Torbelio " + w));
+        using (var t = new Transaction(office, "the office's look"))
+        {
+            t.Start();
+            var types = new FilteredElementCollector(office).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().ToList();
+            types.Single(x => x.Name == "Torbelio Plan 2.5").get_Parameter(BuiltInParameter.TEXT_FONT).Set("Times New Roman");
+            types[0].Duplicate("Office 3.0");
+            office.Settings.Categories.NewSubcategory(lines, "Office Hidden").SetLineWeight(2, GraphicsStyleType.Projection);
+            t.Commit();
+        }
+        office.Close(true);
 
         // a template that is not there is said, and the set is made with Torbelio's own settings
         using (var t = new Transaction(doc, "template")) { t.Start(); TemplateStore.Save(doc, file + ".gone"); t.Commit(); }
@@ -140,6 +140,7 @@ public class DrawingTests
         Assert.Contains(report.Log, l => l.StartsWith("From the template «Office.rte»: text styles ") && l.Contains("Office 3.0"));
         Assert.Contains(report.Log, l => l.StartsWith("From the template «Office.rte»: line styles ") && l.Contains("Office Hidden"));
         Assert.Contains(report.Log, l => l.StartsWith("From the template «Office.rte»: plan view templates Torbelio Framing Plan"));
+        Assert.Contains(report.Log, l => l.StartsWith("From the template «Office.rte»: title block "));
         Assert.Contains("Text on the plans: 80% of the office's size (Torbelio ▸ Template).", report.Log);
 
         var plans = new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).Cast<TextNoteType>().Where(x => x.Name.StartsWith("Torbelio Plan")).ToList();

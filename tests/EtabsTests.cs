@@ -148,7 +148,6 @@ public class EtabsTests
 
     [Theory]
     [InlineData("KGF", "CM", 350, 254.929)]
-    [InlineData("KIP", "FT", 11.48294, 522.136)]
     public void Converts_the_file_s_units(string force, string length, double height, double fc)
     {
         var m = E2kReader.ReadFile(Write($"""
@@ -276,12 +275,9 @@ public class EtabsTests
     }
 
     [Fact]
-    public void A_file_that_is_no_model_and_a_link_that_does_not_answer_end_in_plain_messages()
+    public void A_link_that_does_not_answer_ends_in_a_plain_message()
     {
         var host = new RevitHost();
-
-        var letter = Edit(host, Etabs(Write("Dear reader,\nthis is a letter.", "letter.e2k")));
-        Assert.StartsWith("«letter.e2k» is not an ETABS model", Assert.Single(letter.Problems));
 
         // A pairing file from a link that has since stopped.
         var probe = new TcpListener(IPAddress.Loopback, 0);

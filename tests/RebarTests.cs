@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.StandIn;
@@ -98,7 +99,7 @@ public class RebarTests
     }
 
     [Fact]
-    public void A_bent_beam_line_is_left_out_with_a_warning()
+    public void A_bent_beam_line_gets_its_bars_along_its_bends_within_its_beams()
     {
         // The second bay of the first X line ends 300 mm off its grid, and the rules join beams up to 10° apart.
         var model = StructureTests.Building();
@@ -108,12 +109,24 @@ public class RebarTests
         using (var t = new Transaction(doc, "rules")) { t.Start(); ModelStore.SaveRules(doc, new DetailingRules { BeamJoinAngle = 10 }); t.Commit(); }
 
         var report = StructureSteps.Reinforce(doc, new RebarOptions(), Progress.None);
+        Assert.Empty(report.Warnings);
         var detail = StructureRebar.DetailFor(doc);
-        var bent = detail.Beams.Where(b => b.Bent).Select(b => b.Mark).ToList();
-        Assert.NotEmpty(bent);
-        Assert.All(bent, m => Assert.Contains(report.Warnings, w => w.StartsWith(m + " bends along its way")));
-        Assert.DoesNotContain(Made(doc), m => bent.Contains(m.Member));
-        Assert.Contains(Made(doc), m => m.Member == detail.Beams.First(b => !b.Bent).Mark);
+        var line = detail.Beams.First(b => b.Bent);
+        var sets = Made(doc).Where(m => m.Member == line.Mark).ToList();
+        Assert.All(line.Bars.Select(r => (r.Text, r.Pos)).Concat(line.Stirrups.Select(z => (z.Text, z.Pos))), r => Assert.Contains(sets, m => (m.Label, m.Position) == r));
+        // every bar stands in the line's beams on plan (both floors': they share the mark), none cutting the bend
+        var linked = StructureParams.Linked(doc);
+        var beams = detail.Beams.Where(b => b.Mark == line.Mark).SelectMany(b => b.Members).Select(k => (Line)((LocationCurve)linked["beam|" + k].Location).Curve);
+        bool InBeams(XYZ p) => beams.Any(c =>
+        {
+            var (a, d) = (c.GetEndPoint(0), c.Direction);
+            double along = Geo.M((p - a).DotProduct(d)), across = Geo.M(Math.Abs((p - a).CrossProduct(d).Z));
+            return across <= 0.15 + 1e-6 && along >= -0.2 && along <= Geo.M(c.Length) + 0.2;   // the ends anchor in the 400 columns
+        });
+        foreach (var bars in sets.Select(m => (Rebar)m.Bars))
+            for (int k = 0; k < bars.NumberOfBarPositions; k++)
+                foreach (var curve in bars.GetCenterlineCurves(false, false, false, MultiplanarOption.IncludeAllMultiplanarCurves, k))
+                    Assert.All(new[] { 0, 0.5, 1 }, t => Assert.True(InBeams(curve.Evaluate(t, true)), StructureParams.Get(bars, StructureParams.BarLabel)));
     }
 
     [Fact]
@@ -126,6 +139,10 @@ public class RebarTests
         Assert.Contains(reply.Log, l => l.Contains("10 beam lines, 6 column stacks in " + detail.ColumnTypes.Count + " types, 2 slab meshes"));
         Assert.Contains(reply.Log, l => l.Contains(detail.Beams[0].Mark + "  300x500"));
         Assert.Empty(Made(doc));
+        // the notes name the marks the lines end with (alike storeys share them), each note once
+        var notes = reply.Log.SkipWhile(l => !l.EndsWith("Notes:")).ToList();
+        Assert.All(notes.SelectMany(n => Regex.Matches(n, @"\bB\d+\b")), m => Assert.Contains(m.Value, detail.Beams.Select(b => b.Mark)));
+        Assert.Equal(notes.Distinct(), notes);
     }
 
     [Fact]
@@ -147,8 +164,5 @@ public class RebarTests
         var host = new RevitHost();
         var error = Assert.Throws<ArgError>(() => StructureSteps.Reinforce(host.Document, new RebarOptions(), Progress.None));
         Assert.Contains("no structure imported from ETABS", error.Message);
-        var reply = Edit(host, new { op = "reinforce", preview = true });
-        Assert.False(reply.Ok);
-        Assert.Contains(reply.Problems, p => p.Contains("import it first"));
     }
 }

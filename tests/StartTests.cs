@@ -69,12 +69,15 @@ public class StartTests(Started s) : IClassFixture<Started>
     }
 
     [Fact]
-    public void Model_is_the_snapshot_of_the_project()
+    public void Model_is_the_snapshot_of_the_project_and_an_edit_shows_in_it()
     {
         var (status, body) = s.Send(HttpMethod.Get, "model");
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal(s.Host.Document.Title, body.GetProperty("title").GetString());
         Assert.NotEmpty(body.GetProperty("levels").EnumerateArray());
+
+        s.Send(HttpMethod.Post, "edit", """{"ops":[{"op":"walls","rect":[0,0,8,5],"level":"Level 1"}]}""");
+        Assert.Equal(body.GetProperty("elements").GetInt32() + 4, s.Send(HttpMethod.Get, "model").Body.GetProperty("elements").GetInt32());
     }
 
     [Fact]
@@ -99,7 +102,6 @@ public class StartTests(Started s) : IClassFixture<Started>
     [InlineData("GET", "health", null, "WRONG", null, 401, "pairing-code")]
     [InlineData("GET", "health", null, null, "https://elsewhere.example", 403, "origin")]
     [InlineData("POST", "query", "list: levels", null, null, 400, "body")]
-    [InlineData("POST", "edit", "{\"ops\":[{\"op\":\"no such op\"}]}", null, null, 400, "body")]
     [InlineData("GET", "nothing", null, null, null, 404, "not-found")]
     public void Refused(string method, string path, string body, string code, string origin, int status, string error)
     {

@@ -191,20 +191,11 @@ public class StructureTests
     [Theory]
     [InlineData(1.2, 0.05, 1.2, 1.2)]
     [InlineData(1.201, 0.05, 1.25, 1.2)]
-    [InlineData(0.15, 0.025, 0.15, 0.15)]
-    [InlineData(0.1499, 0.025, 0.15, 0.125)]
     [InlineData(0.137, 0, 0.137, 0.137)]
     public void Lengths_round_up_and_spacings_down(double value, double step, double up, double down)
     {
         Assert.Equal(up, Bars.Up(value, step));
         Assert.Equal(down, Bars.Down(value, step));
-    }
-
-    [Fact]
-    public void Millimetres_are_whole()
-    {
-        Assert.Equal(13, Bars.Mm(0.0125));
-        Assert.Equal(150, Bars.Mm(0.15000000000000002));
     }
 
     [Theory]

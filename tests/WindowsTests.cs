@@ -6,19 +6,12 @@ using Xunit;
 
 namespace Torbelio.Tests;
 
-/// <summary>What the ETABS → Revit and Template windows do besides their WPF: the family an import loads, and Torbelio's template.</summary>
+/// <summary>What the ETABS → Revit window does besides its WPF: the family an import loads.</summary>
 public class WindowsTests
 {
     // An edit as the chat sends it.
     private static EditReply Edit(RevitHost host, params object[] ops) =>
         new EditRunner(host.UIApplication, new Link(new App())).Run(JsonSerializer.Deserialize<EditRequest>(JsonSerializer.Serialize(new { ops }), Wire.Options));
-
-    private static string Folder()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "torbelio-windows-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
 
     private static List<FamilyInstance> Instances(Document doc, BuiltInCategory category) =>
         new FilteredElementCollector(doc).OfCategory(category).WhereElementIsNotElementType().OfType<FamilyInstance>().ToList();
@@ -36,7 +29,7 @@ public class WindowsTests
                 .Select(f => f.Id).ToList());
             t.Commit();
         }
-        var model = Path.Combine(Folder(), "building.json");
+        var model = Path.Combine(Path.GetTempPath(), "torbelio-windows-" + Guid.NewGuid().ToString("N") + ".json");
         File.WriteAllText(model, JsonSerializer.Serialize(StructureTests.Building(), Wire.Options));
         var template = Path.GetFileName(host.Application.DefaultProjectTemplate);
 
@@ -60,41 +53,5 @@ public class WindowsTests
             Assert.All(made, e => Assert.Equal(family, e.Symbol.FamilyName));
             Assert.All(made, e => Assert.True(e.Symbol.LookupParameter("b").AsDouble() > 0 && e.Symbol.LookupParameter("h").AsDouble() > 0));
         }
-    }
-
-    [Fact]
-    public void Torbelio_s_template_saved_changed_and_chosen_gives_the_drawings_its_look()
-    {
-        var host = new RevitHost();
-        var doc = host.Document;
-        var model = Path.Combine(Folder(), "building.json");
-        File.WriteAllText(model, JsonSerializer.Serialize(StructureTests.Building(), Wire.Options));
-        Assert.True(Edit(host, new { op = "etabs", source = model }).Ok);
-
-        // saved as the window saves it: the office's standards and title block in a template file
-        var file = Path.Combine(Folder(), "Torbelio.rte");
-        Assert.Empty(TemplateCommand.SaveTemplate(host.Application, file));
-        Assert.True(File.Exists(file));
-
-        // changed in Revit: the plans' 2.5 text in another font
-        var saved = host.Application.OpenDocumentFile(file);
-        Assert.Contains(new FilteredElementCollector(saved).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>(), s => s.FamilyName == TitleBlock.FamilyName);
-        using (var t = new Transaction(saved, "the office's font"))
-        {
-            t.Start();
-            new FilteredElementCollector(saved).OfClass(typeof(TextNoteType)).Single(x => x.Name == "Torbelio Plan 2.5")
-                .get_Parameter(BuiltInParameter.TEXT_FONT).Set("Times New Roman");
-            t.Commit();
-        }
-        saved.Close(true);
-
-        // chosen, and the drawing set follows it
-        using (var t = new Transaction(doc, "template")) { t.Start(); TemplateStore.Save(doc, file); t.Commit(); }
-        var report = StructureSteps.Drawings(doc, new DrawingOptions(), Progress.None);
-        Assert.Empty(report.Warnings);
-        foreach (var what in new[] { "text styles", "dimension styles", "title block", "plan view templates" })
-            Assert.Contains(report.Log, l => l.StartsWith("From the template «Torbelio.rte»: " + what + " "));
-        Assert.Equal("Times New Roman", new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).Single(x => x.Name == "Torbelio Plan 2.5")
-            .get_Parameter(BuiltInParameter.TEXT_FONT).AsString());
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Torbelio.Structure.Detailing;
 
@@ -29,9 +30,20 @@ public static class Detailer
         var torsionBeams = new List<string>();
         foreach (var line in chains)
             BeamDetailer.Detail(line, frames.Needs(line, rules), rules, detail.Notes, torsionBeams);
+        detail.Beams = chains.OrderBy(l => l.Number).ToList();
+        Alike(detail.Beams);
+        if (rules.SameMarkForSimilar)
+        {
+            // the beam notes so far start with the lines' first marks: they say the marks the lines end with, one note per mark
+            var renamed = SameMarks(detail.Beams, rules);
+            var said = detail.Notes.Skip(frames.Notes.Count).Select(n => Regex.Replace(n, "^[^:]+", m => renamed.GetValueOrDefault(m.Value, m.Value))).Distinct().ToList();
+            detail.Notes.RemoveRange(frames.Notes.Count, detail.Notes.Count - frames.Notes.Count);
+            detail.Notes.AddRange(said);
+            torsionBeams = torsionBeams.Select(m => renamed[m]).Distinct().ToList();
+        }
         if (torsionBeams.Count > 0)
         {
-            var number = chains.ToDictionary(l => l.Mark, l => l.Number);
+            var number = chains.DistinctBy(l => l.Mark).ToDictionary(l => l.Mark, l => l.Number);
             detail.Notes.Add(torsionBeams.Count + " beams sit on beams only ("
                 + string.Join(", ", torsionBeams.OrderBy(m => number[m])) + "): "
                 + "ETABS's torsion steel is left out of them as compatibility torsion (Rules ▸ torsion).");
@@ -49,9 +61,6 @@ public static class Detailer
                 + " @" + Bars.Mm(rules.CustomEndSpacing) + " at the ends, @" + Bars.Mm(rules.CustomMidSpacing)
                 + " between): neither the code's limits nor ETABS's shear are checked.");
 
-        detail.Beams = chains.OrderBy(l => l.Number).ToList();
-        Alike(detail.Beams);
-        if (rules.SameMarkForSimilar) SameMarks(detail.Beams, rules);
         detail.Columns = ColumnDetailer.Stacks(frames, model, rules, detail.Notes);
         detail.ColumnTypes = ColumnDetailer.Types(detail.Columns, rules);
         detail.Slabs = SlabDetailer.Meshes(model, rules, map, detail.Notes, slabs, turn, detail.SlabExtras);
@@ -89,8 +98,8 @@ public static class Detailer
                 l.SameAs = g.Where(o => !ReferenceEquals(o, l)).Select(o => o.Mark).ToList();
     }
 
-    /// <summary>Name similar lines the same mark so their detail is drawn once — the engineer's way.</summary>
-    private static void SameMarks(List<BeamLine> lines, DetailingRules r)
+    /// <summary>Name similar lines the same mark so their detail is drawn once — the engineer's way. Hands back each first mark's new one.</summary>
+    private static Dictionary<string, string> SameMarks(List<BeamLine> lines, DetailingRules r)
     {
         var renamed = new Dictionary<string, string>();
         var first = new Dictionary<BeamLine, BeamLine>();
@@ -120,6 +129,7 @@ public static class Detailer
             l.SameAs = l.SameAs.Select(m => renamed.TryGetValue(m, out var q) ? q : m)
                 .Where(m => m != l.Mark).Distinct().ToList();
         }
+        return renamed;
     }
 
     internal static string Millimetres(double v) => Math.Round(v * 1000).ToString(CultureInfo.InvariantCulture);

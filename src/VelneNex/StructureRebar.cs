@@ -134,12 +134,6 @@ internal sealed class StructureRebar
         foreach (var line in lines)
         {
             Progress.Item(line.Mark + "  ·  " + line.Section + "  ·  " + line.Spans.Count + (line.Spans.Count == 1 ? " span" : " spans"));
-            if (line.Bent)
-            {
-                _r.Warnings.Add(line.Mark + " bends along its way (at " + string.Join(", ", line.Bends.Skip(1).Take(line.Bends.Count - 2)
-                    .Select(p => "(" + Labels.M(p.X) + ", " + Labels.M(p.Y) + ")")) + "): it is detailed and drawn, but Reinforce leaves a bent beam line out of Revit's rebar for now.");
-                continue;
-            }
             var hosts = line.Members.Select(k => _linked.GetValueOrDefault("beam|" + k)).OfType<Element>()
                 .Select(e => (Host: e, Reach: Reach(line, e))).ToList();
             if (hosts.Count == 0)
@@ -161,31 +155,36 @@ internal sealed class StructureRebar
     private static (double From, double To) Reach(BeamLine line, Element beam)
     {
         if (beam.Location is not LocationCurve { Curve: { } curve }) return (0, line.Length);
-        var (ux, uy) = line.DirAt(0);
-        double S(XYZ p) => (Geo.M(p.X) - line.Start.X) * ux + (Geo.M(p.Y) - line.Start.Y) * uy;
-        double a = S(curve.GetEndPoint(0)), b = S(curve.GetEndPoint(1));
+        double a = Frames.S(line, Metres(curve.GetEndPoint(0))), b = Frames.S(line, Metres(curve.GetEndPoint(1)));
         return (Math.Min(a, b), Math.Max(a, b));
     }
 
     /// <summary>
     /// One bar run: its bars side by side across the beam, a layer under the top or over the bottom, their hooks turned
     /// into the support. The first layer's extra bars sit between the continuous ones, as the sections draw them.
+    /// A run that goes round a bend of the line is one free-form set, each of its bars through the bends.
     /// </summary>
     private void BeamBars(BeamLine line, BarRun run, Element host)
     {
-        var (ux, uy) = line.DirAt(0);
+        var (ux, uy) = line.DirAt((run.From + run.To) / 2);
         var across = new XYZ(-uy, ux, 0);
         double cover = _rules.BeamCover, tie = StirrupBar(line), d = run.Diameter;
         double inner = line.Width - 2 * (cover + tie) - d;
         string what = run.Text + " (" + run.Face + ")";
+        void Set(double first, double spread, int n, double down, bool top)
+        {
+            if (Turns(line, run.From, run.To).Any())
+                FreeForm(what, line.Mark, run.Text, run.Pos, host, d,
+                    Enumerable.Range(0, n).Select(k => Bar(line, run, first + (n > 1 ? spread * k / (n - 1) : 0), down, top)).ToList());
+            else Make(what, line.Mark, run.Text, run.Pos, host, RebarStyle.Standard, d, Bar(line, run, first, down, top), false, across, n, spread, false);
+        }
         if (run.Face == "side")
         {
             // Spread over the height between the top and bottom bars, a pair at each height.
             int per = Math.Max(1, run.Count / 2);
             double high = cover + tie + line.MainBar, low = line.Depth - cover - tie - line.MainBar;
             for (int k = 1; k <= per; k++)
-                Make(what, line.Mark, run.Text, run.Pos, host, RebarStyle.Standard, d,
-                    Bar(line, run, -inner / 2, high + (low - high) * k / (per + 1), true), false, across, 2, inner, false);
+                Set(-inner / 2, inner, 2, high + (low - high) * k / (per + 1), true);
             return;
         }
         bool top = run.Face == "top";
@@ -195,26 +194,34 @@ internal sealed class StructureRebar
         double first = -inner / 2, spread = inner;
         if (n == 1) { first = 0; spread = 0; }
         else if (run.Role == "extra" && run.Layer <= 1) { first = -inner / 2 + inner / (n + 1); spread = inner * (n - 1) / (n + 1); }
-        Make(what, line.Mark, run.Text, run.Pos, host, RebarStyle.Standard, d, Bar(line, run, first, down, top), false, across, n, spread, false);
+        Set(first, spread, n, down, top);
     }
 
     /// <summary>A bar's bends: <paramref name="side"/> across the line and <paramref name="down"/> under its top, the tails down from a top bar and up from a bottom one.</summary>
     private static List<XYZ> Bar(BeamLine line, BarRun run, double side, double down, bool top)
     {
-        var (ux, uy) = line.DirAt(0);
         XYZ At(double s, double rise)
         {
+            // at a bend of the line the bar keeps its side of both legs: it turns where the two meet
+            var (ax, ay) = line.DirAt(s);
+            var (bx, by) = line.DirAt(s + 1e-6);
+            double k = side / (1 + ax * bx + ay * by);
             var p = line.At(s);
-            return Ft(p.X - uy * side, p.Y + ux * side, p.Z - down + rise);
+            return Ft(p.X - (ay + by) * k, p.Y + (ax + bx) * k, p.Z - down + rise);
         }
         double turn = top ? -1 : 1;
         var points = new List<XYZ>();
         if (run.StartHook.Angle > 0) points.Add(At(run.From, turn * run.StartHook.Length));
         points.Add(At(run.From, 0));
+        points.AddRange(Turns(line, run.From, run.To).Select(s => At(s, 0)));
         points.Add(At(run.To, 0));
         if (run.EndHook.Angle > 0) points.Add(At(run.To, turn * run.EndHook.Length));
         return points;
     }
+
+    /// <summary>Where the line bends between two places along it.</summary>
+    private static IEnumerable<double> Turns(BeamLine line, double from, double to) =>
+        line.Bends.Skip(1).Take(line.Bends.Count - 2).Select(b => Frames.S(line, b)).Where(s => s > from + 1e-6 && s < to - 1e-6);
 
     /// <summary>A zone of stirrups: the hoop at the zone's first place, repeated at its spacing, and a cross tie for each leg past two.</summary>
     private void Stirrups(BeamLine line, StirrupZone zone, Element host)
@@ -451,6 +458,27 @@ internal sealed class StructureRebar
                 if (spacing) layout.SetLayoutAsNumberWithSpacing(count, Geo.Ft(length), true, true, true);
                 else layout.SetLayoutAsFixedNumber(count, Geo.Ft(length), true, true, true);
             }
+            Made(rebar, label, member, position);
+        }
+        catch (Exception e) when (e is not Stopped)
+        {
+            _r.Warnings.Add(member + ": " + what + " was not made: " + EditRunner.Message(e));
+        }
+    }
+
+    /// <summary>One bar set of bars each drawn through its own points, as a free-form set: the runs that go round a bend.</summary>
+    private void FreeForm(string what, string member, string label, string position, Element host, double diameter, List<List<XYZ>> bars)
+    {
+        try
+        {
+            var loops = bars.Select(points =>
+            {
+                var loop = new CurveLoop();
+                foreach (var curve in Curves(points, false)) loop.Append(curve);
+                return loop;
+            }).ToList();
+            var rebar = Rebar.CreateFreeForm(_doc, BarType(diameter), host, loops, out var error)
+                ?? throw new InvalidOperationException("Revit refuses its bars (" + error + ").");
             Made(rebar, label, member, position);
         }
         catch (Exception e) when (e is not Stopped)

@@ -44,6 +44,7 @@ public sealed class TemplateCommand : IExternalCommand
                 t.Start();
                 Standards.Ensure(doc, issues, 1.0);
                 TitleBlock.Ensure(doc);
+                new Styles(doc).ViewportType();
                 t.Commit();
             }
             doc.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = true });

@@ -12,7 +12,7 @@ namespace VelneNex;
 /// The title block window: a box for each field of the title block, in the order TitleInfo has them; a list (the
 /// revisions) is a box of one line each. OK hands the edited fields back in Info.
 /// </summary>
-public sealed class TitleWindow : Window
+internal sealed class TitleWindow : Window
 {
     private readonly List<(PropertyInfo Field, TextBox Box)> _boxes = new();
 

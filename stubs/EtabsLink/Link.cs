@@ -29,18 +29,19 @@ public sealed class Link : IDisposable
         }
     }
 
-    /// <summary>Writes the pairing file into the folder and starts serving; port 0 takes a free one.</summary>
+    /// <summary>Claims the port, writes the pairing file into the folder and starts serving; port 0 takes a free one.</summary>
     public Link(string structure, string? slabs, string folder, int port = 8789)
     {
         _structure = structure;
         _slabs = slabs;
         Port = port != 0 ? port : FreePort();
 
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "etabs.json"), JsonSerializer.Serialize(new { token = Token, port = Port }));
-
+        // the port first: a link that cannot have it leaves the pairing file to the one that answers there
         _listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
         _listener.Start();
+
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "etabs.json"), JsonSerializer.Serialize(new { token = Token, port = Port }));
         _ = Task.Run(Serve);
     }
 

@@ -1,6 +1,6 @@
 // Stands in for Revit's API (RevitAPI.dll): a new project's default content, as Revit's template gives it — only what the
-// add-in looks up (levels and their plans, wall, floor and ceiling types, a concrete column and beam family, a title block,
-// view, text, dimension and viewport types, line styles, fill patterns, a phase, materials).
+// add-in looks up (levels and their plans, wall, floor and ceiling types, a concrete column and beam family, a door, a window
+// and a desk family, a title block, view, text, dimension and viewport types, line styles, fill patterns, a phase, materials).
 using Autodesk.Revit.ApplicationServices;
 
 namespace Autodesk.Revit.DB
@@ -59,6 +59,14 @@ namespace Autodesk.Revit.DB
             doc.FamilyDefaults[(long)BuiltInCategory.OST_StructuralColumns] = column.Id;
             doc.FamilyDefaults[(long)BuiltInCategory.OST_StructuralFraming] = beam.Id;
             Structure.RebarContent.Fill(doc);
+            // a door and a window that walls host, and a level-based family, one type each
+            foreach (var (name, category, placement, type) in new[]
+            {
+                ("Single-Flush", BuiltInCategory.OST_Doors, FamilyPlacementType.OneLevelBasedHosted, "0915 x 2134mm"),
+                ("Fixed", BuiltInCategory.OST_Windows, FamilyPlacementType.OneLevelBasedHosted, "0915 x 1220mm"),
+                ("Desk", BuiltInCategory.OST_Furniture, FamilyPlacementType.OneLevelBased, "1525 x 0762mm"),
+            })
+                doc.Add(new FamilySymbol(doc, doc.Add(new Family(doc, name, categories.Of(category), placement)), type));
 
             var blocks = doc.Add(new Family(doc, "A1 metric", categories.Of(BuiltInCategory.OST_TitleBlocks), FamilyPlacementType.ViewBased));
             var a1 = doc.Add(new FamilySymbol(doc, blocks, "A1"));

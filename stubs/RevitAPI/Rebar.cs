@@ -1,10 +1,15 @@
 // Stands in for Revit's API (RevitAPI.dll): rebar — bar and hook types, bar sets drawn from curves and laid out along their
-// normal, area reinforcement with its four layers, and the bar and hook types a new structural project starts with.
+// normal or free-form ones of bars each drawn as it goes, area reinforcement with its four layers, and the bar and hook
+// types a new structural project starts with.
 namespace Autodesk.Revit.DB.Structure
 {
     public enum RebarStyle { Standard = 0, StirrupTie = 1 }
 
     public enum RebarHookOrientation { Right = -1 }
+
+    public enum RebarFreeFormValidationResult { Success = 0 }
+
+    public enum MultiplanarOption { IncludeAllMultiplanarCurves = 1 }
 
     internal enum RebarLayoutRule { Single = 0, FixedNumber = 1, NumberWithSpacing = 3 }
 
@@ -76,7 +81,7 @@ namespace Autodesk.Revit.DB.Structure
         internal double Reach => Rule == RebarLayoutRule.NumberWithSpacing ? (Count - 1) * Spacing : Length;
     }
 
-    /// <summary>A bar set: the bar's curves in one plane, its type, hooks and host, and its layout.</summary>
+    /// <summary>A bar set: the bar's curves in one plane, its type, hooks and host, and its layout; or a free-form set, each bar its own curves.</summary>
     public partial class Rebar
     {
         internal RebarStyle Style;
@@ -86,6 +91,7 @@ namespace Autodesk.Revit.DB.Structure
         internal ElementId StartHook = ElementId.InvalidElementId, EndHook = ElementId.InvalidElementId;
         internal RebarHookOrientation StartTurn, EndTurn;
         internal Layout Layout = Layout.Single;
+        internal List<List<Curve>> FreeBars;
 
         public static Rebar CreateFromCurves(Document doc, RebarStyle style, RebarBarType barType, RebarHookType startHook, RebarHookType endHook,
             Element host, XYZ norm, IList<Curve> curves, RebarHookOrientation startHookOrient, RebarHookOrientation endHookOrient,
@@ -115,6 +121,30 @@ namespace Autodesk.Revit.DB.Structure
             return doc.Add(rebar);
         }
 
+        /// <summary>A free-form set: each loop one bar, kept as drawn, in no one plane.</summary>
+        public static Rebar CreateFreeForm(Document doc, RebarBarType barType, Element host, IList<CurveLoop> curves, out RebarFreeFormValidationResult error)
+        {
+            if (barType == null) throw new Exceptions.ArgumentException("The bar type is null.");
+            if (!ValidHost(host)) throw new Exceptions.ArgumentException("The host is not an element that can host rebar.");
+            if (curves == null || curves.Count == 0 || curves.Any(l => !l.Any())) throw new Exceptions.ArgumentException("There are no curves.");
+            error = RebarFreeFormValidationResult.Success;
+            var bars = curves.Select(l => l.ToList()).ToList();
+            return doc.Add(new Rebar(doc) { _typeId = barType.Id, Style = RebarStyle.Standard, HostId = host.Id, Curves = bars[0], FreeBars = bars });
+        }
+
+        public int NumberOfBarPositions => FreeBars?.Count ?? Layout.Count;
+
+        /// <summary>One bar of the set: a free-form set's own, or the shape moved along the normal to its place (hooks and bend radii as drawn).</summary>
+        public IList<Curve> GetCenterlineCurves(bool adjustForSelfIntersection, bool suppressHooks, bool suppressBendRadius,
+            MultiplanarOption multiplanarOption, int barPositionIndex)
+        {
+            if (barPositionIndex < 0 || barPositionIndex >= NumberOfBarPositions) throw new Exceptions.ArgumentException("There is no bar at that position.");
+            if (FreeBars != null) return FreeBars[barPositionIndex].ToList();
+            var step = Layout.Count > 1 ? Layout.Reach / (Layout.Count - 1) * barPositionIndex : 0;
+            var move = Transform.CreateTranslation(Normal * (Layout.NormalSide ? step : -step));
+            return Curves.Select(c => c.Transformed(move)).ToList();
+        }
+
         public RebarShapeDrivenAccessor GetShapeDrivenAccessor() => new(this);
 
         internal static bool ValidHost(Element host) =>
@@ -129,7 +159,7 @@ namespace Autodesk.Revit.DB.Structure
 
         internal override BoundingBoxXYZ Box(View view)
         {
-            var points = Curves.SelectMany(c => c.Tessellate()).ToList();
+            var points = (FreeBars?.SelectMany(b => b) ?? Curves).SelectMany(c => c.Tessellate()).ToList();
             var reach = Normal * (Layout.NormalSide ? Layout.Reach : -Layout.Reach);
             return BoundingBoxXYZ.Of(points.Concat(points.Select(p => p + reach)));
         }

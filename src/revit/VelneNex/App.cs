@@ -61,12 +61,12 @@ public sealed class App : IExternalApplication
             Pane = new Pane(this);
             app.RegisterDockablePane(PaneId, "Torbelio — دستیار", Pane);
 
-            AddRibbon(app);
             app.ControlledApplication.DocumentChanged += Link.OnDocumentChanged;
             app.ControlledApplication.DocumentOpened += (_, e) => Link.Touch(e.Document);
             app.ControlledApplication.DocumentCreated += (_, e) => Link.Touch(e.Document);
             app.ControlledApplication.DocumentClosed += (_, _) => Link.Forget();
             app.ViewActivated += (_, e) => Link.Touch(e.Document);
+            AddRibbon(app);
             return Result.Succeeded;
         }
         catch (Exception e)
