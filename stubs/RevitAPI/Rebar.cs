@@ -128,8 +128,7 @@ namespace Autodesk.Revit.DB.Structure
             if (!ValidHost(host)) throw new Exceptions.ArgumentException("The host is not an element that can host rebar.");
             if (curves == null || curves.Count == 0 || curves.Any(l => !l.Any())) throw new Exceptions.ArgumentException("There are no curves.");
             error = RebarFreeFormValidationResult.Success;
-            var bars = curves.Select(l => l.ToList()).ToList();
-            return doc.Add(new Rebar(doc) { _typeId = barType.Id, Style = RebarStyle.Standard, HostId = host.Id, Curves = bars[0], FreeBars = bars });
+            return doc.Add(new Rebar(doc) { _typeId = barType.Id, Style = RebarStyle.Standard, HostId = host.Id, FreeBars = curves.Select(l => l.ToList()).ToList() });
         }
 
         public int NumberOfBarPositions => FreeBars?.Count ?? Layout.Count;
