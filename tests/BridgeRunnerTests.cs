@@ -66,6 +66,12 @@ public sealed class BridgeRunnerTests
         var row = Assert.Single(reply.Rows);
         Assert.Equal(["W2", "Level 1"], row.Skip(1));
         Assert.Empty(reply.Notes);
+
+        // a Yes/No parameter against the number 0, and pinned ids that name a type too: only the instances
+        var walls = Of(BuiltInCategory.OST_Walls);
+        Assert.Equal(4, Query("""{"select":{"category":"walls","where":{"param":"Structural","op":"=","value":0}}}""").Count);
+        var pinned = Query($$$"""{"select":{"ids":[{{{walls[0].Id.Value}}},{{{walls[0].GetTypeId().Value}}}]}}""");
+        Assert.Equal(walls[0].Id.Value, Assert.Single(pinned.Rows)[0]);
     }
 
     [Fact]
@@ -220,6 +226,7 @@ public sealed class BridgeRunnerTests
     [InlineData("""{"ops":[{"op":"wals","rect":[0,0,1,1]}]}""", "op 1: there is no op «wals» — did you mean «walls»?")]
     [InlineData("""{"ops":{"op":"walls"}}""", "«ops» is a list of operations")]
     [InlineData("""{"ops":[{"rect":[0,0,1,1]}]}""", "op 1 is not an operation")]
+    [InlineData("""{"dryRun":"yes","ops":[{"op":"walls","rect":[0,0,1,1]}]}""", "«dryRun» is true or false")]
     public void A_body_that_is_no_edit_is_refused_before_Revit_is_asked(string json, string start)
     {
         var refused = Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<EditRequest>(json, Wire.Options));

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.StandIn;
+using Torbelio.Structure.Detailing;
 using VelneNex;
 using Xunit;
 
@@ -72,12 +73,50 @@ public class DrawingTests
         Assert.Subset(Texts(doc, columns).ToHashSet(), detail.ColumnTypes.Select(t => t.Mark).ToHashSet());
         Assert.True(File.Exists(report.Pdf));
         Assert.Equal(sheets.Count + 1, File.ReadAllLines(report.Pdf).Length);
+        Assert.All(new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).Where(x => x.Name.StartsWith("Torbelio ")),
+                   x => Assert.Equal(1.0, x.get_Parameter(BuiltInParameter.TEXT_WIDTH_SCALE).AsDouble()));
 
-        // made again: the same set, the old one gone
+        // made again: the same set, the old one gone, and a view of the engineer's own, named alike, left as it is
+        View mine;
+        using (var t = new Transaction(doc, "mine")) { t.Start(); mine = ViewDrafting.Create(doc, StructureViews.Family(doc, ViewFamily.Drafting).Id); mine.Name = "EMX my notes"; t.Commit(); }
         var again = StructureSteps.Drawings(doc, new DrawingOptions(), Progress.None);
         Assert.Equal(report.Sheets, again.Sheets);
         Assert.DoesNotContain(sheets, s => s.IsValidObject);
         Assert.Equal(sheets.Count, Sheets(doc).Count);
+        Assert.True(mine.IsValidObject);
+    }
+
+    [Fact]
+    public void A_beam_section_sets_its_second_layer_a_bar_and_25_mm_clear_over_the_first()
+    {
+        var doc = new RevitHost().Document;
+        using var t = new Transaction(doc, "section");
+        t.Start();
+        var view = ViewDrafting.Create(doc, StructureViews.Family(doc, ViewFamily.Drafting).Id);
+        view.Scale = 10;
+        var cut = new SectionDrawing.Cut { B = 0.3, H = 0.6, Tie = 0.01 };
+        cut.Bottom.Add(new BarRun { Face = "bottom", Role = "continuous", Count = 3, Diameter = 0.02, Layer = 1 });
+        cut.Bottom.Add(new BarRun { Face = "bottom", Role = "extra", Count = 2, Diameter = 0.02, Layer = 2 });
+        SectionDrawing.Draw(new Draft(doc, view, new Styles(doc)), cut, new DetailingRules(), "A");
+
+        // at 1:10 a drafted millimetre is a real centimetre: the rows' centres stand 20 + 25 mm apart
+        var rows = new FilteredElementCollector(doc, view.Id).OfClass(typeof(FilledRegion)).Select(e => e.get_BoundingBox(view))
+            .Select(b => Math.Round(Geo.M(b.Min.Y + b.Max.Y) / 2, 6)).Distinct().Order().ToList();
+        Assert.Equal(2, rows.Count);
+        Assert.Equal(0.045, rows[1] - rows[0], 6);
+    }
+
+    [Fact]
+    public void A_beam_is_cut_along_and_across_in_the_model()
+    {
+        var (_, doc) = Imported();
+        var line = StructureRebar.DetailFor(doc).Beams[0];
+        using var t = new Transaction(doc, "views");
+        t.Start();
+        var along = StructureViews.BeamElevation(doc, line, "B along");
+        var across = StructureViews.BeamCross(doc, line, line.Length / 2, "B across");
+        Assert.All(new[] { along, across }, v =>
+            Assert.NotEmpty(new FilteredElementCollector(doc, v.Id).OfCategory(BuiltInCategory.OST_StructuralFraming).ToElements()));
     }
 
     [Fact]

@@ -218,6 +218,9 @@ public class EtabsTests
         Assert.Equal(new[] { "1", "2", "A", "B" }, new FilteredElementCollector(doc).OfClass(typeof(Grid)).Select(g => g.Name).Order());
         Assert.Equal((5, 4, 2, 1), (Made(doc, BuiltInCategory.OST_StructuralColumns).Count, Made(doc, BuiltInCategory.OST_StructuralFraming).Count,
             Made(doc, BuiltInCategory.OST_Floors).Count, Made(doc, BuiltInCategory.OST_Walls).Count));
+        // cardinal point 8, the top's centre: centred across the beam, hung from its top
+        Assert.All(Made(doc, BuiltInCategory.OST_StructuralFraming), b => Assert.Equal((1, 0),
+            (b.get_Parameter(BuiltInParameter.Y_JUSTIFICATION).AsInteger(), b.get_Parameter(BuiltInParameter.Z_JUSTIFICATION).AsInteger())));
 
         var again = Edit(host, Etabs(path));
         Assert.Contains(again.Log, l => l.EndsWith("Columns: 5 unchanged."));

@@ -140,6 +140,21 @@ public class StructureTests
         Assert.DoesNotContain("was not enough", DetailText.Report(detail));
     }
 
+    [Fact]
+    public void A_mesh_raised_to_a_thicker_bar_is_checked_again_at_the_depth_it_leaves()
+    {
+        var model = Building();
+        var slabs = new SlabForces { Combos = { "DCon2" } };
+        for (double x = 0.5; x < 5; x++)
+            for (double y = 0.5; y < 6; y++)
+                slabs.Elements.Add(new SlabElement { X = x, Y = y, Z = 3.2, Size = 1, M11Max = 17, M22Max = 17 });
+        // the Ø10 mesh leaves this one enough depth; the Ø12 it is raised to does not
+        slabs.Elements.Add(new SlabElement { X = 2.5, Y = 3, Z = 3.2, Size = 0.05, M22Max = 112 });
+        var detail = Detailer.Run(model, new DetailingRules(), grids: Grids(model), slabs: slabs);
+        Assert.Contains(detail.Notes, n => n.StartsWith("S1 at +3.20 checked with") && n.Contains("Ø12@200 top & bottom gives") && n.Contains("was not enough"));
+        Assert.Contains(detail.Notes, n => n.StartsWith("S1: 1 element(s) of the slab model have more moment than a 150 mm slab can carry"));
+    }
+
     [Theory]
     // f'c 25, fy 400: l_d = fy / (1.1 √f'c) · ψs / 1.5 · d_b, top bars × 1.3, laps × 1.3, all up to 50 mm.
     [InlineData(20, 1.00, 1.30, 1.30, 1.65, 0.30, 0.25)]

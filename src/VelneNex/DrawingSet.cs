@@ -138,16 +138,19 @@ namespace VelneNex
             return Path.Combine(folder, name + ".pdf");
         }
 
-        // every sheet this engine made, and its views. A view open on screen cannot be deleted:
-        // it is kept, marked as the old set's, and goes the next time the drawings are made
+        // every sheet this engine made, and its views: the ones on those sheets, and the old set's
+        // kept before. A view open on screen cannot be deleted: it is kept, marked as the old set's,
+        // and goes the next time the drawings are made
         private void Clear(string prefix)
         {
             var sheets = new FilteredElementCollector(_doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                 .Where(s => Made(s) && (s.SheetNumber.StartsWith(prefix, StringComparison.Ordinal) ||
                                         s.Name.EndsWith(OldMark, StringComparison.Ordinal)))
                 .ToList();
+            var placed = sheets.SelectMany(s => s.GetAllPlacedViews()).ToHashSet();
             var views = new FilteredElementCollector(_doc).OfClass(typeof(View)).Cast<View>()
-                .Where(v => !v.IsTemplate && v is not ViewSheet && v.Name.StartsWith("EMX ", StringComparison.Ordinal))
+                .Where(v => !v.IsTemplate && v is not ViewSheet && v.Name.StartsWith("EMX ", StringComparison.Ordinal) &&
+                            (placed.Contains(v.Id) || v.Name.EndsWith(OldMark, StringComparison.Ordinal)))
                 .ToList();
             Progress.Begin(StageClear, 0, 1 + 0.08 * (sheets.Count + views.Count));
             Progress.Say(sheets.Count + " sheets and " + views.Count + " views");

@@ -78,7 +78,7 @@ internal sealed partial class Finder
                 pool = pool.Where(e => e!.Category is not null && wanted.Contains(e.Category.Id));
             }
             // keep only the thing the selector asks for: instances or types
-            if (s.Types) pool = pool.Where(e => e is ElementType);
+            pool = pool.Where(e => s.Types == e is ElementType);
             pool = pool.ToList();
         }
         else

@@ -66,7 +66,7 @@ internal static class Names
         return Unlike;
     }
 
-    private static string Numbers(string s) => new(s.Select(c => char.IsDigit(c) ? c : ' ').ToArray());
+    private static string Numbers(string s) => string.Join(" ", new string(s.Select(c => char.IsDigit(c) ? c : ' ').ToArray()).Split(' ', StringSplitOptions.RemoveEmptyEntries));
 
     /// <summary>Why a lookup did not come out at one item: what there is instead, by the nearest names,
     /// or which of several it could be.</summary>

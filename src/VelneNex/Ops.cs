@@ -666,7 +666,7 @@ internal static class ModelOps
                 var at = Geo.Xyz(p, level.Elevation);
                 var fi = symbol.Family.FamilyPlacementType is FamilyPlacementType.OneLevelBased
                     ? c.Doc.Create.NewFamilyInstance(at, symbol, level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural)
-                    : c.Doc.Create.NewFamilyInstance(at, symbol, level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+                    : c.Doc.Create.NewFamilyInstance(level.GetPlaneReference(), at, XYZ.BasisX, symbol);
                 placements.Add(fi);
             }
         }

@@ -302,7 +302,7 @@ internal static class Params
         {
             var b = c.Value.ValueKind == JsonValueKind.True ? true
                   : c.Value.ValueKind == JsonValueKind.False ? false
-                  : c.Value.ValueKind == JsonValueKind.String ? YesNo(c.Value.GetString()) : (bool?)null;
+                  : c.Value.ValueKind is JsonValueKind.String or JsonValueKind.Number ? YesNo(c.ValueText) : (bool?)null;
             if (b != null) return (p.AsInteger() == 1) == b.Value ^ c.Op == "!=";
         }
 

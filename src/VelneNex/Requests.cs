@@ -44,7 +44,9 @@ public sealed class EditRequest
                 if (p.Name.Equals("label", StringComparison.OrdinalIgnoreCase))
                     request.Label = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString() : null;
                 else if (p.Name.Equals("dryRun", StringComparison.OrdinalIgnoreCase))
-                    request.DryRun = p.Value.ValueKind == JsonValueKind.True;
+                    request.DryRun = p.Value.ValueKind is JsonValueKind.True or JsonValueKind.False or JsonValueKind.Null
+                        ? p.Value.ValueKind == JsonValueKind.True
+                        : throw new JsonException("«dryRun» is true or false.");
                 else if (p.Name.Equals("ops", StringComparison.OrdinalIgnoreCase))
                 {
                     if (p.Value.ValueKind != JsonValueKind.Array)

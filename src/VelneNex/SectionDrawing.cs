@@ -63,7 +63,7 @@ internal static class SectionDrawing
                 if (bars.Count == 0) continue;
                 double dmax = bars.Max() * K;
                 double offset = cover + t + dmax / 2;
-                double pitch = Math.Max(dmax, 25);
+                double pitch = Math.Max(dmax, 0.025 * K);
                 double y = top ? h - offset - (layer.Key - 1) * (dmax + pitch)
                                : offset + (layer.Key - 1) * (dmax + pitch);
                 int n = bars.Count;

@@ -394,9 +394,10 @@ internal sealed class StructureRebar
                 Ft(extra.X0, extra.Y0, extra.Top), Ft(extra.X1, extra.Y0, extra.Top), Ft(extra.X1, extra.Y1, extra.Top), Ft(extra.X0, extra.Y1, extra.Top),
             };
             bool bottom = extra.Face == "bottom", x = extra.Direction == "X";
+            int before = _r.Made;
             Area(extra.Mark + " " + extra.Text, host, outline, extra.Mesh, extra.Text, extra.Pos, extra.Diameter, extra.Spacing,
                  bottom && x, bottom && !x, !bottom && x, !bottom && !x);
-            placed++;
+            if (_r.Made > before) placed++;
         }
         if (meshes.Count > 0)
             _r.Log.Add("Slabs: " + (_r.Made - made) + " area reinforcements for " + meshes.Count + " meshes"

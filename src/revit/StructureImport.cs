@@ -267,7 +267,9 @@ public sealed class StructureImport
             var p = _a.Map(new Point3(g.X1, g.Y1, 0));
             var q = _a.Map(new Point3(g.X2, g.Y2, 0));
             var grid = Grid.Create(_doc, Line.CreateBound(new XYZ(Geo.Ft(p.X), Geo.Ft(p.Y), 0), new XYZ(Geo.Ft(q.X), Geo.Ft(q.Y), 0)));
-            try { grid.Name = g.Label; } catch { }
+            try { grid.Name = g.Label; }
+            catch { _report.Warnings.Add($"Grid «{g.Label}» could not be given that name; it is «{grid.Name}»."); }
+            have.Add(grid);
             made.Add(g.Label);
             _report.Created.Add(grid.Id.Value);
         }
@@ -489,8 +491,8 @@ public sealed class StructureImport
     /// <summary>Justifies the beam by its cardinal point and rolls it by the angle ETABS gave it.</summary>
     private static void Justify(FamilyInstance beam, Member x)
     {
-        int hor = x.Cardinal is >= 7 and <= 9 ? 0 : x.Cardinal is >= 1 and <= 3 ? 3 : 1;
-        int vert = x.Cardinal is 1 or 4 or 7 ? 0 : x.Cardinal is 3 or 6 or 9 ? 3 : 1;
+        int vert = x.Cardinal is >= 7 and <= 9 ? 0 : x.Cardinal is >= 1 and <= 3 ? 3 : 1;
+        int hor = x.Cardinal is 1 or 4 or 7 ? 0 : x.Cardinal is 3 or 6 or 9 ? 3 : 1;
         beam.get_Parameter(BuiltInParameter.Y_JUSTIFICATION)?.Set(hor);
         beam.get_Parameter(BuiltInParameter.Z_JUSTIFICATION)?.Set(vert);
         var roll = beam.get_Parameter(BuiltInParameter.STRUCTURAL_BEND_DIR_ANGLE);
@@ -713,7 +715,7 @@ public sealed class StructureImport
                 var linked = _linked.GetValueOrDefault(key);
 
                 if (linked != null && StructureParams.Read(linked)?.Hash == hash) { unchanged++; continue; }
-                if (linked != null) { _doc.Delete(linked.Id); updated++; }
+                if (linked != null) _doc.Delete(linked.Id);
 
                 var bot = LevelAtOrBelow(zBottom);
                 var topLevel = LevelAtOrAbove(zTop);
@@ -732,7 +734,7 @@ public sealed class StructureImport
                 StructureParams.Set(wall, StructureParams.Story, a.Story);
                 StructureParams.Set(wall, StructureParams.Section, prop.Name);
                 _report.Created.Add(wall.Id.Value);
-                if (linked == null) made++;
+                if (linked == null) made++; else updated++;
             }
             catch (Exception e) { _report.Warnings.Add($"Wall {a.Key} was not made: {EditRunner.Message(e)}"); }
         }
@@ -813,7 +815,7 @@ public sealed class StructureImport
                 var hole = GeometryCreationUtilities.CreateExtrusionGeometry([Loop(p)], XYZ.BasisZ, 1);
                 whole = BooleanOperationsUtils.ExecuteBooleanOperation(whole, hole, BooleanOperationsType.Difference);
             }
-            catch { }
+            catch (Exception e) { _report.Warnings.Add($"Opening {p.Key} could not be cut from the slab: {e.Message}"); }
         }
 
         var result = new List<(List<CurveLoop> Loops, List<Panel> Members)>();

@@ -12,6 +12,8 @@ namespace Autodesk.Revit.DB
 
         public double Elevation => Double(Bip.LevelElevation);
 
+        public Reference GetPlaneReference() => new Reference(this);
+
         public static Level Create(Document document, double elevation)
         {
             var taken = document.All.OfType<Level>().Select(l => l._name).ToList();

@@ -227,6 +227,13 @@ namespace Autodesk.Revit.Creation
             return instance;
         }
 
+        /// <summary>A work-plane-based instance on the plane of a level.</summary>
+        public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
+        {
+            if (reference == null || _doc.GetElement(reference.ElementId) is not Level level) throw new Exceptions.ArgumentException("The reference is not a plane of this document.");
+            return NewFamilyInstance(location, symbol, level, StructuralType.NonStructural);
+        }
+
         /// <summary>A door or window in a wall.</summary>
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType)
         {

@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
                 (ViewFamily.CeilingPlan, "Ceiling Plan", "Ceiling Plan"),
                 (ViewFamily.StructuralPlan, "Structural Plan", "Structural Plan"),
                 (ViewFamily.Elevation, "Elevation", "Building Elevation"),
-                (ViewFamilies.Section, "Section", "Building Section"),
+                (ViewFamily.Section, "Section", "Building Section"),
                 (ViewFamily.Drafting, "Drafting View", "Drafting View"),
             })
                 viewTypes[family] = doc.Add(new ViewFamilyType(doc, family, familyName, name));

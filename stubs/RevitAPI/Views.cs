@@ -8,12 +8,7 @@ namespace Autodesk.Revit.DB
         DraftingView = 10, SystemBrowser = 12, EngineeringPlan = 115, Section = 117, Internal = 214
     }
 
-    public enum ViewFamily { ThreeDimensional = 101, StructuralPlan = 111, Elevation = 112, FloorPlan = 115, CeilingPlan = 117, Drafting = 119 }
-
-    internal static partial class ViewFamilies
-    {
-        internal const ViewFamily Section = (ViewFamily)113;
-    }
+    public enum ViewFamily { ThreeDimensional = 101, StructuralPlan = 111, Elevation = 112, Section = 113, FloorPlan = 115, CeilingPlan = 117, Drafting = 119 }
 
     public enum ViewDetailLevel { Fine = 3 }
 
@@ -276,7 +271,7 @@ namespace Autodesk.Revit.DB
 
         public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
         {
-            var type = TypeOf(document, viewFamilyTypeId, ViewFamilies.Section);
+            var type = TypeOf(document, viewFamilyTypeId, ViewFamily.Section);
             if (sectionBox == null) throw new Exceptions.ArgumentException("The section box is null.");
             return document.Add(new ViewSection(document, type, sectionBox));
         }

@@ -76,7 +76,7 @@ sealed class Styles
             tn.get_Parameter(BuiltInParameter.TEXT_STYLE_BOLD).Set(bold ? 1 : 0);
             tn.get_Parameter(BuiltInParameter.TEXT_BACKGROUND).Set(1);
             tn.get_Parameter(BuiltInParameter.LINE_COLOR).Set(0);
-            tn.get_Parameter(BuiltInParameter.TEXT_WIDTH_SCALE)?.Set(Geo.Ft(0.0005));
+            tn.get_Parameter(BuiltInParameter.TEXT_WIDTH_SCALE)?.Set(1.0);
         }
         _texts[name] = tn.Id;
         return tn.Id;

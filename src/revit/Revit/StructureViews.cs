@@ -43,7 +43,7 @@ internal static class StructureViews
             Min = new XYZ(-half, -Geo.Ft(line.Depth / 2 + margin), -Geo.Ft(line.Width / 2 + 0.05)),
             Max = new XYZ(half, Geo.Ft(line.Depth / 2 + margin), Geo.Ft(line.Width / 2 + 0.05)),
         };
-        var view = ViewSection.CreateSection(doc, Family(doc, ViewFamily.Elevation).Id, box);
+        var view = ViewSection.CreateSection(doc, Family(doc, ViewFamily.Section).Id, box);
         view.Name = name;
         view.DetailLevel = ViewDetailLevel.Fine;
         view.Scale = 50;
@@ -69,7 +69,7 @@ internal static class StructureViews
             Min = new XYZ(-Geo.Ft(line.Width / 2 + margin), -Geo.Ft(line.Depth / 2 + margin), -Geo.Ft(0.05)),
             Max = new XYZ(Geo.Ft(line.Width / 2 + margin), Geo.Ft(line.Depth / 2 + margin), Geo.Ft(0.05)),
         };
-        var view = ViewSection.CreateSection(doc, Family(doc, ViewFamily.Elevation).Id, box);
+        var view = ViewSection.CreateSection(doc, Family(doc, ViewFamily.Section).Id, box);
         view.Name = name;
         view.DetailLevel = ViewDetailLevel.Fine;
         view.Scale = 10;

@@ -74,11 +74,6 @@ internal static class SlabDesign
         Needs(demands, mesh.Diameter, h, r.SlabCover, fc, fy, turn);
 
         var check = mesh.Check;
-        check.TopX = demands.Max(x => x.Need[0]);
-        check.TopY = demands.Max(x => x.Need[1]);
-        check.BottomX = demands.Max(x => x.Need[2]);
-        check.BottomY = demands.Max(x => x.Need[3]);
-        check.TooThin = demands.Count(x => x.Inadequate);
         check.Typical = Percentile(demands.Select(x => (Math.Max(x.Need[2], x.Need[3]), x.Size * x.Size)).ToList(), 0.95);
 
         string rules = mesh.Text;
@@ -99,6 +94,11 @@ internal static class SlabDesign
             mesh.Length = Math.Round(mesh.Area * mesh.Layers / mesh.Spacing * (1 + r.SlabLapShare), 1);
             Needs(demands, mesh.Diameter, h, r.SlabCover, fc, fy, turn);
         }
+        check.TopX = demands.Max(x => x.Need[0]);
+        check.TopY = demands.Max(x => x.Need[1]);
+        check.BottomX = demands.Max(x => x.Need[2]);
+        check.BottomY = demands.Max(x => x.Need[3]);
+        check.TooThin = demands.Count(x => x.Inadequate);
 
         // Extra bars over each zone where the mesh falls short of the need, one face and
         // direction at a time.
@@ -144,7 +144,7 @@ internal static class SlabDesign
                 double across = Dirs[k] == "X" ? cy1 - cy0 : cx1 - cx0;
                 var extra = new SlabExtra
                 {
-                    Mark = mesh.Mark + (char)('a' + letter++ % 26),
+                    Mark = mesh.Mark + (letter >= 26 ? ((char)('a' + letter / 26 - 1)).ToString() : "") + (char)('a' + letter++ % 26),
                     Mesh = mesh.Mark, Top = mesh.Top,
                     Face = Faces[k], Direction = Dirs[k],
                     Diameter = d, Spacing = spacing, X0 = cx0, Y0 = cy0, X1 = cx1, Y1 = cy1,
