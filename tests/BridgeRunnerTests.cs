@@ -159,6 +159,14 @@ public sealed class BridgeRunnerTests
         Assert.Single(Of(BuiltInCategory.OST_Floors));
         Assert.Equal(1, Count<ViewSheet>());
         Assert.Equal(1, Count<ViewSchedule>());
+
+        // an L's two inner walls face out of it too, though the middle of its corners lies outside it
+        var l = Edit("""{"ops":[{"op":"walls","path":[[0,0],[10,0],[10,4],[4,4],[4,10],[0,10]],"closed":true,"level":"Level 2"}]}""");
+        Assert.All(l.Created.Select(id => (Wall)Doc.GetElement(new ElementId(id))), w =>
+        {
+            var p = ((LocationCurve)w.Location).Curve.Evaluate(0.5, true) + w.Orientation;   // a foot out of its exterior face
+            Assert.False(p.X > 0 && p.Y > 0 && (p.X < Geo.Ft(4) && p.Y < Geo.Ft(10) || p.X < Geo.Ft(10) && p.Y < Geo.Ft(4)));
+        });
     }
 
     [Fact]

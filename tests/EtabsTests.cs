@@ -237,6 +237,30 @@ public class EtabsTests
         Assert.True(deleted.Ok, string.Join(" ", deleted.Problems));
         Assert.DoesNotContain(Made(doc, BuiltInCategory.OST_StructuralColumns), e => StructureParams.Get(e, StructureParams.Key) == "C4@Story1");
         Assert.Equal(4, Made(doc, BuiltInCategory.OST_StructuralColumns).Count);
+
+        // a second slab beside the first, with an opening at its middle: each slab keeps a link of its own
+        string two = Write(E2k.Replace("$ LINE", """
+              POINT "9"  8000  0
+              POINT "10"  12000  0
+              POINT "11"  12000  4000
+              POINT "12"  8000  4000
+              POINT "13"  9000  1000
+              POINT "14"  11000  1000
+              POINT "15"  11000  3000
+              POINT "16"  9000  3000
+            $ LINE
+            """).Replace("$ POINT ASSIGNS", """
+              AREA "F3"  FLOOR  4  "9"  "10"  "11"  "12"  0  0  0  0
+              AREA "F4"  FLOOR  4  "13"  "14"  "15"  "16"  0  0  0  0
+            $ POINT ASSIGNS
+            """).Replace("$ END", """
+              AREAASSIGN  "F3"  "Story1"  SECTION "S200"
+              AREAASSIGN  "F4"  "Story1"  SECTION "None"  OPENING "Yes"
+            $ END
+            """));
+        var other = new RevitHost();
+        Assert.True(Edit(other, Etabs(two)).Ok);
+        Assert.Contains(Edit(other, Etabs(two)).Log, l => l.Contains("Slabs: 3 unchanged"));
     }
 
     [Fact]

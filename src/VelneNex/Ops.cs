@@ -312,15 +312,15 @@ internal static class ModelOps
         if (made.Count == 0) throw c.Fail("every segment has zero length.");
         c.Doc.Regenerate();
 
-        // a closed outline: each wall is turned so that its exterior faces away from the outline's centre
+        // a closed outline: each wall is turned so that its exterior faces out of the outline
         if (closed)
         {
             var pts = lines.Select(s => s.a).ToList();
-            var centroid = new XYZ(Geo.Ft(pts.Average(p => p[0])), Geo.Ft(pts.Average(p => p[1])), heightM);
+            var ccw = Geo.SignedArea(pts) > 0;                                  // which way round the outline runs
             foreach (var w in made)
             {
-                var m = ((LocationCurve)w.Location).Curve.Evaluate(0.5, normalized: true);
-                var outward = new XYZ(m.X - centroid.X, m.Y - centroid.Y, 0);   // from the centre out, plan only
+                var t = ((LocationCurve)w.Location).Curve.GetEndPoint(1) - ((LocationCurve)w.Location).Curve.GetEndPoint(0);
+                var outward = ccw ? new XYZ(t.Y, -t.X, 0) : new XYZ(-t.Y, t.X, 0);   // right of the way round when anticlockwise, plan only
                 if (w.Orientation.DotProduct(outward) < 0) w.Flip();
             }
         }

@@ -560,7 +560,7 @@ public sealed class StructureImport
                 string hash = FloorHash(loops, type.Name, z);
                 panels += members.Count;
 
-                _seen.Add(mark);
+                if (!_seen.Add(mark)) _seen.Add(mark += "#" + g);   // a slab with none of its panels' centres in it is named for another's: keep the two apart
                 try
                 {
                     var linked = _linked.GetValueOrDefault(mark);
