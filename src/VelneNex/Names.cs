@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace VelneNex;
 
 /// <summary>
@@ -66,7 +68,7 @@ internal static class Names
         return Unlike;
     }
 
-    private static string Numbers(string s) => string.Join(" ", new string(s.Select(c => char.IsDigit(c) ? c : ' ').ToArray()).Split(' ', StringSplitOptions.RemoveEmptyEntries));
+    private static string Numbers(string s) => string.Join(" ", Regex.Matches(s, @"\d+").Select(m => m.Value));
 
     /// <summary>Why a lookup did not come out at one item: what there is instead, by the nearest names,
     /// or which of several it could be.</summary>
