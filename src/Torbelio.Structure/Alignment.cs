@@ -156,11 +156,11 @@ public sealed class Alignment
                 + " would both be level «" + clash.Key + "». Give one of them another level.");
 
         // Going up must stay going up; stretching must not fold a storey below the one under it.
-        var byET = Stories.OrderBy(s => s.Etabs).ToList();
-        for (var i = 1; i < byET.Count; i++)
-            if (byET[i].Elevation <= byET[i - 1].Elevation)
-                throw new ArgumentException("Story «" + byET[i].Story + "» would be at " + Labels.Elev(byET[i].Elevation)
-                    + ", not above «" + byET[i - 1].Story + "» at " + Labels.Elev(byET[i - 1].Elevation)
+        var byEtabs = Stories.OrderBy(s => s.Etabs).ToList();
+        for (var i = 1; i < byEtabs.Count; i++)
+            if (byEtabs[i].Elevation <= byEtabs[i - 1].Elevation)
+                throw new ArgumentException("Story «" + byEtabs[i].Story + "» would be at " + Labels.Elev(byEtabs[i].Elevation)
+                    + ", not above «" + byEtabs[i - 1].Story + "» at " + Labels.Elev(byEtabs[i - 1].Elevation)
                     + ". The stories must stay in their order.");
     }
 
@@ -168,7 +168,7 @@ public sealed class Alignment
 
     private void MatchGrids(StructureModel model, OrderFrame order, AlignOptions options)
     {
-        var square = new List<OrderGrid>(order.Grids ?? new List<OrderGrid>());
+        var orderGrids = new List<OrderGrid>(order.Grids ?? new List<OrderGrid>());
         var gs = model.Grids.Where(g => g.Axis == "X" || g.Axis == "Y").ToList();
 
         foreach (var g in model.Grids.Where(g => g.Axis != "X" && g.Axis != "Y"))
@@ -181,7 +181,7 @@ public sealed class Alignment
         var pairs = new List<(GridLine E, OrderGrid O)>();
         foreach (var g in gs)
         {
-            var og = square.FirstOrDefault(o => Labels.Same(o.Label, g.Label));
+            var og = orderGrids.FirstOrDefault(o => Labels.Same(o.Label, g.Label));
             if (og != null) pairs.Add((g, og));
         }
         var differences = new List<double>();
@@ -190,8 +190,7 @@ public sealed class Alignment
             var dx = og.X2 - og.X1; var dy = og.Y2 - og.Y1;
             if (Math.Sqrt(dx * dx + dy * dy) < 0.000001) continue;       // a grid of no length
             // The direction the order's grid is in, against one of ours of that name.
-            var d = Fold(Math.Atan2(dy, dx) * 180.0 / Math.PI - (g.Axis == "X" ? 90 : 0));
-            differences.Add(d);
+            differences.Add(Fold(Math.Atan2(dy, dx) * 180.0 / Math.PI - (g.Axis == "X" ? 90 : 0)));
         }
         Rotation = differences.Count == 0 ? 0 : Median(differences);
         if (Math.Abs(Rotation) < 0.0001) Rotation = 0;
@@ -244,12 +243,12 @@ public sealed class Alignment
                 throw new ArgumentException("There is no grid «" + label + "» in ETABS. Its grids: "
                     + string.Join(", ", gs.Select(g => g.Label)) + ".");
 
-        if (square.Count == 0 && gs.Count > 0)
+        if (orderGrids.Count == 0 && gs.Count > 0)
         {
-            var at = Grids.Count(g => g.How == "chosen");
+            var typed = Grids.Count(g => g.How == "chosen");
             Conflicts.Add(new Conflict { Kind = "grid", Subject = "grids", Severity = "info",
                 Text = "This project has no grids yet, so ETABS's grids are made — "
-                    + (at > 0 ? at + " of them at the positions typed in «Grids», the rest " : "")
+                    + (typed > 0 ? typed + " of them at the positions typed in «Grids», the rest " : "")
                     + "where ETABS has them. If the order's grids are elsewhere, type the order's positions in «Grids» "
                     + "(or draw the order's grids in Revit first) and preview again." });
         }
@@ -260,7 +259,7 @@ public sealed class Alignment
             var ax = g.Axis == "X" ? "x" : "y";
             if (g.How == "etabs")
             {
-                if (square.Count > 0)
+                if (orderGrids.Count > 0)
                     Conflicts.Add(new Conflict { Kind = "grid", Subject = g.Label, Severity = "info",
                         Text = "Grid «" + g.Label + "» is not in the order's grids; it is made where ETABS has it (" + ax + " = " + Labels.M(g.Etabs) + ")." });
                 continue;
@@ -277,7 +276,7 @@ public sealed class Alignment
                     + (big ? " That is a lot — check it is the same grid." : "") });
         }
 
-        foreach (var o in square)
+        foreach (var o in orderGrids)
             if (!gs.Any(g => Labels.Same(g.Label, o.Label)) &&
                 !model.Grids.Any(g => Labels.Same(g.Label, o.Label)))
                 Conflicts.Add(new Conflict { Kind = "grid", Subject = o.Label, Severity = "info",

@@ -360,11 +360,11 @@ namespace Torbelio.Structure
             if (!p.TryGetValue("RESTRAINT", out string restraint)) return;
             var at = At(r.Words[1], r.Words[2], 0);
             if (at == null) return;
-            var free = restraint.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var restrained = restraint.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             _m.Supports.Add(new Support
             {
                Point = r.Words[1], At = at,
-               Restraint = new[] { "UX", "UY", "UZ", "RX", "RY", "RZ" }.Select(d => free.Contains(d, StringComparer.OrdinalIgnoreCase)).ToArray(),
+               Restraint = new[] { "UX", "UY", "UZ", "RX", "RY", "RZ" }.Select(d => restrained.Contains(d, StringComparer.OrdinalIgnoreCase)).ToArray(),
             });
          }
 

@@ -51,20 +51,19 @@ namespace Torbelio.Structure
             if (string.IsNullOrWhiteSpace(s)) return false;
 
             var b = new StringBuilder();
-            foreach (char raw in s)
+            foreach (char c in s)
             {
-                char c = raw;
                 if (c >= '\u06F0' && c <= '\u06F9') b.Append((char)('0' + (c - '\u06F0')));
                 else if (c >= '\u0660' && c <= '\u0669') b.Append((char)('0' + (c - '\u0660')));
                 else if (c == '\u066B') b.Append('.');                    // Arabic decimal separator
                 else if (!char.IsWhiteSpace(c) && c != '±' && c != '+') b.Append(c);
             }
-            var s2 = b.ToString().ToLowerInvariant();
+            var number = b.ToString().ToLowerInvariant();
             double unit = 1.0;                               // metres, unless the label says otherwise
-            if (s2.EndsWith("mm", StringComparison.Ordinal))      { unit = 0.001;              s2 = s2.Substring(0, s2.Length - 2); }
-            else if (s2.EndsWith("m", StringComparison.Ordinal))  {                            s2 = s2.Substring(0, s2.Length - 1); }
+            if (number.EndsWith("mm", StringComparison.Ordinal))      { unit = 0.001;              number = number.Substring(0, number.Length - 2); }
+            else if (number.EndsWith("m", StringComparison.Ordinal))  {                            number = number.Substring(0, number.Length - 1); }
 
-            if (!double.TryParse(s2, NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) return false;
+            if (!double.TryParse(number, NumberStyles.Float, CultureInfo.InvariantCulture, out double v)) return false;
             metres = v * unit;
             return true;
         }
