@@ -16,15 +16,15 @@ internal static class BeamDetailer
         BeamLine line, List<Need> needs, DetailingRules r, List<string> notes, List<string> onBeams = null)
     {
         double b = line.Width;
-        double c = line.Depth;
+        double h = line.Depth;
         double t = r.StirrupBar / 1000.0;
         double negative = needs.Count == 0 ? 0 : needs.Max(n => n.Top);
         double positive = needs.Count == 0 ? 0 : needs.Max(n => n.Bottom);
         double d = MainBar(b, Math.Max(negative, positive), r);
         line.MainBar = d;
         double area = r.Area(d);
-        double dEff = c - r.BeamCover - t - d / 2;
-        int width = MinBars(b, d, r);
+        double dEff = h - r.BeamCover - t - d / 2;
+        int minBars = MinBars(b, d, r);
 
         if (needs.Count == 0)
         {
@@ -45,8 +45,8 @@ internal static class BeamDetailer
             double e = s.To - 0.3 * s.Clear;
             middleTop = Math.Max(middleTop, Max(needs, a, e, n => n.Top));
         }
-        int continuousTop = Math.Max(width, (int)Math.Ceiling(Math.Max(0.25 * negative, middleTop) / area - 1e-9));
-        int continuousBottom = Math.Max(width, (int)Math.Ceiling(0.25 * positive / area - 1e-9));
+        int continuousTop = Math.Max(minBars, (int)Math.Ceiling(Math.Max(0.25 * negative, middleTop) / area - 1e-9));
+        int continuousBottom = Math.Max(minBars, (int)Math.Ceiling(0.25 * positive / area - 1e-9));
 
         BeamSupport first = line.Supports.First();
         BeamSupport last = line.Supports.Last();
@@ -55,9 +55,9 @@ internal static class BeamDetailer
         double hook = LapOf(line, d, r).Hook;
 
         line.Bars.Add(Run(continuousTop, d, "top", "continuous", from, to, 90, hook, 90, hook, r,
-            "continuous top: " + continuousTop + " bars — at least " + width + " (one per tie leg), a quarter of the most a support needs (" + Cm2(0.25 * negative) + "), and what the middles of the spans need (" + Cm2(middleTop) + ")"));
+            "continuous top: " + continuousTop + " bars — at least " + minBars + " (one per tie leg), a quarter of the most a support needs (" + Cm2(0.25 * negative) + "), and what the middles of the spans need (" + Cm2(middleTop) + ")"));
         line.Bars.Add(Run(continuousBottom, d, "bottom", "continuous", from, to, 90, hook, 90, hook, r,
-            "continuous bottom: " + continuousBottom + " bars — at least " + width + " and a quarter of the most bottom steel needed (" + Cm2(0.25 * positive) + ")"));
+            "continuous bottom: " + continuousBottom + " bars — at least " + minBars + " and a quarter of the most bottom steel needed (" + Cm2(0.25 * positive) + ")"));
 
         double ext = Math.Max(dEff, 12 * d);
         Extras(line, needs, n => n.Top, continuousTop * area, d, "top", ext, from, to, r, notes);
@@ -66,21 +66,21 @@ internal static class BeamDetailer
         double sideNeed = needs.Count == 0 ? 0 : needs.Max(n => n.Side);
         double sideBar = r.SideBar / 1000.0;
         int skinEach = 0;
-        string skinWhy = "side bars: one on each face of a frame beam " + Bars.Mm(c) + " deep";
+        string skinWhy = "side bars: one on each face of a frame beam " + Bars.Mm(h) + " deep";
         if (string.Equals(r.SideBarMode, "code", StringComparison.OrdinalIgnoreCase))
         {
             // Skin bars by the code's rule, spaced over the height between
             // the top and bottom bars.
             double fy = line.Fy > 0 ? line.Fy : r.Fy;
-            var skin = SkinBars.For(c, dEff, fy, r.BeamCover + t, r.SideBarCode);
+            var skin = SkinBars.For(h, dEff, fy, r.BeamCover + t, r.SideBarCode);
             if (skin.Needed)
             {
-                double span = c - 2 * (r.BeamCover + t + d);
+                double span = h - 2 * (r.BeamCover + t + d);
                 skinEach = Math.Max(1, (int)Math.Ceiling(span / skin.Spacing - 1e-9) - 1);
                 skinWhy = "side bars: " + skin.Why + " — " + skinEach + " a face";
             }
         }
-        else if (line.Frame && c >= r.SideBarsFromDepth - 1e-9)
+        else if (line.Frame && h >= r.SideBarsFromDepth - 1e-9)
         {
             skinEach = 1;
         }
@@ -98,7 +98,7 @@ internal static class BeamDetailer
 
         Stirrups(line, needs, d, dEff, continuousTop, Math.Min(continuousTop, continuousBottom), r, notes);
 
-        // An extra run that does not fit in the width beside the continuous
+        // An extra run that does not fit in the minBars beside the continuous
         // bars and the first-layer extras it overlaps goes in a second layer.
         int capacity = Capacity(b, d, r);
         foreach (var group in line.Bars.Where(x => x.Role == "extra").GroupBy(x => x.Face))
@@ -219,12 +219,12 @@ internal static class BeamDetailer
         }
         // No size for the width: the smallest bar whose count fits both the
         // per-metre limit and the width.
-        int cap2 = Math.Max(2, (int)Math.Floor(width * r.BarsPerMetreWidth + 1e-9));
+        int perMetre = Math.Max(2, (int)Math.Floor(width * r.BarsPerMetreWidth + 1e-9));
         foreach (int size in sizes)
         {
             double diameter = size / 1000.0;
             int n = (int)Math.Ceiling(worst / r.Area(diameter) - 1e-9);
-            if (n <= cap2 && n <= Capacity(width, diameter, r)) return diameter;
+            if (n <= perMetre && n <= Capacity(width, diameter, r)) return diameter;
         }
         return (sizes.LastOrDefault() == 0 ? 25 : sizes.Last()) / 1000.0;
     }
@@ -285,9 +285,9 @@ internal static class BeamDetailer
                 {
                     // Bottom extras run past the support faces by the bottom
                     // bar's anchorage.
-                    double fromHere = LapOf(line, d, r, "bottom").AnchorBottom;
-                    if (left != null) a = Math.Min(a, x.Left - fromHere);
-                    if (right != null) e = Math.Max(e, x.Right + fromHere);
+                    double anchorage = LapOf(line, d, r, "bottom").AnchorBottom;
+                    if (left != null) a = Math.Min(a, x.Left - anchorage);
+                    if (right != null) e = Math.Max(e, x.Right + anchorage);
                 }
             }
             if (approx)
@@ -406,8 +406,8 @@ internal static class BeamDetailer
         bool custom = r.CustomStirrups;
         if (custom) { t = r.CustomStirrupBar / 1000.0; end = r.CustomEndSpacing; mid = r.CustomMidSpacing; }
 
-        // Q() picks a zone's spacing, bar size and legs.
-        (double Spacing, double Diameter, int Legs) Q(double from, double to, double max)
+        // Pick() picks a zone's spacing, bar size and legs.
+        (double Spacing, double Diameter, int Legs) Pick(double from, double to, double max)
         {
             if (custom) return (max, t, legs);
             double avs = Max(needs, from, to, n => n.Shear);
@@ -415,8 +415,8 @@ internal static class BeamDetailer
             double bar = t;
             int extra = 0;
             bool closer = false;
-            double Avs() { double a = r.Area(bar); double v = avs > 1e-12 ? (legs + extra) * a / avs : double.MaxValue; if (extra > 0 && hoop > 1e-12) v = Math.Min(v, 2 * a / hoop); return v; }
-            bool Enough() { return Avs() >= max - 1e-9 || (closer && Bars.Down(Avs(), r.SpacingStep) >= r.MinStirrupSpacing - 1e-9); }
+            double SpacingFor() { double a = r.Area(bar); double v = avs > 1e-12 ? (legs + extra) * a / avs : double.MaxValue; if (extra > 0 && hoop > 1e-12) v = Math.Min(v, 2 * a / hoop); return v; }
+            bool Enough() { return SpacingFor() >= max - 1e-9 || (closer && Bars.Down(SpacingFor(), r.SpacingStep) >= r.MinStirrupSpacing - 1e-9); }
             foreach (StirrupStep step in r.StirrupSteps ?? new List<StirrupStep>())
             {
                 if (Enough()) break;
@@ -436,13 +436,13 @@ internal static class BeamDetailer
                         break;
                 }
             }
-            double spacing = Bars.Down(Math.Min(max, closer ? Avs() : max), r.SpacingStep);
+            double spacing = Bars.Down(Math.Min(max, closer ? SpacingFor() : max), r.SpacingStep);
             if (closer && spacing < r.MinStirrupSpacing - 1e-9)
             {
                 notes.Add(line.Mark + ": shear needs stirrups closer than " + Mm(r.MinStirrupSpacing) + " mm between " + Mm(from) + " and " + Mm(to) + " — use more legs or a bigger stirrup.");
                 spacing = r.MinStirrupSpacing;
             }
-            else if (!closer && Avs() < max - 1e-9)
+            else if (!closer && SpacingFor() < max - 1e-9)
                 notes.Add(line.Mark + ": shear needs more stirrups between " + Mm(from) + " and " + Mm(to) + " than the rules' steps give (Ø" + Bars.Mm(bar) + ", " + (legs + extra) + " legs @" + Mm(spacing) + ") — Rules ▸ stirrups.");
             return (spacing, bar, legs + extra);
         }
@@ -458,14 +458,14 @@ internal static class BeamDetailer
             if (span.Cantilever)
             {
                 // A cantilever takes the end spacing all along it.
-                var q = Q(span.From, span.To, end);
+                var q = Pick(span.From, span.To, end);
                 Zone(line, a, b, q, "uniform", "a cantilever: close stirrups all along it", r);
                 continue;
             }
 
             if (!line.Frame)
             {
-                var q = Q(span.From, span.To, mid);
+                var q = Pick(span.From, span.To, mid);
                 Zone(line, a, b, q, "uniform", "no column holds this beam: one spacing, from shear", r);
                 continue;
             }
@@ -475,24 +475,24 @@ internal static class BeamDetailer
             double asked = r.BeamEndZoneDepths * span.Depth + r.FirstStirrup;
             double start = left?.Kind == "column" ? Math.Min(Grow(needs, span.From, asked, +1, span.Clear / 2, r), span.Clear / 2) : 0;
             double finish = right?.Kind == "column" ? Math.Min(Grow(needs, span.To, asked, -1, span.Clear / 2, r), span.Clear / 2) : 0;
-            string end64 = "2h from the column face (ACI 18.6.4)";
+            string endWhy = "2h from the column face (ACI 18.6.4)";
             double a2 = a;
             if (start > 0)
             {
-                var q = Q(span.From, span.From + start, end);
-                Zone(line, a, span.From + start, q, "end", start > asked + 1e-6 && start < span.Clear / 2 ? end64 + ", on while the shear stays " + Pc(r.StirrupZoneShare) + " of the end's" : end64, r);
+                var q = Pick(span.From, span.From + start, end);
+                Zone(line, a, span.From + start, q, "end", start > asked + 1e-6 && start < span.Clear / 2 ? endWhy + ", on while the shear stays " + Pc(r.StirrupZoneShare) + " of the end's" : endWhy, r);
                 a2 = span.From + start;
             }
             double b2 = finish > 0 ? span.To - finish : b;
             if (b2 - a2 > 0.05)
             {
-                var q = Q(a2, b2, mid);
+                var q = Pick(a2, b2, mid);
                 Zone(line, a2, b2, q, "middle", "between the end zones", r, start > 0 ? 1 : 0, finish > 0 ? 1 : 0);
             }
             if (finish > 0)
             {
-                var q = Q(span.To - finish, span.To, end);
-                Zone(line, span.To - finish, b, q, "end", finish > asked + 1e-6 && finish < span.Clear / 2 ? end64 + ", on while the shear stays " + Pc(r.StirrupZoneShare) + " of the end's" : end64, r);
+                var q = Pick(span.To - finish, span.To, end);
+                Zone(line, span.To - finish, b, q, "end", finish > asked + 1e-6 && finish < span.Clear / 2 ? endWhy + ", on while the shear stays " + Pc(r.StirrupZoneShare) + " of the end's" : endWhy, r);
             }
         }
     }
@@ -510,14 +510,13 @@ internal static class BeamDetailer
     }
 
     /// <summary>Writes a stirrup zone; <paramref name="first"/>/<paramref name="last"/> leave out the first/last station of an abutting zone, which already stations the shared face.</summary>
-    private static void Zone(BeamLine line, double from, double to, (double Spacing, double Diameter, int Legs) c, string kind, string why, DetailingRules r, int first = 0, int last = 0)
+    private static void Zone(BeamLine line, double from, double to, (double Spacing, double Diameter, int Legs) pick, string kind, string why, DetailingRules r, int first = 0, int last = 0)
     {
-        double a = c.Spacing;
+        double a = pick.Spacing;
         double len = to - from;
-        int lead = first;
-        int count = (last == 1 ? (int)Math.Ceiling(len / a - 1e-9) - 1 : (int)Math.Floor(len / a + 1e-9)) - lead + 1;
+        int count = (last == 1 ? (int)Math.Ceiling(len / a - 1e-9) - 1 : (int)Math.Floor(len / a + 1e-9)) - first + 1;
         if (count <= 0) return;
-        line.Stirrups.Add(new StirrupZone { From = from, To = to, First = from + lead * a, Spacing = a, Count = count, Diameter = c.Diameter, Legs = c.Legs, Kind = kind, Why = why });
+        line.Stirrups.Add(new StirrupZone { From = from, To = to, First = from + first * a, Spacing = a, Count = count, Diameter = pick.Diameter, Legs = pick.Legs, Kind = kind, Why = why });
     }
 
     internal static BarRun Run(int count, double d, string face, string role, double from, double to, int startAngle, double startTail, int endAngle, double endTail, DetailingRules r, string why)

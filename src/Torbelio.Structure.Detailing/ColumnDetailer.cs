@@ -29,8 +29,8 @@ internal static class ColumnDetailer
             if (r.UpperSteel) Upper(s, r, notes);
             foreach (var seg in s.Segments) Pieces(seg, r, f.Columns.First(c => c.Member.Key == seg.Key).Section.Concrete, notes);
             var foot = f.Columns.First(c => c.Member.Key == s.Segments[0].Key);
-            var added = f.Beams.Any(b => Math.Abs(Math.Max(b.I.Z, b.J.Z) - s.Bottom) < 0.01 && Touches(b, foot));
-            MainBars(s, r, notes, shallow, Math.Abs(s.Bottom - lowest) < 0.05 || !added);
+            var beamAtFoot = f.Beams.Any(b => Math.Abs(Math.Max(b.I.Z, b.J.Z) - s.Bottom) < 0.01 && Touches(b, foot));
+            MainBars(s, r, notes, shallow, Math.Abs(s.Bottom - lowest) < 0.05 || !beamAtFoot);
             Ties(s, r, notes, m);
         }
         foreach (var g in shallow.GroupBy(x => (x.bar, x.ldh, x.depth)).OrderBy(g => g.Key.bar))
@@ -128,8 +128,8 @@ internal static class ColumnDetailer
         {
             var bar = size / 1000.0;
             var n = Math.Max(4, (int)Math.Ceiling(area / r.Area(bar) - 1e-9));
-            var span = 2 * (seg.B + seg.H);
-            int nb = Math.Max(2, (int)Math.Round(n * seg.B / span) + 1);
+            var perimeter = 2 * (seg.B + seg.H);
+            int nb = Math.Max(2, (int)Math.Round(n * seg.B / perimeter) + 1);
             int nh = Math.Max(2, (int)Math.Ceiling((n - 2 * (nb - 2)) / 2.0));
             while (2 * (nb + nh) - 4 < n) nh++;
             var clear = Math.Max(1.5 * bar, 0.040);
@@ -147,8 +147,8 @@ internal static class ColumnDetailer
     // bars' width inside the ties needs.
     internal static int Legs(double width, double d, DetailingRules r)
     {
-        var wing = width - 2 * (r.ColumnCover + r.StirrupBar / 1000.0) - d;
-        return 2 + Math.Max(0, (int)Math.Ceiling(wing / r.MaxUntiedSpan - 1e-9) - 1);
+        var inside = width - 2 * (r.ColumnCover + r.StirrupBar / 1000.0) - d;
+        return 2 + Math.Max(0, (int)Math.Ceiling(inside / r.MaxUntiedSpan - 1e-9) - 1);
     }
 
     // Places the bars' centres along a side. They are spread evenly inside cover and tie, and
@@ -223,10 +223,10 @@ internal static class ColumnDetailer
         seg.TieSet = new List<TiePiece>();
         var nb = seg.BarsAlongB; var nh = seg.BarsAlongH;
         if (nb < 2 || nh < 2) { seg.TieLegsB = legsB; seg.TieLegsH = legsH; return; }
-        var d2 = r.StirrupBar / 1000.0;
+        var tie = r.StirrupBar / 1000.0;
         var x = Along(seg.B, nb, seg, r); var y = Along(seg.H, nh, seg, r);
-        var halfB = seg.B / 2 - r.ColumnCover - d2 / 2;
-        var halfH = seg.H / 2 - r.ColumnCover - d2 / 2;
+        var halfB = seg.B / 2 - r.ColumnCover - tie / 2;
+        var halfH = seg.H / 2 - r.ColumnCover - tie / 2;
         var onB = new HashSet<int>(); var onH = new HashSet<int>();
         var key = Math.Min(nb, nh) + "x" + Math.Max(nb, nh);
         var midB = Mid(nb); var midH = Mid(nh);
@@ -235,10 +235,10 @@ internal static class ColumnDetailer
         if (nb >= 3 && nh >= 3 && (r.Lozenges ?? new()).Any(z => string.Equals(Norm(z), key, StringComparison.OrdinalIgnoreCase)))
         {
             var pts = new List<Point3>();
-            foreach (var i in midB) pts.Add(new Point3(x[i], -(seg.H / 2 - r.ColumnCover - d2 / 2), 0));
-            foreach (var j in midH) pts.Add(new Point3(seg.B / 2 - r.ColumnCover - d2 / 2, y[j], 0));
-            foreach (var i in midB.AsEnumerable().Reverse()) pts.Add(new Point3(x[i], seg.H / 2 - r.ColumnCover - d2 / 2, 0));
-            foreach (var j in midH.AsEnumerable().Reverse()) pts.Add(new Point3(-(seg.B / 2 - r.ColumnCover - d2 / 2), y[j], 0));
+            foreach (var i in midB) pts.Add(new Point3(x[i], -(seg.H / 2 - r.ColumnCover - tie / 2), 0));
+            foreach (var j in midH) pts.Add(new Point3(seg.B / 2 - r.ColumnCover - tie / 2, y[j], 0));
+            foreach (var i in midB.AsEnumerable().Reverse()) pts.Add(new Point3(x[i], seg.H / 2 - r.ColumnCover - tie / 2, 0));
+            foreach (var j in midH.AsEnumerable().Reverse()) pts.Add(new Point3(-(seg.B / 2 - r.ColumnCover - tie / 2), y[j], 0));
             if (MaxCorner(pts) <= 135 + 1e-6)
             {
                 seg.TieSet.Add(new TiePiece { Kind = "lozenge", Holds = "both", Points = pts });
@@ -246,23 +246,23 @@ internal static class ColumnDetailer
                 foreach (var j in midH) onH.Add(j);
             }
         }
-        var bigB = Held(x, Math.Max(0, legsH - 2 - onB.Count), onB, seg.Diameter, r, fill: r.TieEveryOther);
-        var bigH = Held(y, Math.Max(0, legsB - 2 - onH.Count), onH, seg.Diameter, r, fill: r.TieEveryOther);
+        var heldB = Held(x, Math.Max(0, legsH - 2 - onB.Count), onB, seg.Diameter, r, fill: r.TieEveryOther);
+        var heldH = Held(y, Math.Max(0, legsB - 2 - onH.Count), onH, seg.Diameter, r, fill: r.TieEveryOther);
         // With «hold every other bar» off, only the counted legs are tied. A note gives the number
         // of cross ties that the rule would add.
         if (!r.TieEveryOther && !r.EngageAllBars && notes is not null)
         {
-            var missedB = Held(x, Math.Max(0, legsH - 2 - onB.Count), onB, seg.Diameter, r).Count - bigB.Count;
-            var missedH = Held(y, Math.Max(0, legsB - 2 - onH.Count), onH, seg.Diameter, r).Count - bigH.Count;
+            var missedB = Held(x, Math.Max(0, legsH - 2 - onB.Count), onB, seg.Diameter, r).Count - heldB.Count;
+            var missedH = Held(y, Math.Max(0, legsB - 2 - onH.Count), onH, seg.Diameter, r).Count - heldH.Count;
             if (missedB + missedH > 0)
                 notes.Add("Columns «" + seg.Section + "» (" + seg.BarsText + ", " + seg.BarsAlongB + "×" + seg.BarsAlongH
                     + " bars, " + legsB + "/" + legsH + " tie legs): some bars between the corners are not held as مبحث ۹ 9-21-6-2-4 asks (the corners and every other bar, none more than 150 mm clear from a held one). Rules ▸ ties «hold every other bar» adds " + (missedB + missedH) + " cross ties a set.");
         }
         // Along b (a side bar per point): tied where the length along b is held
-        var m1 = Add(seg, bigB.Where(i => !onB.Contains(i)).ToList(), x, r.StyleFor(nb), "b", halfH, seg.Diameter / 2 + d2 / 2);
-        var m2 = Add(seg, bigH.Where(i => !onH.Contains(i)).ToList(), y, r.StyleFor(nh), "h", halfB, seg.Diameter / 2 + d2 / 2);
+        var extraH = Add(seg, heldB.Where(i => !onB.Contains(i)).ToList(), x, r.StyleFor(nb), "b", halfH, seg.Diameter / 2 + tie / 2);
+        var extraB = Add(seg, heldH.Where(i => !onH.Contains(i)).ToList(), y, r.StyleFor(nh), "h", halfB, seg.Diameter / 2 + tie / 2);
         List<int> Mid(int n) => n % 2 == 1 ? new() { n / 2 } : new() { n / 2 - 1, n / 2 };
-        seg.TieLegsH = 2 + m1; seg.TieLegsB = 2 + m2;
+        seg.TieLegsH = 2 + extraH; seg.TieLegsB = 2 + extraB;
     }
     private static string Norm(string layout)
     {
@@ -318,17 +318,17 @@ internal static class ColumnDetailer
         {
             var seg = s.Segments[i];
             var above = i + 1 < s.Segments.Count ? s.Segments[i + 1] : null;
-            var added = above is null || above.Bottom > seg.Top + 0.01;
+            var hooked = above is null || above.Bottom > seg.Top + 0.01;
             var starter = i == 0 && onFoundation && r.StarterBars;
             var merged = starter && r.MergeStarter;
             var barD = seg.HasCorners ? Math.Max(seg.Diameter, seg.CornerDiameter) : seg.Diameter;
-            if (starter && !merged && (added && seg.Top - r.ColumnCover - seg.Bottom < r.Lap(barD, seg.Fc, seg.Fy, straight: true).ColumnLap - 1e-6))
+            if (starter && !merged && (hooked && seg.Top - r.ColumnCover - seg.Bottom < r.Lap(barD, seg.Fc, seg.Fy, straight: true).ColumnLap - 1e-6))
             {
                 merged = true;
                 notes.Add("Column at " + s.Place + " (" + Labels.Elev(seg.Bottom) + " … " + Labels.Elev(seg.Top) + "): shorter than the lap of its starter bars, so its own bars go down into the foundation, hooked — no starter bars.");
             }
-            s.Bars.Add(Main(seg, above, added, seg.HasCorners ? seg.TotalBars - 4 : seg.TotalBars, seg.Diameter, "main", r, merged));
-            if (seg.HasCorners) s.Bars.Add(Main(seg, above, added, 4, seg.CornerDiameter, "corner", r, merged));
+            s.Bars.Add(Main(seg, above, hooked, seg.HasCorners ? seg.TotalBars - 4 : seg.TotalBars, seg.Diameter, "main", r, merged));
+            if (seg.HasCorners) s.Bars.Add(Main(seg, above, hooked, 4, seg.CornerDiameter, "corner", r, merged));
             if (starter && !merged)
             {
                 s.Bars.Add(Starter(seg, seg.HasCorners ? seg.TotalBars - 4 : seg.TotalBars, seg.Diameter, "main", r));
@@ -336,10 +336,9 @@ internal static class ColumnDetailer
             }
             if (starter)
             {
-                var barMm = seg.HasCorners ? Math.Max(seg.Diameter, seg.CornerDiameter) : seg.Diameter;
-                var ldh = r.Lap(barMm, seg.Fc, seg.Fy, straight: true).Ldh;
+                var ldh = r.Lap(barD, seg.Fc, seg.Fy, straight: true).Ldh;
                 if (r.FoundationHeight - r.FoundationCover < ldh - 1e-6)
-                    shallow.Add((Bars.Mm(barMm), ldh, r.FoundationHeight - r.FoundationCover, s.Place));
+                    shallow.Add((Bars.Mm(barD), ldh, r.FoundationHeight - r.FoundationCover, s.Place));
             }
         }
     }
@@ -349,9 +348,9 @@ internal static class ColumnDetailer
         var lap = r.Lap(d, seg.Fc, seg.Fy, straight: true);
         var top = !hooked ? above!.Bottom + lap.ColumnLap : seg.Top - r.ColumnCover;
         var bottom = merged ? seg.Bottom - r.FoundationHeight + r.FoundationCover : seg.Bottom;
-        var tail = count + "Ø" + Bars.Mm(d) + (face == "corner" ? " (the corners)" : "");
+        var label = count + "Ø" + Bars.Mm(d) + (face == "corner" ? " (the corners)" : "");
         var where = merged ? " from the foundation's bottom bars at " + Labels.Elev(bottom) + " (hooked; no starter bars)" : " from " + Labels.Elev(seg.Bottom);
-        var note = hooked ? tail + where + ", hooked into the top at " + Labels.Elev(seg.Top) : tail + where + " to " + Labels.Mm(lap.ColumnLap) + " above " + Labels.Elev(above!.Bottom) + " (the column lap of Ø" + Bars.Mm(d) + ")";
+        var note = hooked ? label + where + ", hooked into the top at " + Labels.Elev(seg.Top) : label + where + " to " + Labels.Mm(lap.ColumnLap) + " above " + Labels.Elev(above!.Bottom) + " (the column lap of Ø" + Bars.Mm(d) + ")";
         var run = BeamDetailer.Run(count, d, face, "column", bottom, top, merged ? 90 : 0, merged ? lap.Hook : 0, hooked ? 90 : 0, hooked ? lap.Hook : 0, r, note);
         run.Member = seg.Key;
         return run;
@@ -373,17 +372,17 @@ internal static class ColumnDetailer
         foreach (var seg in s.Segments)
         {
             var clear = seg.Top - seg.Joint - seg.Bottom;
-            var zone = Math.Min(seg.B, seg.H);
+            var least = Math.Min(seg.B, seg.H);
             var end = Math.Min(clear / 2, Bars.Up(Math.Max(Math.Max(seg.B, seg.H), Math.Max(clear / 6, r.ColumnZoneMin)), r.Round));
             var bar = seg.SmallestBar;
-            var near = r.Special ? Bars.Down(Math.Min(r.ColumnZoneSpacing, Math.Min(zone / 4, 6 * bar)), r.SpacingStep)
-                                 : Bars.Down(Math.Min(r.ColumnZoneSpacing, Math.Min(Math.Min(8 * bar, 24 * dia), zone / 2)), r.SpacingStep);
+            var near = r.Special ? Bars.Down(Math.Min(r.ColumnZoneSpacing, Math.Min(least / 4, 6 * bar)), r.SpacingStep)
+                                 : Bars.Down(Math.Min(r.ColumnZoneSpacing, Math.Min(Math.Min(8 * bar, 24 * dia), least / 2)), r.SpacingStep);
             // The ACI 318-19 18.7.5.3(c) quarter — about the tie's own lateral depth (side minus
             // cover, stirrup, confined bar), not the whole side: a smaller measure gives closer ties.
-            if (r.TieQuarterDepth) near = Math.Min(near, Bars.Down((zone - r.ColumnCover - dia - bar / 2) / 4, r.SpacingStep));
-            // The rules' 2800 cap on the end-zone spacing, for frames that are not special.
+            if (r.TieQuarterDepth) near = Math.Min(near, Bars.Down((least - r.ColumnCover - dia - bar / 2) / 4, r.SpacingStep));
+            // The rules' 2800 cap on the end-least spacing, for frames that are not special.
             if (r.Tie2800 && !r.Special) near = Math.Min(near, Bars.Down(r.Tie2800Spacing, r.SpacingStep));
-            var mid = Bars.Down(Math.Min(Math.Min(r.ColumnMidSpacing, 16 * bar), Math.Min(48 * dia, zone)), r.SpacingStep);
+            var mid = Bars.Down(Math.Min(Math.Min(r.ColumnMidSpacing, 16 * bar), Math.Min(48 * dia, least)), r.SpacingStep);
             var diaEnd = dia; var diaMid = dia;
             // ETABS's shear steel per length is the larger of its two directions. The spacing and
             // tie size are fitted so that the fewer legs still give it.
@@ -399,12 +398,12 @@ internal static class ColumnDetailer
                 }
             }
             var legs = Math.Max(seg.TieLegsB, seg.TieLegsH);
-            var ctx = seg.Bottom + r.FirstTie; var cbx = seg.Top - seg.Joint;
-            Add(s, ctx, seg.Bottom + end, near, legs, "end", "lo = " + Labels.Mm(end) + " above the floor", 0, 0, diaEnd);
-            var middleBelow = cbx - end - (seg.Bottom + end) > 0.05;
-            if (middleBelow) Add(s, seg.Bottom + end, cbx - end, mid, legs, "middle", "between the end zones", 1, 1, diaMid);
-            Add(s, cbx - end, seg.Joint > 0 ? cbx : seg.Top - r.ColumnCover, near, legs, "end", "lo = " + Labels.Mm(end) + " below the beams", middleBelow ? 0 : 1, 0, diaEnd);
-            if (seg.Joint > 0.05) Add(s, cbx, seg.Top - r.ColumnCover, near, legs, "joint", "through the beam-column joint", 1, 0, diaEnd);
+            var firstTie = seg.Bottom + r.FirstTie; var soffit = seg.Top - seg.Joint;
+            Add(s, firstTie, seg.Bottom + end, near, legs, "end", "lo = " + Labels.Mm(end) + " above the floor", 0, 0, diaEnd);
+            var middleBelow = soffit - end - (seg.Bottom + end) > 0.05;
+            if (middleBelow) Add(s, seg.Bottom + end, soffit - end, mid, legs, "middle", "between the end zones", 1, 1, diaMid);
+            Add(s, soffit - end, seg.Joint > 0 ? soffit : seg.Top - r.ColumnCover, near, legs, "end", "lo = " + Labels.Mm(end) + " below the beams", middleBelow ? 0 : 1, 0, diaEnd);
+            if (seg.Joint > 0.05) Add(s, soffit, seg.Top - r.ColumnCover, near, legs, "joint", "through the beam-column joint", 1, 0, diaEnd);
         }
     }
 
@@ -416,22 +415,22 @@ internal static class ColumnDetailer
     // When neither works, the closest spacing is used and a note is added.
     private static (double spacing, double bar) Fit(double max, double avs, int legs, DetailingRules r, List<string> notes, ColumnSegment seg, string place, string where)
     {
-        double Av(double bar) => Bars.Down(legs * r.Area(bar) / avs, r.SpacingStep);
+        double SpacingFor(double bar) => Bars.Down(legs * r.Area(bar) / avs, r.SpacingStep);
         var t = r.StirrupBar / 1000.0;
-        if (Av(t) >= max - 1e-9) return (max, t);
+        if (SpacingFor(t) >= max - 1e-9) return (max, t);
         var bars = new List<double> { t }.Concat((r.TieSizes ?? new()).Where(x => x > Bars.Mm(t)).OrderBy(x => x).Select(x => x / 1000.0)).ToList();
         if (string.Equals(r.TiePriority, "size", StringComparison.OrdinalIgnoreCase))
         {
-            foreach (var bar in bars) if (Av(bar) >= max - 1e-9) return (max, bar);
+            foreach (var bar in bars) if (SpacingFor(bar) >= max - 1e-9) return (max, bar);
             var last = bars[^1];
-            if (Av(last) >= r.MinTieSpacing - 1e-9) return (Av(last), last);
+            if (SpacingFor(last) >= r.MinTieSpacing - 1e-9) return (SpacingFor(last), last);
             Short(notes, seg, place, where, r, last);
             return (r.MinTieSpacing, last);
         }
         foreach (var bar in bars)
         {
-            var av = Av(bar);
-            if (av >= r.MinTieSpacing - 1e-9) return (Math.Min(max, av), bar);
+            var spacing = SpacingFor(bar);
+            if (spacing >= r.MinTieSpacing - 1e-9) return (Math.Min(max, spacing), bar);
         }
         Short(notes, seg, place, where, r, bars[^1]);
         return (r.MinTieSpacing, bars[^1]);
@@ -472,10 +471,10 @@ internal static class ColumnDetailer
     }
     private static string Signature(ColumnStack s)
     {
-        var parts = s.Segments.Select(x => qv(x.Bottom) + ":" + qv(x.Top) + ":" + qv(x.B) + "x" + qv(x.H) + ":" + x.BarsAlongB + "/" + x.BarsAlongH + "Ø" + qv(x.Diameter) + (x.HasCorners ? "+c" + qv(x.CornerDiameter) : "") + ":" + x.TieLegsB + "/" + x.TieLegsH + (x.TieSet.Any(p => p.Kind != "crosstie") ? ":" + string.Join(",", x.TieSet.Select(p => p.Kind[0])) : ""))
-            .Concat(s.Ties.Where(z => z.Kind != "joint").Select(z => "@" + qv(z.Spacing) + (Math.Abs(z.Diameter - 0.010) > 1e-6 ? "Ø" + qv(z.Diameter) : "")))
-            .Concat(s.Bars.Where(b => b.Role == "starter").Select(b => "s" + qv(b.From)));
+        var parts = s.Segments.Select(x => Mm(x.Bottom) + ":" + Mm(x.Top) + ":" + Mm(x.B) + "x" + Mm(x.H) + ":" + x.BarsAlongB + "/" + x.BarsAlongH + "Ø" + Mm(x.Diameter) + (x.HasCorners ? "+c" + Mm(x.CornerDiameter) : "") + ":" + x.TieLegsB + "/" + x.TieLegsH + (x.TieSet.Any(p => p.Kind != "crosstie") ? ":" + string.Join(",", x.TieSet.Select(p => p.Kind[0])) : ""))
+            .Concat(s.Ties.Where(z => z.Kind != "joint").Select(z => "@" + Mm(z.Spacing) + (Math.Abs(z.Diameter - 0.010) > 1e-6 ? "Ø" + Mm(z.Diameter) : "")))
+            .Concat(s.Bars.Where(b => b.Role == "starter").Select(b => "s" + Mm(b.From)));
         return string.Join("|", parts);
     }
-    internal static string qv(double v) => System.Math.Round(v * 1000).ToString(System.Globalization.CultureInfo.InvariantCulture);
+    internal static string Mm(double v) => System.Math.Round(v * 1000).ToString(System.Globalization.CultureInfo.InvariantCulture);
 }

@@ -100,9 +100,9 @@ public sealed class BeamLine
     }
 
     /// <summary>b x d in millimetres, e.g. «500x300».</summary>
-    public string Section => Bars0(Width) + "x" + Bars0(Depth);
+    public string Section => Millimetres(Width) + "x" + Millimetres(Depth);
 
-    private static string Bars0(double m) => Math.Round(m * 1000).ToString("0", CultureInfo.InvariantCulture);
+    private static string Millimetres(double m) => Math.Round(m * 1000).ToString("0", CultureInfo.InvariantCulture);
 }
 
 public sealed class BeamSupport
@@ -323,7 +323,7 @@ public sealed class SlabExtra
     public double X1 { get; set; }
     public double Y1 { get; set; }
     public double Need { get; set; }
-    public double Mesh0 { get; set; }
+    public double MeshGives { get; set; }
     public int Count { get; set; }
     public double Length { get; set; }
     public string Pos { get; set; } = "";

@@ -72,7 +72,7 @@ public static class DetailText
                     r.Add("   (" + x.Pos + ") " + x.Text + "  " + x.Count + " × L=" + Bars.Mm(x.Length) + "  x "
                         + Labels.M(x.X0) + "…" + Labels.M(x.X1) + ", y " + Labels.M(x.Y0) + "…" + Labels.M(x.Y1)
                         + " — needs " + (x.Need * 10000).ToString("0.0", CultureInfo.InvariantCulture)
-                        + " cm²/m, the mesh gives " + (x.Mesh0 * 10000).ToString("0.0", CultureInfo.InvariantCulture));
+                        + " cm²/m, the mesh gives " + (x.MeshGives * 10000).ToString("0.0", CultureInfo.InvariantCulture));
         }
         if (d.Notes.Count > 0)
         {

@@ -199,8 +199,7 @@ public sealed class DetailingRules
     public double Modular(double length)
     {
         if (!Is(LengthMode, "list")) return Bars.Up(length, ExtraBarStep);
-        var next = (ModularLengths ?? new()).Where(x => x >= length - 1e-6).DefaultIfEmpty(length).Min();
-        return next;
+        return (ModularLengths ?? new()).Where(x => x >= length - 1e-6).DefaultIfEmpty(length).Min();
     }
 
     /// <summary>ETABS's torsion steel goes into the line's long bars: frame beams, and beams on beams only when the rules say.</summary>

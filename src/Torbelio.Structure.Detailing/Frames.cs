@@ -204,9 +204,9 @@ internal sealed class Frames
 
         var points = chain.SelectMany(p => new[] { p.I, p.J }).ToList();
         var (ux, uy) = Unit(chain[0].I, chain[0].J);
-        var sorted = points.Select(e => (P: e, S: e.X * ux + e.Y * uy)).ToList();
-        var start = sorted.OrderBy(x => x.S).First().P;
-        var end = sorted.OrderBy(x => x.S).Last().P;
+        var projected = points.Select(e => (P: e, S: e.X * ux + e.Y * uy)).ToList();
+        var start = projected.OrderBy(x => x.S).First().P;
+        var end = projected.OrderBy(x => x.S).Last().P;
 
         // axis-aligned lines read bottom-left to top-right in plan
         var (nx, ny) = Unit(start, end);
@@ -484,7 +484,7 @@ internal sealed class Frames
     /// <summary>Where a point falls, in the sheet’s own grid language.</summary>
     public string Place(double x, double y)
     {
-        var on = new List<(string Label, bool Holland)>();
+        var on = new List<(string Label, bool AlongY)>();
         foreach (var g in _grids)
         {
             if (Plan(g.A, g.B) < 1e-9) { continue; }
@@ -493,7 +493,7 @@ internal sealed class Frames
         }
         // grids running mostly along X first, then those running mostly along Y
         string name = string.Join("/",
-            on.Where(o => !o.Holland).Select(o => o.Label).Concat(on.Where(o => o.Holland).Select(o => o.Label)));
+            on.Where(o => !o.AlongY).Select(o => o.Label).Concat(on.Where(o => o.AlongY).Select(o => o.Label)));
         return name.Length > 0 ? name : $"({x.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)}, {y.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)})";
     }
 

@@ -25,7 +25,7 @@ public static class Schedule
 
         SchedulePosition Bar(string group, BarRun run)
         {
-            int hooks = new[] { run.StartHook, run.EndHook }.Count(fc => fc.Angle > 0);
+            int hooks = new[] { run.StartHook, run.EndHook }.Count(hook => hook.Angle > 0);
             string shape = hooks == 2 ? "U" : hooks == 1 ? "L" : "straight";
             var dims = new List<double>();
             if (run.StartHook.Angle > 0) dims.Add(run.StartHook.Length);
@@ -45,18 +45,18 @@ public static class Schedule
             p.Count += run.Count;
             return p;
         }
-        SchedulePosition Tie(string group, string shape, double fy, List<double> dims, int count)
+        SchedulePosition Tie(string group, string shape, double dia, List<double> dims, int count)
         {
-            double hook = rules.StirrupHookDiameters * fy;
+            double hook = rules.StirrupHookDiameters * dia;
             double length = shape == "hoop"
                 ? 2 * (dims[0] + dims[1]) + 2 * hook
                 : dims.Sum() + 2 * hook;
             length = Math.Round(length, 3);
-            string key = group + "|" + shape + "|" + Bars.Mm(fy) + "|" + string.Join(",", dims.Select(x => Bars.Mm(x)));
+            string key = group + "|" + shape + "|" + Bars.Mm(dia) + "|" + string.Join(",", dims.Select(x => Bars.Mm(x)));
             if (!ties.TryGetValue(key, out var p))
             {
                 p = new SchedulePosition { Group = group, Pos = "S" + (ties.Values.Count(x => x.Group == group) + 1),
-                    Diameter = fy, Shape = shape, Dims = dims, Length = length, UnitWeight = rules.Weight(fy) };
+                    Diameter = dia, Shape = shape, Dims = dims, Length = length, UnitWeight = rules.Weight(dia) };
                 ties[key] = p;
                 list.Add(p);
             }
@@ -69,14 +69,14 @@ public static class Schedule
             foreach (var run in l.Bars) run.Pos = Bar("beams", run).Pos;
             foreach (var z in l.Stirrups)
             {
-                double fy = z.Diameter;
-                double haunch = 2 * rules.BeamCover + fy;
+                double dia = z.Diameter;
+                double inset = 2 * rules.BeamCover + dia;
                 // hoop inside clips at the local width, tie at the local depth
                 var s = l.Spans.FirstOrDefault(x => z.From >= x.From - 0.2 && z.From <= x.To) ?? l.Spans.FirstOrDefault();
-                double width = (s?.Width ?? l.Width) - haunch, depth = (s?.Depth ?? l.Depth) - haunch;
-                z.Pos = Tie("beams", "hoop", fy, new List<double> { Round(width), Round(depth) }, z.Count).Pos;
+                double width = (s?.Width ?? l.Width) - inset, depth = (s?.Depth ?? l.Depth) - inset;
+                z.Pos = Tie("beams", "hoop", dia, new List<double> { Round(width), Round(depth) }, z.Count).Pos;
                 if (z.Legs > 2)
-                    z.TiePos = Tie("beams", "tie", fy, new List<double> { Round(depth) }, z.Count * (z.Legs - 2)).Pos;
+                    z.TiePos = Tie("beams", "tie", dia, new List<double> { Round(depth) }, z.Count * (z.Legs - 2)).Pos;
             }
         }
         foreach (var s in d.Columns.OrderBy(s => s.Mark, StringComparer.Ordinal))
@@ -84,22 +84,22 @@ public static class Schedule
             foreach (var run in s.Bars) run.Pos = Bar("columns", run).Pos;
             foreach (var z in s.Ties)
             {
-                double fy = z.Diameter;
+                double dia = z.Diameter;
                 // a tie covers the cross section of the segment it sits in
                 var seg = s.Segments.LastOrDefault(x => x.Bottom <= z.From + 1e-6);
                 seg ??= s.Segments[0];
-                double haunch = 2 * rules.ColumnCover + fy;
-                double b = Round(seg.B - haunch), h = Round(seg.H - haunch);
-                z.Pos = Tie("columns", "hoop", fy, new List<double> { b, h }, z.Count).Pos;
+                double inset = 2 * rules.ColumnCover + dia;
+                double b = Round(seg.B - inset), h = Round(seg.H - inset);
+                z.Pos = Tie("columns", "hoop", dia, new List<double> { b, h }, z.Count).Pos;
                 // a crosstie set (no closed picture) counts each leg that
                 // only embraces b, and each that only embraces h
                 var marks = new List<string>();
                 if (seg.TieSet.All(t => t.Kind == "crosstie"))
                 {
                     if (seg.TieLegsB > 2)
-                        marks.Add(Tie("columns", "tie", fy, new List<double> { b }, z.Count * (seg.TieLegsB - 2)).Pos);
+                        marks.Add(Tie("columns", "tie", dia, new List<double> { b }, z.Count * (seg.TieLegsB - 2)).Pos);
                     if (seg.TieLegsH > 2)
-                        marks.Add(Tie("columns", "tie", fy, new List<double> { h }, z.Count * (seg.TieLegsH - 2)).Pos);
+                        marks.Add(Tie("columns", "tie", dia, new List<double> { h }, z.Count * (seg.TieLegsH - 2)).Pos);
                 }
                 else foreach (var t in seg.TieSet)
                     {
@@ -108,16 +108,16 @@ public static class Schedule
                         // a lozenge each of its sides
                         var pieceTie = t.Kind switch
                         {
-                            "closed" when t.Holds == "b" => Tie("columns", "hoop", fy,
+                            "closed" when t.Holds == "b" => Tie("columns", "hoop", dia,
                                 new List<double> { Round(Side(t.Points, 0, 1)), h }, z.Count),
-                            "closed" => Tie("columns", "hoop", fy,
+                            "closed" => Tie("columns", "hoop", dia,
                                 new List<double> { b, Round(Side(t.Points, 0, 1)) }, z.Count),
-                            "open" => Tie("columns", "open", fy,
+                            "open" => Tie("columns", "open", dia,
                                 new List<double> { Round(Side(t.Points, 0, 1)), Round(Side(t.Points, 1, 2)), Round(Side(t.Points, 2, 3)) }, z.Count),
-                            "lozenge" => Tie("columns", "lozenge", fy,
+                            "lozenge" => Tie("columns", "lozenge", dia,
                                 Enumerable.Range(0, t.Points.Count).Select(i => Round(Side(t.Points, i, (i + 1) % t.Points.Count))).ToList(), z.Count),
                             // any other piece is a single leg across the section
-                            _ => Tie("columns", "tie", fy,
+                            _ => Tie("columns", "tie", dia,
                                 new List<double> { t.Holds == "b" ? h : b },
                                 z.Count)
                         };

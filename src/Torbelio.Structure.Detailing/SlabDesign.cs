@@ -29,7 +29,7 @@ internal static class SlabDesign
     /// <summary>Face and direction of each of the four steel needs.</summary>
     private static readonly string[] Faces = { "top", "top", "bottom", "bottom" };
     private static readonly string[] Dirs = { "X", "Y", "X", "Y" };
-    internal static string re(double m2) => (m2 * 10000).ToString("0.0", CultureInfo.InvariantCulture);
+    internal static string InCm2(double m2) => (m2 * 10000).ToString("0.0", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Check the mesh against the slab model, raise it when 95 % of the slab needs more, and add
@@ -76,7 +76,7 @@ internal static class SlabDesign
         var check = mesh.Check;
         check.Typical = Percentile(demands.Select(x => (Math.Max(x.Need[2], x.Need[3]), x.Size * x.Size)).ToList(), 0.95);
 
-        string rules = mesh.Text;
+        string rulesMesh = mesh.Text;
         if (mesh.Capacity < check.Typical - 1e-9)
         {
             // Smallest diameter up to 16 mm that meets the need at the mesh's spacing.
@@ -90,7 +90,7 @@ internal static class SlabDesign
                 mesh.Diameter = 16 / 1000.0;
                 mesh.Spacing = Math.Max(0.10, Bars.Down(r.Area(0.016) / check.Typical, r.SpacingStep));
             }
-            check.RulesMesh = rules;
+            check.RulesMesh = rulesMesh;
             mesh.Length = Math.Round(mesh.Area * mesh.Layers / mesh.Spacing * (1 + r.SlabLapShare), 1);
             Needs(demands, mesh.Diameter, h, r.SlabCover, fc, fy, turn);
         }
@@ -102,7 +102,7 @@ internal static class SlabDesign
 
         // Extra bars over each zone where the mesh falls short of the need, one face and
         // direction at a time.
-        var zone = panels.Min(p => p.pts.Min(q => q.X));
+        var x0 = panels.Min(p => p.pts.Min(q => q.X));
         double y0 = panels.Min(p => p.pts.Min(q => q.Y));
         double x1 = panels.Max(p => p.pts.Max(q => q.X));
         double y1 = panels.Max(p => p.pts.Max(q => q.Y));
@@ -110,8 +110,8 @@ internal static class SlabDesign
         for (int k = 0; k < 4; k++)
         {
             double give = Faces[k] == "top" && !mesh.TopLayer ? 0 : mesh.Capacity;
-            var lines = Clusters(demands.Where(x => x.Need[k] > give + 1e-7 && !double.IsInfinity(x.Need[k])).ToList());
-            foreach (var cluster in lines)
+            var clusters = Clusters(demands.Where(x => x.Need[k] > give + 1e-7 && !double.IsInfinity(x.Need[k])).ToList());
+            foreach (var cluster in clusters)
             {
                 double need = cluster.Max(x => x.Need[k]);
                 double spacing = mesh.Spacing;
@@ -130,7 +130,7 @@ internal static class SlabDesign
                 if (Dirs[k] == "X") { cx0 -= tail; cx1 += tail; } else { cy0 -= tail; cy1 += tail; }
                 // Keep the bars within the cover of the panels under the zone.
                 var under = panels.Where(p => SlabDesign.Overlaps(p.pts, cx0, cy0, cx1, cy1)).ToList();
-                var sheet = under.Count == 0 ? (zone, y0, x1, y1) : (under.Min(p => p.pts.Min(q => q.X)), under.Min(p => p.pts.Min(q => q.Y)),
+                var sheet = under.Count == 0 ? (x0, y0, x1, y1) : (under.Min(p => p.pts.Min(q => q.X)), under.Min(p => p.pts.Min(q => q.Y)),
                                                                      under.Max(p => p.pts.Max(q => q.X)), under.Max(p => p.pts.Max(q => q.Y)));
                 cx0 = Math.Max(cx0, sheet.Item1 + r.SlabCover);
                 cx1 = Math.Min(cx1, sheet.Item3 - r.SlabCover);
@@ -148,7 +148,7 @@ internal static class SlabDesign
                     Mesh = mesh.Mark, Top = mesh.Top,
                     Face = Faces[k], Direction = Dirs[k],
                     Diameter = d, Spacing = spacing, X0 = cx0, Y0 = cy0, X1 = cx1, Y1 = cy1,
-                    Need = need, Mesh0 = give,
+                    Need = need, MeshGives = give,
                     Count = Math.Max(1, (int)Math.Floor(across / spacing + 1e-9) + 1),
                     Length = Bars.Up(along, r.Round),
                 };
@@ -158,9 +158,9 @@ internal static class SlabDesign
         }
 
         var made = extras.Where(x => x.Mesh == mesh.Mark).ToList();
-        notes.Add(mesh.Mark + " at " + Labels.Elev(mesh.Top) + " checked with " + check.Source + " (" + check.Elements + " elements): it needs at most top " + re(check.TopX) + "/" + re(check.TopY)
-                  + ", bottom " + re(check.BottomX) + "/" + re(check.BottomY) + " cm²/m (X/Y), 95 % of it at most " + re(check.Typical) + "; " + mesh.Text
-                  + " gives " + re(mesh.Capacity) + " cm²/m" + (check.RulesMesh != null ? " — the rules' " + check.RulesMesh + " was not enough" : " — enough")
+        notes.Add(mesh.Mark + " at " + Labels.Elev(mesh.Top) + " checked with " + check.Source + " (" + check.Elements + " elements): it needs at most top " + InCm2(check.TopX) + "/" + InCm2(check.TopY)
+                  + ", bottom " + InCm2(check.BottomX) + "/" + InCm2(check.BottomY) + " cm²/m (X/Y), 95 % of it at most " + InCm2(check.Typical) + "; " + mesh.Text
+                  + " gives " + InCm2(mesh.Capacity) + " cm²/m" + (check.RulesMesh != null ? " — the rules' " + check.RulesMesh + " was not enough" : " — enough")
                   + (made.Count > 0 ? "; " + made.Count + " zone(s) get extra bars (" + string.Join(", ", made.Select(x => x.Mark + " " + x.Text)) + ")" : "") + ".");
         if (check.TooThin > 0)
             notes.Add(mesh.Mark + ": " + check.TooThin + " element(s) of the slab model have more moment than a " + Bars.Mm(h) + " mm slab can carry with any steel — check the slab's thickness there.");
@@ -258,12 +258,12 @@ internal static class SlabDesign
     internal static (double, double, double, double) Shrink(List<List<Point3>> panels, double x0, double y0, double x1, double y1, double cover)
     {
         bool On(double x, double y) => panels.Any(p => SlabDetailer.Inside(new Point3(x, y, p[0].Z), p));
-        double Share(bool alongX, double at, double a, double g)
+        double Share(bool alongX, double at, double a, double b)
         {
             int on = 0, n = 12;
             for (int i = 0; i <= n; i++)
             {
-                double t = a + (g - a) * i / n;
+                double t = a + (b - a) * i / n;
                 if (alongX ? On(t, at) : On(at, t))
                     on++;
             }
@@ -272,19 +272,19 @@ internal static class SlabDesign
         const double Step = 0.05, Min = 0.5, Least = 0.1;
         if (panels.Count == 0)
             return (x0, y0, x1, y1);
-        bool c = false, d = false, e = false, f = false;
-        bool fit;
+        bool movedY0 = false, movedY1 = false, movedX0 = false, movedX1 = false;
+        bool moved;
         do
         {
-            fit = false;
+            moved = false;
             // Each side steps in while less than half of it is over the slab.
-            if (y1 - y0 > Least && Share(true, y0, x0, x1) < Min) { y0 += Step; fit = c = true; }
-            if (y1 - y0 > Least && Share(true, y1, x0, x1) < Min) { y1 -= Step; fit = d = true; }
-            if (x1 - x0 > Least && Share(false, x0, y0, y1) < Min) { x0 += Step; fit = e = true; }
-            if (x1 - x0 > Least && Share(false, x1, y0, y1) < Min) { x1 -= Step; fit = f = true; }
-        } while (fit);
-        return (e ? x0 + cover : x0, c ? y0 + cover : y0, f ? x1 - cover : x1,
-                d ? y1 - cover : y1);
+            if (y1 - y0 > Least && Share(true, y0, x0, x1) < Min) { y0 += Step; moved = movedY0 = true; }
+            if (y1 - y0 > Least && Share(true, y1, x0, x1) < Min) { y1 -= Step; moved = movedY1 = true; }
+            if (x1 - x0 > Least && Share(false, x0, y0, y1) < Min) { x0 += Step; moved = movedX0 = true; }
+            if (x1 - x0 > Least && Share(false, x1, y0, y1) < Min) { x1 -= Step; moved = movedX1 = true; }
+        } while (moved);
+        return (movedX0 ? x0 + cover : x0, movedY0 ? y0 + cover : y0, movedX1 ? x1 - cover : x1,
+                movedY1 ? y1 - cover : y1);
     }
 
     /// <summary>Group demand elements that touch or nearly touch into one zone each.</summary>
