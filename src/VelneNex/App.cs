@@ -7,7 +7,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using Buttons = Autodesk.Revit.UI.PushButtonData;
 using Color = System.Windows.Media.Color;
 using Point = System.Windows.Point;
 
@@ -89,7 +88,7 @@ public sealed class App : IExternalApplication
         try { app.CreateRibbonTab("Torbelio"); }
         catch (Autodesk.Revit.Exceptions.ArgumentException) { /* the tab is already there */ }
         var panel = app.CreateRibbonPanel("Torbelio", "Assistant");
-        var button = new Buttons(
+        var button = new PushButtonData(
             "TorbelioAssistant",
             "Assistant\nدستیار",
             Assembly.GetExecutingAssembly().Location,
@@ -104,7 +103,7 @@ public sealed class App : IExternalApplication
         panel.AddItem(button);
 
         var structure = app.CreateRibbonPanel("Torbelio", "Structure");
-        var importing = new Buttons(
+        var importing = new PushButtonData(
             "TorbelioEtabsImport",
             "ETABS\n→ Revit",
             Assembly.GetExecutingAssembly().Location,
@@ -146,7 +145,7 @@ public sealed class App : IExternalApplication
             TemplateIcon));
     }
 
-    private static Buttons Button(
+    private static PushButtonData Button(
         string id, string text, Type command, string tip, string more,
         Func<int, BitmapSource> icon) =>
         new(id, text, Assembly.GetExecutingAssembly().Location, command.FullName)
@@ -226,11 +225,9 @@ public sealed class App : IExternalApplication
         using (var g = visual.RenderOpen())
         {
             double s = size / 32.0;
-            var beam = new SolidColorBrush(Color.FromRgb(107, 114, 128));
-            var slab = new SolidColorBrush(Color.FromRgb(31, 95, 191));
-            g.DrawRectangle(beam, null, new Rect(5 * s, 11 * s, 5 * s, 19 * s));
-            g.DrawRectangle(beam, null, new Rect(22 * s, 11 * s, 5 * s, 19 * s));
-            g.DrawRectangle(slab, null, new Rect(2 * s, 5 * s, 28 * s, 7 * s));
+            g.DrawRectangle(Grey, null, new Rect(5 * s, 11 * s, 5 * s, 19 * s));
+            g.DrawRectangle(Grey, null, new Rect(22 * s, 11 * s, 5 * s, 19 * s));
+            g.DrawRectangle(Blue, null, new Rect(2 * s, 5 * s, 28 * s, 7 * s));
         }
         var target = new RenderTargetBitmap(size, size, 96, 96, PixelFormats.Pbgra32);
         target.Render(visual);
@@ -244,7 +241,7 @@ public sealed class App : IExternalApplication
         using (var g = visual.RenderOpen())
         {
             double s = size / 32.0;
-            var brush = new SolidColorBrush(Color.FromRgb(31, 95, 191));
+            var brush = Blue;
             g.DrawRoundedRectangle(brush, null, new Rect(2 * s, 3 * s, 28 * s, 20 * s), 5 * s, 5 * s);
             var tail = new StreamGeometry();
             using (var c = tail.Open())

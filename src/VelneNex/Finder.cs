@@ -138,7 +138,7 @@ internal sealed partial class Finder
     }
 
     /// <summary>Why a selection came back empty: what the model does hold of the categories asked for —
-    /// none at all, their names (levels, grids, views, rooms and spaces), or the levels and types they are on.</summary>
+    /// none at all, their names (levels, grids, views, rooms and names), or the levels and types they are on.</summary>
     private string Nothing(Selector s, List<Category>? categories)
     {
         var head = $"nothing matches {s}.";
@@ -146,24 +146,23 @@ internal sealed partial class Finder
 
         var inCat = new FilteredElementCollector(_doc).WhereElementIsNotElementType()
             .WherePasses(new ElementMulticategoryFilter(categories.Select(c => c.Id).ToList())).ToElements();
-        var was = string.Join("/", categories.Select(c => c.Name));
+        var names = string.Join("/", categories.Select(c => c.Name));
         if (inCat.Count == 0)
         {
             // one kind of column asked for and none found: name the other kind
             var column = categories.Any(c => c.BuiltInCategory == BuiltInCategory.OST_Columns) ? " (Structural columns are the category «Structural Columns».)"
                        : categories.Any(c => c.BuiltInCategory == BuiltInCategory.OST_StructuralColumns) ? " (Architectural columns are the category «Columns».)"
                        : "";
-            return head + $" There are no {was} in this model at all.{column}";
+            return head + $" There are no {names} in this model at all.{column}";
         }
 
-        var spaces = was;
         if (inCat.All(e => e is Autodesk.Revit.DB.Level or Grid or Autodesk.Revit.DB.View or SpatialElement))
-            return head + " " + Names.List($"{spaces} ({inCat.Count})", inCat.Select(e => e is ViewSheet v ? $"{v.SheetNumber} {e.Name}" : e.Name), 25);
+            return head + " " + Names.List($"{names} ({inCat.Count})", inCat.Select(e => e is ViewSheet v ? $"{v.SheetNumber} {e.Name}" : e.Name), 25);
 
         var levels = inCat.Select(e => _doc.GetElement(LevelOf(e))?.Name).Where(n => n is not null).Distinct().Take(8).ToList();
         var types  = inCat.Select(e => _doc.GetElement(e.GetTypeId()) as ElementType).Where(t => t is not null)
             .Select(t => t!).Select(Reader.Label).Distinct().Take(8).ToList();
-        return head + $" There are {inCat.Count} {spaces}"
+        return head + $" There are {inCat.Count} {names}"
             + (levels.Count > 0 ? " — on levels: " + string.Join(", ", levels) : "")
             + (types.Count > 0 ? "; of types: " + string.Join(", ", types) : "") + ".";
     }

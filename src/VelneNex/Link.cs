@@ -13,7 +13,7 @@ namespace VelneNex;
 /// </summary>
 internal sealed class Link
 {
-    private static readonly TimeSpan Start = TimeSpan.FromSeconds(20);
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
 
     private readonly App _app;
     private long _changes;
@@ -64,9 +64,9 @@ internal sealed class Link
         ["family"] = family,
     };
 
-    public object Model() => _app.Queue.Run(ctx => Reader.Snapshot((UIApplication)ctx, this), Start);
+    public object Model() => _app.Queue.Run(ctx => Reader.Snapshot((UIApplication)ctx, this), Wait);
 
-    public object Query(QueryRequest q) => _app.Queue.Run(ctx => new QueryRunner((UIApplication)ctx, this).Run(q), Start);
+    public object Query(QueryRequest q) => _app.Queue.Run(ctx => new QueryRunner((UIApplication)ctx, this).Run(q), Wait);
 
-    public EditReply Edit(EditRequest e) => _app.Queue.Run(ctx => new EditRunner((UIApplication)ctx, this).Run(e), Start);
+    public EditReply Edit(EditRequest e) => _app.Queue.Run(ctx => new EditRunner((UIApplication)ctx, this).Run(e), Wait);
 }

@@ -263,8 +263,7 @@ internal static class Params
 
     public static bool Test(B.Document doc, B.Element e, Condition c)
     {
-        bool onType;
-        var p = Find(e, c.Param, out onType);
+        var p = Find(e, c.Param, out _);
         var actual = p == null ? "" : Format(p);
         switch (c.Op)
         {
@@ -281,7 +280,7 @@ internal static class Params
             var own = p.StorageType == B.StorageType.Double ? p.AsDouble() : p.AsInteger();
             var other = p.StorageType == B.StorageType.Double
                 ? Internal(doc, p.Definition.GetDataType(), c.Value)
-                : (double?)c.Value.GetDouble();
+                : c.Value.GetDouble();
             if (other != null)
             {
                 // A small relative tolerance, so conversion noise is not a difference.
@@ -302,7 +301,7 @@ internal static class Params
         {
             var b = c.Value.ValueKind == JsonValueKind.True ? true
                   : c.Value.ValueKind == JsonValueKind.False ? false
-                  : c.Value.ValueKind is JsonValueKind.String or JsonValueKind.Number ? YesNo(c.ValueText) : (bool?)null;
+                  : c.Value.ValueKind is JsonValueKind.String or JsonValueKind.Number ? YesNo(c.ValueText) : null;
             if (b != null) return (p.AsInteger() == 1) == b.Value ^ c.Op == "!=";
         }
 

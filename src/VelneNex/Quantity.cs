@@ -26,9 +26,9 @@ namespace VelneNex
             var fi = FeetInches.Match(q);
             if (fi.Success) // 3' 6" and 3'-6" and 3' — feet and inches
             {
-                var loft = double.Parse(fi.Groups[1].Value, CultureInfo.InvariantCulture);
+                var feet = double.Parse(fi.Groups[1].Value, CultureInfo.InvariantCulture);
                 var inch = fi.Groups[2].Success ? double.Parse(fi.Groups[2].Value, CultureInfo.InvariantCulture) : 0;
-                metres = (loft >= 0 ? 1 : -1) * ((System.Math.Abs(loft) * 0.3048) + (inch * 0.0254));
+                metres = (feet >= 0 ? 1 : -1) * ((System.Math.Abs(feet) * Geo.Foot) + (inch * 0.0254));
                 return IsFinite(metres);
             }
 
@@ -49,9 +49,9 @@ namespace VelneNex
             "mm" or "millimeter" or "millimeters" or "millimetre" or "millimetres" or "میلیمتر" or "میلی\u200Cمتر" => 0.001,
             "cm" or "centimeter" or "centimeters" or "centimetre" or "centimetres" or "سانتیمتر" or "سانتی\u200Cمتر" or "سانت" => 0.01,
             "km" => 1000.0,
-            "ft" or "feet" or "foot" or "'" => 0.3048,
+            "ft" or "feet" or "foot" or "'" => Geo.Foot,
             "in" or "inch" or "inches" or "\"" => 0.0254,
-            _ => (double?)null,
+            _ => null,
         };
 
         /// <summary>An angle with its unit, in DEGREES. A bare number is degrees.</summary>

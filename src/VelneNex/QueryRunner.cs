@@ -72,7 +72,7 @@ internal sealed class QueryRunner(UIApplication app, Link link)
             reply.Columns.AddRange(fields.Where(f => Names.Loose(f) != "id"));
             reply.Rows = elements.Take(q.Limit).Select(e =>
             {
-                var row = new List<object?> { (long)e.Id.Value };
+                var row = new List<object?> { e.Id.Value };
                 row.AddRange(fields.Where(f => Names.Loose(f) != "id").Select(f => (object?)Value(e, f)));
                 return row;
             }).ToList();
@@ -218,7 +218,7 @@ internal sealed class QueryRunner(UIApplication app, Link link)
             }
             case "levels":
                 reply.Columns.AddRange(["name", "elevation m", "id"]);
-                rows = _find.Levels().Select(l => new List<object?> { l.Name, Geo.R(Geo.M(l.Elevation)), (long)l.Id.Value });
+                rows = _find.Levels().Select(l => new List<object?> { l.Name, Geo.R(Geo.M(l.Elevation)), l.Id.Value });
                 break;
             case "grids":
                 reply.Columns.AddRange(["name", "start", "end"]);
@@ -232,18 +232,18 @@ internal sealed class QueryRunner(UIApplication app, Link link)
                     .Where(v => !v.IsTemplate && v is not ViewSheet and not ViewSchedule)
                     .Where(v => v.ViewType is not (ViewType.ProjectBrowser or ViewType.SystemBrowser or ViewType.Internal))
                     .OrderBy(v => v.ViewType.ToString()).ThenBy(v => v.Name)
-                    .Select(v => new List<object?> { v.Name, v.ViewType.ToString(), v.GenLevel?.Name ?? "", (long)v.Id.Value });
+                    .Select(v => new List<object?> { v.Name, v.ViewType.ToString(), v.GenLevel?.Name ?? "", v.Id.Value });
                 break;
             case "sheets":
                 reply.Columns.AddRange(["number", "name", "views", "id"]);
                 rows = new FilteredElementCollector(_doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().OrderBy(s => s.SheetNumber)
-                    .Select(s => new List<object?> { s.SheetNumber, s.Name, s.GetAllPlacedViews().Count, (long)s.Id.Value });
+                    .Select(s => new List<object?> { s.SheetNumber, s.Name, s.GetAllPlacedViews().Count, s.Id.Value });
                 break;
             case "schedules":
                 reply.Columns.AddRange(["name", "category", "id"]);
                 rows = new FilteredElementCollector(_doc).OfClass(typeof(ViewSchedule)).Cast<ViewSchedule>()
                     .Where(s => !s.IsTemplate && !s.IsTitleblockRevisionSchedule).OrderBy(s => s.Name)
-                    .Select(s => new List<object?> { s.Name, Category.GetCategory(_doc, s.Definition.CategoryId)?.Name ?? "", (long)s.Id.Value });
+                    .Select(s => new List<object?> { s.Name, Category.GetCategory(_doc, s.Definition.CategoryId)?.Name ?? "", s.Id.Value });
                 break;
             case "templates":
                 reply.Columns.AddRange(["name", "view"]);
@@ -270,7 +270,7 @@ internal sealed class QueryRunner(UIApplication app, Link link)
                         r.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? "",
                         r.Level?.Name ?? "(unplaced)",
                         r.Area > 0 ? UnitFormatUtils.Format(_doc.GetUnits(), SpecTypeId.Area, r.Area, false) : "not enclosed",
-                        (long)r.Id.Value });
+                        r.Id.Value });
                 break;
             case "materials":
                 reply.Columns.AddRange(["name", "class"]);

@@ -118,7 +118,7 @@ internal static class Reader
     {
         var catCount = new Dictionary<string, int>();
         var usageByType = new Dictionary<ElementId, int>();
-        var seen = new HashSet<BuiltInCategory>(KeyCategories);
+        var keyCategories = new HashSet<BuiltInCategory>(KeyCategories);
 
         int n = 0;
         foreach (Element e in new FilteredElementCollector(doc).WhereElementIsNotElementType())
@@ -127,7 +127,7 @@ internal static class Reader
             var cat = e.Category!;
             n++;
             catCount[cat.Name] = catCount.TryGetValue(cat.Name, out var c) ? c + 1 : 1;
-            if (!seen.Contains(cat.BuiltInCategory)) continue;
+            if (!keyCategories.Contains(cat.BuiltInCategory)) continue;
             var id = e.GetTypeId();
             if (id == ElementId.InvalidElementId) continue;
             usageByType[id] = usageByType.TryGetValue(id, out var u) ? u + 1 : 1;
