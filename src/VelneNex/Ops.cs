@@ -40,7 +40,7 @@ internal static class ModelOps
         var number = NextNumber(existing.Select(l => l.Name), prefix);
 
         var taken = new HashSet<string>(existing.Select(l => l.Name), StringComparer.OrdinalIgnoreCase);
-        var madeLevels = a.Bool("plans", true) ? ViewKind(c, ViewFamily.FloorPlan) : null;   // null: no plan asked, none attempted
+        var planType = a.Bool("plans", true) ? ViewKind(c, ViewFamily.FloorPlan) : null;   // null: no plan asked, none attempted
 
         var made = new List<string>();
         var already = new List<string>();
@@ -62,9 +62,9 @@ internal static class ModelOps
             level.Name = name;
             taken.Add(name);
             c.Created(level);
-            if (madeLevels is not null)
+            if (planType is not null)
             {
-                var plan = ViewPlan.Create(c.Doc, madeLevels.Id, level.Id);
+                var plan = ViewPlan.Create(c.Doc, planType.Id, level.Id);
                 c.Created(plan);
             }
             made.Add($"«{name}» at {Geo.Metres(at)}");
@@ -74,7 +74,7 @@ internal static class ModelOps
             throw c.Fail("every elevation asked for already has a level: " + string.Join(", ", already) + ".");
 
         c.Log($"{made.Count} level{(made.Count == 1 ? "" : "s")}: {string.Join(", ", made)}" +
-              (madeLevels is not null ? ", each with a floor plan" : "") +
+              (planType is not null ? ", each with a floor plan" : "") +
               (already.Count > 0 ? $"; skipped {string.Join(", ", already)}" : ""));
     }
 
@@ -232,7 +232,7 @@ internal static class ModelOps
 
     /// <summary>A walls-ish op's line: «rect» (closed, four sides), «path» (open or «closed»), or «lines» (a list of pairs —
     /// separate segments). Points are in metres.</summary>
-    private static (List<(double[] a, double[] b)>? line, bool closed) Outline(OpContext c, Args a)
+    private static (List<(double[] a, double[] b)>? lines, bool closed) Outline(OpContext c, Args a)
     {
         var lines = new List<(double[] a, double[] b)>();
 
@@ -286,7 +286,7 @@ internal static class ModelOps
             throw c.Fail("give the walls' line: «rect» [x0,y0,x1,y1], «path» [[x,y],…], or «lines» [[[x,y],[x,y]],…] — in metres.");
 
         var level = c.Level("level", false);
-        var wall = c.Find.Type(a.Str("type", false, true), BuiltInCategory.OST_Walls, c.Fail,
+        var wallType = c.Find.Type(a.Str("type", false, true), BuiltInCategory.OST_Walls, c.Fail,
                                ElementTypeGroup.WallType) as WallType;
         var structural = a.Bool("structural", false);
 
@@ -298,13 +298,13 @@ internal static class ModelOps
         var topOffset = a.Length("topOffset", required: false, min: -100, max: 100) ?? 0;     // metres: how far above/below the top level
         var locationLine = LocationLine(c, a.Str("line", false, true));                        // nullable: say nothing, keep the type's
 
-        var heightM = level.Elevation;
+        var elevation = level.Elevation;
         var made = new List<Wall>();
         foreach (var (pa, pb) in lines)
         {
             if (Same(pa, pb)) continue;                                                // a repeated or zero-length point
-            var curve = Line.CreateBound(Geo.Xyz(pa, heightM), Geo.Xyz(pb, heightM));
-            var w = Wall.Create(c.Doc, curve, wall!.Id, level.Id,
+            var curve = Line.CreateBound(Geo.Xyz(pa, elevation), Geo.Xyz(pb, elevation));
+            var w = Wall.Create(c.Doc, curve, wallType!.Id, level.Id,
                                 Geo.Ft(height), Geo.Ft(baseOffset),                    // unconnected walls take an explicit height
                                 false, structural);
             made.Add(w);
@@ -337,7 +337,7 @@ internal static class ModelOps
         }
 
         var total = made.Sum(w => ((LocationCurve)w.Location).Curve.Length);
-        c.Log($"{made.Count} wall{(made.Count == 1 ? "" : "s")} «{Reader.Label(wall)}» on «{level.Name}», " +
+        c.Log($"{made.Count} wall{(made.Count == 1 ? "" : "s")} «{Reader.Label(wallType)}» on «{level.Name}», " +
               (top is not null ? $"up to «{top.Name}»" + (Math.Abs(topOffset) > 1e-9 ? $" {(topOffset > 0 ? "+" : "")}{Geo.Metres(topOffset)}" : "") : $"{Geo.Metres(height)} high") +
               $", {Geo.Metres(Geo.M(total))} in all" + (closed ? ", closed, exterior facing out" : "") +
               (locationLine is not null ? $", located by {locationLine}" : "") + (structural ? ", structural" : ""));
@@ -382,8 +382,7 @@ internal static class ModelOps
         {
             var rooms = c.Select("rooms").OfType<SpatialElement>().ToList();   // one slab per room
             if (rooms.Count == 0) throw c.Fail("«rooms» selects no rooms.");
-            const SpatialElementBoundaryLocation outer = SpatialElementBoundaryLocation.Finish;
-            var options = new SpatialElementBoundaryOptions { SpatialElementBoundaryLocation = outer };
+            var options = new SpatialElementBoundaryOptions { SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish };
             foreach (var room in rooms)
             {
                 var loops = new List<CurveLoop>();
@@ -417,20 +416,20 @@ internal static class ModelOps
             if (!BoundaryValidation.IsValidHorizontalBoundary(loops))
                 throw c.Fail($"the outline of {what} is not a valid {kind} boundary — it must be closed, flat, and not cross itself.");
 
-            Element floor;
+            Element slab;
             if (ceiling)
             {
-                floor = Ceiling.Create(c.Doc, loops, slabType.Id, level.Id);
-                floor.get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM)?.Set(Geo.Ft(above));
+                slab = Ceiling.Create(c.Doc, loops, slabType.Id, level.Id);
+                slab.get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM)?.Set(Geo.Ft(above));
             }
             else
             {
-                floor = Floor.Create(c.Doc, loops, slabType.Id, level.Id);
+                slab = Floor.Create(c.Doc, loops, slabType.Id, level.Id);
                 if (Math.Abs(above) > 1e-9)
-                    floor.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.Set(Geo.Ft(above));
-                if (a.Has("structural")) floor.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.Set(a.Bool("structural", false) ? 1 : 0);
+                    slab.get_Parameter(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM)?.Set(Geo.Ft(above));
+                if (a.Has("structural")) slab.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL)?.Set(a.Bool("structural", false) ? 1 : 0);
             }
-            c.Created(floor);
+            c.Created(slab);
             made++;
         }
         c.Log($"{made} {kind}{(made == 1 ? "" : "s")} «{Reader.Label(slabType)}»" +
@@ -481,7 +480,7 @@ internal static class ModelOps
 
         var bottom = c.Level("base", false);
         var top = a.Has("top") ? c.Find.Level(a.Str("top", false, true), c.Fail)
-                 : a.Has("height") ? (Level?)null   // no top level: the height below runs it
+                 : a.Has("height") ? null           // no top level: the height below runs it
                  : c.Find.Above(bottom!);           // none named, none asked: the level above
         if (top is null && !a.Has("height"))        // and none to be found: you are on the roof
             throw c.Fail($"«{bottom!.Name}» is the top level — give «top» (a level) or «height».");
@@ -600,7 +599,7 @@ internal static class ModelOps
         foreach (var (a0, b0) in spans)
         {
             if (a0.DistanceTo(b0) < Geo.Ft(0.05)) continue;   // zero-length crossings and repeats
-            if (existing.Any(k => Ends(k, a0, b0))) { skipped++; continue; }
+            if (existing.Any(k => SameEnds(k, a0, b0))) { skipped++; continue; }
             var fi = c.Doc.Create.NewFamilyInstance(Line.CreateBound(a0, b0), type, level, Autodesk.Revit.DB.Structure.StructuralType.Beam);
             c.Created(fi);
             made++;
@@ -612,7 +611,7 @@ internal static class ModelOps
     }
 
     /// <summary>Does the curve run between the same two ends, either way round?</summary>
-    private static bool Ends(Curve k, XYZ p, XYZ q)
+    private static bool SameEnds(Curve k, XYZ p, XYZ q)
     {
         var tol = Geo.Ft(0.01);   // 1 cm in plan; heights within half a metre
         bool Near(XYZ u, XYZ v) => Math.Abs(u.X - v.X) < tol && Math.Abs(u.Y - v.Y) < tol && Math.Abs(u.Z - v.Z) < Geo.Ft(0.5);
@@ -925,7 +924,7 @@ internal static class ModelOps
             var found = views.Select(n => c.Find.View(n, c.Fail)).ToList();
 
             // the sheet's drawing area, in feet
-            var area = ((View)sheet).Outline;
+            var area = sheet.Outline;
             double left = area.Min.U, bottom = area.Min.V, right = area.Max.U, top = area.Max.V;
             if (right - left < 1e-6) { left = 0; bottom = 0; right = Geo.Ft(0.841); top = Geo.Ft(0.594); }   // no title block: a rough A1 canvas
 
@@ -991,9 +990,9 @@ internal static class ModelOps
         {
             var conditions = filter.Value.ValueKind == System.Text.Json.JsonValueKind.Array
                 ? filter.Value.EnumerateArray().ToList() : [filter.Value];
-            foreach (var acc in conditions)
+            foreach (var entry in conditions)
             {
-                var cond = Condition.Parse(ToCondition(acc), msg => c.Fail($"«filter»: {msg}"));
+                var cond = Condition.Parse(ToCondition(entry), msg => c.Fail($"«filter»: {msg}"));
                 var field = FieldIn(c, added, cond.Param);
                 definition.AddFilter(Filter(c, field, cond));
                 filters++;

@@ -58,7 +58,7 @@ internal sealed class Progress : IDisposable
     public void Begin(string stage, double items, double extra = 0, bool canStop = true)
     {
         if (_stop) throw new Stopped();
-        Close();
+        EndStage();
         _stage = stage ?? "";
         _items = Math.Max(0, items);
         _extra = Math.Max(0, extra);
@@ -90,13 +90,13 @@ internal sealed class Progress : IDisposable
 
     public void Dispose()
     {
-        Close();
+        EndStage();
         var close = Interlocked.Exchange(ref _close, null);
         close?.Invoke();
     }
 
     // The stage that ends goes into the times.
-    private void Close()
+    private void EndStage()
     {
         if (!_clock.IsRunning || _stage.Length == 0) return;
         _clock.Stop();

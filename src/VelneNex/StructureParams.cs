@@ -162,7 +162,7 @@ namespace VelneNex
 
             // What the spec counts is the internal units', not the project display's: steel is square feet.
             if (Geo.Is(d.Spec, SpecTypeId.ReinforcementArea)) p.Set(value / 0.09290304);
-            else if (Geo.Is(d.Spec, SpecTypeId.ReinforcementAreaPerUnitLength)) p.Set(value / 0.3048);
+            else if (Geo.Is(d.Spec, SpecTypeId.ReinforcementAreaPerUnitLength)) p.Set(value / Geo.Foot);
             else p.Set(value);
         }
 
