@@ -16,9 +16,7 @@ namespace VelneNex
 
         public static StructureModel FromEtabs(bool design = true, TimeSpan? timeout = null)
         {
-            var pairing = Pairing();
-            string token = pairing.Token;
-            int port = pairing.Port;
+            var (token, port) = Pairing();
 
             using (var client = new HttpClient { Timeout = timeout ?? TimeSpan.FromMinutes(5) })
             {
@@ -55,9 +53,7 @@ namespace VelneNex
 
         public static SlabForces SlabsFromEtabs(TimeSpan? timeout = null)
         {
-            var pairing = Pairing();
-            string token = pairing.Token;
-            int port = pairing.Port;
+            var (token, port) = Pairing();
 
             using (var client = new HttpClient { Timeout = timeout ?? TimeSpan.FromMinutes(10) })
             {

@@ -25,7 +25,7 @@ public sealed class ImportCommand : IExternalCommand
         }
 
         var window = new ImportWindow(uidoc.Document);
-        var helper = new WindowInteropHelper(window) { Owner = data.Application.MainWindowHandle };
+        new WindowInteropHelper(window).Owner = data.Application.MainWindowHandle;
         window.ShowDialog();
         if (window.Made.Count > 0 && window.Made.Count <= 5000)   // give the user something to grab
         {

@@ -510,7 +510,7 @@ public sealed class StructureImport
     {
         var areas = _m.Areas.Where(a => a.Kind == "floor" && !a.Opening && a.Points.Count >= 3).ToList();
         var holes = _m.Areas.Where(a => a.Opening && a.Points.Count >= 3).ToList();
-        var made = new Dictionary<string, List<Panel>>();
+        var groups = new Dictionary<string, List<Panel>>();
         int skipped = 0;
 
         foreach (var p in areas)
@@ -529,20 +529,20 @@ public sealed class StructureImport
 
             double z = Math.Round(floor[0].Z, 4);
             string key = z.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture) + "|" + prop.Name;
-            if (!made.TryGetValue(key, out var group)) made[key] = group = [];
+            if (!groups.TryGetValue(key, out var group)) groups[key] = group = [];
             group.Add(p);
         }
 
         if (skipped > 0) _report.Skipped += skipped;
         int nMade = 0, nUpdated = 0, nUnchanged = 0, panels = 0;
 
-        foreach (var (key, group) in made.OrderBy(k => k.Key, StringComparer.Ordinal))
+        foreach (var (key, group) in groups.OrderBy(k => k.Key, StringComparer.Ordinal))
         {
-            var kind = _m.FindAreaProperty(key.Split('|')[1]);
-            var type = FloorTypeFor(kind!);
+            var prop = _m.FindAreaProperty(key.Split('|')[1]);
+            var type = FloorTypeFor(prop!);
             double z = double.Parse(key.Split('|')[0], System.Globalization.CultureInfo.InvariantCulture);
             var level = _levels.FirstOrDefault(l => Math.Abs(Geo.M(l.Elevation) - z) < 0.0005)
-                     ?? (_storyLevel.TryGetValue(group[0].Story ?? "", out var story) ? story : LevelAtOrBelow(z));
+                     ?? (_storyLevel.TryGetValue(group[0].Story ?? "", out var storyLevel) ? storyLevel : LevelAtOrBelow(z));
 
             // Openings at this height are cut out of the joined slabs.
             var inLevel = holes.Where(o => Math.Abs(_a.Map(o.Points[0]).Z - z) < 0.01).ToList();
@@ -578,7 +578,7 @@ public sealed class StructureImport
                     StructureParams.Set(floor, StructureParams.Key, label);
                     StructureParams.Set(floor, StructureParams.Label, string.Join(", ", members.Select(p => p.Label).Take(30)));
                     StructureParams.Set(floor, StructureParams.Story, members[0].Story);
-                    StructureParams.Set(floor, StructureParams.Section, kind!.Name);
+                    StructureParams.Set(floor, StructureParams.Section, prop!.Name);
                     _report.Created.Add(floor.Id.Value);
                     if (linked != null) nUpdated++; else nMade++;
                 }
@@ -981,8 +981,8 @@ public sealed class StructureImport
             symbol = (FamilySymbol)family[0].Duplicate(name);
             symbol.LookupParameter("b").Set(bb);
             symbol.LookupParameter("h").Set(hh);
-            var look = symbol.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
-            if (material != ElementId.InvalidElementId && look != null && !look.IsReadOnly) look.Set(material);
+            var materialParam = symbol.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
+            if (material != ElementId.InvalidElementId && materialParam != null && !materialParam.IsReadOnly) materialParam.Set(material);
         }
 
         if (!symbol.IsActive) symbol.Activate();
@@ -1001,9 +1001,9 @@ public sealed class StructureImport
         var material = ConcreteMaterial(section.Material);
         if (material == ElementId.InvalidElementId) return;
 
-        var look = e.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
-        if (look != null && !look.IsReadOnly && look.AsElementId().Value != material.Value)
-            look.Set(material);
+        var materialParam = e.get_Parameter(BuiltInParameter.STRUCTURAL_MATERIAL_PARAM);
+        if (materialParam != null && !materialParam.IsReadOnly && materialParam.AsElementId().Value != material.Value)
+            materialParam.Set(material);
     }
 
     /// <summary>

@@ -16,8 +16,8 @@ static class StructureSteps
 {
     public static RebarReport Reinforce(Document doc, RebarOptions options, Progress progress = null)
     {
-        var report = progress ?? Progress.None;
-        report.Begin("Reading the design", 0, 3, true);
+        progress ??= Progress.None;
+        progress.Begin("Reading the design", 0, 3, true);
         var detail = StructureRebar.DetailFor(doc);
         var failures = new RebarFailures();
         RebarReport built;
@@ -25,14 +25,14 @@ static class StructureSteps
         // rolls the whole transaction back.
         using (var transaction = new Transaction(doc, "Torbelio: reinforce from ETABS"))
         {
-            var options2 = transaction.GetFailureHandlingOptions();
-            options2.SetFailuresPreprocessor(failures);
-            transaction.SetFailureHandlingOptions(options2);
+            var handling = transaction.GetFailureHandlingOptions();
+            handling.SetFailuresPreprocessor(failures);
+            transaction.SetFailureHandlingOptions(handling);
             transaction.Start();
-            built = new StructureRebar(doc) { Progress = report }.Run(detail, options);
+            built = new StructureRebar(doc) { Progress = progress }.Run(detail, options);
             // Committing cannot be cancelled, so the progress window says so.
-            report.Begin("Revit checks and saves the changes", 0, 2.0 + 0.008 * built.Made, false);
-            report.Say(built.Made + " new bar sets: Revit checks each one. This takes a while and cannot be stopped.");
+            progress.Begin("Revit checks and saves the changes", 0, 2.0 + 0.008 * built.Made, false);
+            progress.Say(built.Made + " new bar sets: Revit checks each one. This takes a while and cannot be stopped.");
             var committed = transaction.Commit();
             // The warnings ride along: the report is the place for them.
             foreach (var w in failures.Warnings.Where(w =>
@@ -49,28 +49,28 @@ static class StructureSteps
 
     public static DrawingReport Drawings(Document doc, DrawingOptions options, Progress progress = null)
     {
-        var report = progress ?? Progress.None;
-        report.Begin("Reading the design", 0, 3, true);
+        progress ??= Progress.None;
+        progress.Begin("Reading the design", 0, 3, true);
         var detail = StructureRebar.DetailFor(doc);
-        var report2 = new Failures();
+        var failures = new Failures();
         DrawingReport built;
         using (var transaction = new Transaction(doc, "Torbelio: drawings from ETABS"))
         {
-            var options2 = transaction.GetFailureHandlingOptions();
-            options2.SetFailuresPreprocessor(report2);
-            transaction.SetFailureHandlingOptions(options2);
+            var handling = transaction.GetFailureHandlingOptions();
+            handling.SetFailuresPreprocessor(failures);
+            transaction.SetFailureHandlingOptions(handling);
             transaction.Start();
-            built = new DrawingSet(doc) { Progress = report }.Run(detail, options);
-            report.Begin("Revit checks and saves the changes", 0, 2.0 + 0.2 * built.Sheets.Count, false);
-            report.Say(built.Sheets.Count + " sheets: Revit checks the new views. This cannot be stopped.");
+            built = new DrawingSet(doc) { Progress = progress }.Run(detail, options);
+            progress.Begin("Revit checks and saves the changes", 0, 2.0 + 0.2 * built.Sheets.Count, false);
+            progress.Say(built.Sheets.Count + " sheets: Revit checks the new views. This cannot be stopped.");
             if (transaction.Commit() != TransactionStatus.Committed)
-                throw new ArgError("Revit rolled the drawings back: " + string.Join(" / ", report2.Errors));
+                throw new ArgError("Revit rolled the drawings back: " + string.Join(" / ", failures.Errors));
         }
         // The PDF, after the commit: the views have to be in the database for Revit to print them.
         if (!string.IsNullOrWhiteSpace(options.Pdf))
         {
-            report.Begin("Writing the PDF", 0, 1 + 0.6 * built.Sheets.Count, false);
-            report.Say(built.Sheets.Count + " sheets into one PDF, in the «Drawings» folder beside the project");
+            progress.Begin("Writing the PDF", 0, 1 + 0.6 * built.Sheets.Count, false);
+            progress.Say(built.Sheets.Count + " sheets into one PDF, in the «Drawings» folder beside the project");
             try
             {
                 built.Pdf = DrawingSet.ExportPdf(doc, options.Pdf, options.Prefix);
@@ -197,18 +197,18 @@ public sealed class ReinforceCommand : IExternalCommand
     public Autodesk.Revit.UI.Result Execute(ExternalCommandData data, ref string message, ElementSet elements)
     {
         var uiDoc = data.Application.ActiveUIDocument;
-        var report = Progress.Show("Torbelio — Reinforce", "Making the rebar",
-                                   data.Application.MainWindowHandle, StructureRebar.Stages(true));
+        var progress = Progress.Show("Torbelio — Reinforce", "Making the rebar",
+                                     data.Application.MainWindowHandle, StructureRebar.Stages(true));
         try
         {
             RebarReport built;
-            using (report)
-                built = StructureSteps.Reinforce(uiDoc.Document, new RebarOptions(), report);
+            using (progress)
+                built = StructureSteps.Reinforce(uiDoc.Document, new RebarOptions(), progress);
             StructureSteps.ShowReport(uiDoc.Document, "Reinforce",
                 built.Made + " rebar made from ETABS's design",
                 string.Join("\n", built.Log),
                 built.Report + (built.Warnings.Count > 0 ? "\n\n" + string.Join("\n", built.Warnings.Select(w => "• " + w)) : "")
-                + "\n\n" + report.Times());
+                + "\n\n" + progress.Times());
             return Autodesk.Revit.UI.Result.Succeeded;
         }
         catch (Stopped e) { TaskDialog.Show("Torbelio — Reinforce", e.Message); return Autodesk.Revit.UI.Result.Cancelled; }
@@ -225,23 +225,23 @@ public sealed class DrawingsCommand : IExternalCommand
     {
         var uiDoc = data.Application.ActiveUIDocument;
         var doc = uiDoc.Document;
-        var report = Progress.Show("Torbelio — Drawings", "Making the drawings",
-                                   data.Application.MainWindowHandle, DrawingSet.Stages(true, true));
+        var progress = Progress.Show("Torbelio — Drawings", "Making the drawings",
+                                     data.Application.MainWindowHandle, DrawingSet.Stages(true, true));
         try
         {
-            DrawingReport report2;
+            DrawingReport built;
             var folder = StructureSteps.DefaultPdfFolder(doc);
-            using (report)
-                report2 = StructureSteps.Drawings(doc, new DrawingOptions { Pdf = folder }, report);
+            using (progress)
+                built = StructureSteps.Drawings(doc, new DrawingOptions { Pdf = folder }, progress);
             // The made sheet with the lowest number is left on screen.
             var made = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
-                       .Where(s => report2.Sheets.Any(x => x.Number == s.SheetNumber))
+                       .Where(s => built.Sheets.Any(x => x.Number == s.SheetNumber))
                        .OrderBy(s => s.SheetNumber, StringComparer.Ordinal).FirstOrDefault();
             if (made != null) uiDoc.ActiveView = made;
-            StructureSteps.ShowReport(doc, "Drawings", report2.Sheets.Count + " sheets made",
-                string.Join("\n", report2.Log) + (report2.Pdf != null ? "\n\nPDF: " + report2.Pdf : ""),
-                string.Join("\n", report2.Sheets.Select(s => s.Number + "  " + s.Name).Concat(report2.Warnings.Select(w => "• " + w)))
-                + "\n\n" + report.Times());
+            StructureSteps.ShowReport(doc, "Drawings", built.Sheets.Count + " sheets made",
+                string.Join("\n", built.Log) + (built.Pdf != null ? "\n\nPDF: " + built.Pdf : ""),
+                string.Join("\n", built.Sheets.Select(s => s.Number + "  " + s.Name).Concat(built.Warnings.Select(w => "• " + w)))
+                + "\n\n" + progress.Times());
             return Autodesk.Revit.UI.Result.Succeeded;
         }
         catch (Stopped e) { TaskDialog.Show("Torbelio — Drawings", e.Message); return Autodesk.Revit.UI.Result.Cancelled; }
