@@ -39,8 +39,8 @@ internal static class BeamDrawing
         double depth = line.Depth;
         double datum = Y(-depth);                          // the beam soffit
 
-        d.Line(ro(0), 0, ro(line.Length), 0, "medium");    // top
-        d.Line(ro(0), datum, ro(line.Length), datum, "medium");
+        d.Line(X(0), 0, X(line.Length), 0, "medium");    // top
+        d.Line(X(0), datum, X(line.Length), datum, "medium");
 
         // An end of the span is a line; any other support is hatched over its width, and a column
         // also carries on above and below the beam.
@@ -48,50 +48,50 @@ internal static class BeamDrawing
         {
             if (s.Kind == "end")
             {
-                d.Line(ro(s.At), 0, ro(s.At), datum, "medium");
+                d.Line(X(s.At), 0, X(s.At), datum, "medium");
             }
             else
             {
-                d.Hatch(ro(s.Left), datum, ro(s.Right), 0);
-                d.Rect(ro(s.Left), datum, ro(s.Right), 0, "medium");
+                d.Hatch(X(s.Left), datum, X(s.Right), 0);
+                d.Rect(X(s.Left), datum, X(s.Right), 0, "medium");
                 if (s.Kind == "column")                    // the column carries on above and below
                 {
-                    d.Line(ro(s.Left), 0, ro(s.Left), 5, "medium");
-                    d.Line(ro(s.Right), 0, ro(s.Right), 5, "medium");
-                    d.Break(ro(s.Left), 5, ro(s.Right));
-                    d.Line(ro(s.Left), datum, ro(s.Left), datum - 5, "medium");
-                    d.Line(ro(s.Right), datum, ro(s.Right), datum - 5, "medium");
-                    d.Break(ro(s.Left), datum - 5, ro(s.Right));
+                    d.Line(X(s.Left), 0, X(s.Left), 5, "medium");
+                    d.Line(X(s.Right), 0, X(s.Right), 5, "medium");
+                    d.Break(X(s.Left), 5, X(s.Right));
+                    d.Line(X(s.Left), datum, X(s.Left), datum - 5, "medium");
+                    d.Line(X(s.Right), datum, X(s.Right), datum - 5, "medium");
+                    d.Break(X(s.Left), datum - 5, X(s.Right));
                 }
             }
         }
 
         // Height chain on the left of the span, then a level mark for the top.
-        double xh = Math.Min(0, line.Supports.Count > 0 ? line.Supports.Min(s => ro(s.Left)) : 0);
-        d.ChainUp(xh - 3, new List<double> { datum, 0 }, i => Mm(depth), 2.5, 1.2);
-        d.LevelMark(xh - 12, 0, Labels.Elev(line.Top), ro(0), LevelText);
+        double xh = Math.Min(0, line.Supports.Count > 0 ? line.Supports.Min(s => X(s.Left)) : 0);
+        d.ChainUp(xh - 3, new List<double> { datum, 0 }, i => Mm(depth), DimText, 1.2);
+        d.LevelMark(xh - 12, 0, Labels.Elev(line.Top), X(0), LevelText);
 
         // Bar labels go into lanes above the beam and below it, so leaders and labels never meet.
         var up = new Lanes(new[] { 10.5, 20.5 }, +1);
         var dn = new Lanes(new[] { datum - 15, datum - 15 - Row, datum - 15 - H }, -1);
 
         // Runs at the same place are named together, continuous bars first.
-        foreach (var bar in line.Bars
+        foreach (var group in line.Bars
             .GroupBy(b => (b.Face, b.Role, b.Layer, Math.Round(b.From, 3), Math.Round(b.To, 3)))
             .OrderBy(g => g.Key.Role == "continuous" ? 0 : 1).ThenBy(g => g.Key.Item4).ToList())
         {
-            var darr = bar.OrderByDescending(x => x.Diameter).ToList();
-            var b = darr[0];
+            var runs = group.OrderByDescending(x => x.Diameter).ToList();
+            var b = runs[0];
             double sd = b.Diameter, y;
 
             if (b.Face == "top")    y = Y(-(r.BeamCover + r.StirrupBar / 1000.0 + sd / 2)) - (b.Role == "extra" ? 1.4 * b.Layer : 0);
             else if (b.Face == "bottom") y = datum - Y(-(r.BeamCover + r.StirrupBar / 1000.0 + sd / 2)) + (b.Role == "extra" ? 1.4 * b.Layer : 0);
             else y = datum / 2; // a side bar, at mid-depth.
-            int up_  = b.Face == "top" ? -1 : 1;
+            int hookSide = b.Face == "top" ? -1 : 1;
             double maxLeg = -datum * 0.55; // keep the hooks off the middle of the page
-            d.Line(ro(b.From), y, ro(b.To), y, "bar");
-            if (b.StartHook.Angle > 0) d.Line(ro(b.From), y, ro(b.From), y + up_ * Math.Min(Y(b.StartHook.Length), maxLeg), "bar");
-            if (b.EndHook.Angle > 0)   d.Line(ro(b.To), y, ro(b.To), y + up_ * Math.Min(Y(b.EndHook.Length), maxLeg), "bar");
+            d.Line(X(b.From), y, X(b.To), y, "bar");
+            if (b.StartHook.Angle > 0) d.Line(X(b.From), y, X(b.From), y + hookSide * Math.Min(Y(b.StartHook.Length), maxLeg), "bar");
+            if (b.EndHook.Angle > 0)   d.Line(X(b.To), y, X(b.To), y + hookSide * Math.Min(Y(b.EndHook.Length), maxLeg), "bar");
 
             // Extra bars are labelled over their first support, continuous bars at 0.4 of the length,
             // the others midway.
@@ -101,11 +101,11 @@ internal static class BeamDrawing
             lx = Math.Max(b.From + 0.2, Math.Min(b.To - 0.2, lx));
 
             var lanes = b.Face == "bottom" ? dn : up;
-            string cs = string.Join("+", darr.Select(x => x.Count + "Ø" + Bars.Mm(x.Diameter))) + (b.Role == "continuous" ? " Cont." : "");
-            double lt = lanes.Place(ro(lx) - LabelLeft(darr.Count), ro(lx) + 1.5 + Arial.Width(cs, 2.5) + 1);
-            Label(d, ro(lx), lt, darr.Select(x => x.Pos).ToList(), cs, b.Length);
-            d.Line(ro(lx), lt, ro(lx), y, "thin");
-            d.Dot(ro(lx), y, 0.5);
+            string cs = string.Join("+", runs.Select(x => x.Count + "Ø" + Bars.Mm(x.Diameter))) + (b.Role == "continuous" ? " Cont." : "");
+            double lt = lanes.Place(X(lx) - LabelLeft(runs.Count), X(lx) + 1.5 + Arial.Width(cs, BarText) + 1);
+            Label(d, X(lx), lt, runs.Select(x => x.Pos).ToList(), cs, b.Length);
+            d.Line(X(lx), lt, X(lx), y, "thin");
+            d.Dot(X(lx), y, 0.5);
         }
 
         // Grid bubbles over the supports: the crossing grid, and the beam's own grid above it.
@@ -115,7 +115,7 @@ internal static class BeamDrawing
         {
             var names = s.Grid.Split('/');
             string far = names.FirstOrDefault(n => n != own) ?? names.Last();
-            double gx = ro(s.At);
+            double gx = X(s.At);
             d.Line(gx, 1, gx, gy + 7, "thin");
             bool both = names.Any(n => n != own);
             double by = gy + 7 + 4;
@@ -124,9 +124,9 @@ internal static class BeamDrawing
         }
 
         // Span chain between the supports.
-        var cols = line.Supports.Select(x => ro(x.At)).Distinct().OrderBy(x => x).ToList();
+        var cols = line.Supports.Select(x => X(x.At)).Distinct().OrderBy(x => x).ToList();
         var vals = line.Supports.Select(x => x.At).Distinct().OrderBy(x => x).ToList();
-        d.Chain(gy, cols, i => Mm(vals[i + 1] - vals[i]), 2.5, 1.2);
+        d.Chain(gy, cols, i => Mm(vals[i + 1] - vals[i]), DimText, 1.2);
 
         // Stirrup zones: end zones get a chain from their support, every zone a bracket, its text and
         // its position bubbles.
@@ -139,14 +139,14 @@ internal static class BeamDrawing
                 var sp = line.Spans.FirstOrDefault(x => z.First >= x.From - 0.01 && z.First <= x.To + 0.01);
                 double a = sp == null ? z.From : (Math.Abs(z.First - (sp.From + r.FirstStirrup)) < 0.01 ? sp.From : sp.To);
                 double c = Math.Abs(a - z.From) < Math.Abs(a - z.To) ? z.To : z.From;
-                d.Chain(y0, new List<double> { ro(Math.Min(a, c)), ro(Math.Max(a, c)) }, i => Mm(Math.Max(a, c) - Math.Min(a, c)), 2.5, 1);
+                d.Chain(y0, new List<double> { X(Math.Min(a, c)), X(Math.Max(a, c)) }, i => Mm(Math.Max(a, c) - Math.Min(a, c)), DimText, 1);
             }
 
-            double x = ro(z.From), x1 = ro(z.To);
+            double x = X(z.From), x1 = X(z.To);
             d.Line(x + 0.5, y1 - 0.8, x1 - 0.5, y1 - 0.8, "thin");
             d.Line(x + 0.5, y1 - 1.5, x + 0.5, y1 - 0.1, "thin");
             d.Line(x1 - 0.5, y1 - 1.5, x1 - 0.5, y1 - 0.1, "thin");
-            d.Text((x + x1) / 2, y1, z.Text, 2.5, "center");
+            d.Text((x + x1) / 2, y1, z.Text, StirrupText, "center");
             var poss = new List<string> { z.Pos };
             if (!string.IsNullOrEmpty(z.TiePos)) poss.AddRange(z.TiePos.Split('+'));
             for (int i = 0; i < poss.Count; i++) d.Bubble((x + x1) / 2 + (i - (poss.Count - 1) / 2.0) * 8.6, y1 - 1.5 - 4, poss[i], PosR, PosText);
@@ -161,7 +161,7 @@ internal static class BeamDrawing
                 double xm = sp.From + sp.Clear * 0.5;
                 string s = sectionAt(xm);
                 if (string.IsNullOrEmpty(s)) continue;
-                double cx = ro(xm);
+                double cx = X(xm);
                 // Cut marks sit at the two ends of the cut line; the tail points away from the beam.
                 foreach (var (ex, dir) in new[] { (4.0, 1), (datum - 4.0, -1) })
                 {
@@ -173,13 +173,13 @@ internal static class BeamDrawing
         }
 
         double y2 = y1 - 8 - 12; // the mark below the stirrup zones
-        d.Title(ro(line.Length) / 2, y2, line.Mark, "H Scale 1:50 / V Scale 1:25");
+        d.Title(X(line.Length) / 2, y2, line.Mark, "H Scale 1:50 / V Scale 1:25");
         var notes = new List<string>();
         if (line.SameAs.Count > 0) notes.Add("same as " + string.Join(", ", line.SameAs));
         if (line.AlsoAt.Count > 0) notes.Add("also at " + string.Join(", ", line.AlsoAt.Select(Labels.Elev)));
-        if (notes.Count > 0) d.Text(ro(line.Length) / 2, y2 - 6, "(" + string.Join("; ", notes) + ")", 2, "center");
+        if (notes.Count > 0) d.Text(X(line.Length) / 2, y2 - 6, "(" + string.Join("; ", notes) + ")", 2, "center");
 
-        return new Result { Width = ro(line.Length) + 30, Top = gy + 7 + 16 + 1, Bottom = y2 - 8 };
+        return new Result { Width = X(line.Length) + 30, Top = gy + 7 + 16 + 1, Bottom = y2 - 8 };
     }
 
     /// <summary>How far a label's position bubbles reach left of its leader.</summary>
@@ -233,5 +233,5 @@ internal static class BeamDrawing
     }
 
     static string Mm(double m) => Math.Round(m * 1000).ToString("0", System.Globalization.CultureInfo.InvariantCulture);
-    internal static double ro(double s) => s * H;
+    internal static double X(double s) => s * H;
 }

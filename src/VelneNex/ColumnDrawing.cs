@@ -32,7 +32,7 @@ internal static class ColumnDrawing
         double stDia = r.StirrupBar / 1000, cover = r.ColumnCover;
 
         // ---- section segments, outlines, slab joints, section marks per segment
-        var labels = new List<(double Y, double Tx, double Gap, Action<double> Put)>();
+        var labels = new List<(double Y, double Bottom, double Top, Action<double> Put)>();
         for (int si = 0; si < s.Segments.Count; si++)
         {
             var seg = s.Segments[si];
@@ -57,7 +57,7 @@ internal static class ColumnDrawing
             if (!string.IsNullOrEmpty(sname))
             {
                 double ty = y0 + (y1 - seg.Joint * KY - y0) / 3;
-                foreach (var (tx0, xdir) in new[] { ((double)(xl - 5), -1), (xr + 5, 1) })
+                foreach (var (tx0, xdir) in new[] { (xl - 5, -1), (xr + 5, 1) })
                 {
                     d.Line(tx0, ty, tx0 + xdir * 3.5, ty, "medium");
                     d.Line(tx0 + xdir * 3.5, ty, tx0 + xdir * 3.5, ty + 3, "medium");
@@ -177,27 +177,27 @@ internal static class ColumnDrawing
     {
         foreach (var m in marks)
         {
-            double center = Math.Max(r, Arial.Width(m, size) / 2 + 0.6);
-            d.Bubble(x + center, y, m, center, size);
-            x += 2 * center + 0.6;
+            double radius = Math.Max(r, Arial.Width(m, size) / 2 + 0.6);
+            d.Bubble(x + radius, y, m, radius, size);
+            x += 2 * radius + 0.6;
         }
     }
 
     /// <summary>Keep drawn text boxes from overlapping: labels in y order keep at least their
     /// own extents plus a gap between neighbours.</summary>
-    private static void Spread(List<(double Y, double Tx, double Gap, Action<double> Put)> labels, double gap)
+    private static void Spread(List<(double Y, double Bottom, double Top, Action<double> Put)> labels, double gap)
     {
         var order = labels.OrderBy(l => l.Y).ToList();
         // piles of overlapping labels settle to their mean center
         var piles = new List<(int A, int B, double Center)>();
-        double Need(int a, int i) { double n = 0; for (int k = a + 1; k <= i; k++) n += order[k - 1].Gap - order[k].Tx + gap; return n; }
+        double Need(int a, int i) { double n = 0; for (int k = a + 1; k <= i; k++) n += order[k - 1].Top - order[k].Bottom + gap; return n; }
         for (int i = 0; i < order.Count; i++)
         {
             piles.Add((i, i, order[i].Y));
             while (piles.Count > 1)
             {
                 var (a1, b1, c1) = piles[^2]; var p1 = piles[^1];
-                if (c1 + Need(a1, b1) + order[b1].Gap + gap <= p1.Center + order[p1.A].Tx) break;
+                if (c1 + Need(a1, b1) + order[b1].Top + gap <= p1.Center + order[p1.A].Bottom) break;
                 piles.RemoveRange(piles.Count - 2, 2);
                 piles.Add((a1, p1.B, Enumerable.Range(a1, p1.B - a1 + 1).Average(x => order[x].Y - Need(a1, x))));
             }

@@ -315,20 +315,20 @@ namespace VelneNex
         {
             var extent = PlanDrawing.Extent(_doc, detail);
             int n = 100;
-            var columns = levels.OrderByDescending(l => detail.Columns.Count(c => c.Segments.Any(s =>
+            var columnLevel = levels.OrderByDescending(l => detail.Columns.Count(c => c.Segments.Any(s =>
                         s.Bottom < Geo.M(l.Elevation) - 0.05 && s.Top > Geo.M(l.Elevation) + 0.05)))
                 .ThenBy(l => Math.Abs(Geo.M(l.Elevation))).FirstOrDefault();
             var tiers = detail.Beams.Select(b => Math.Round(b.Top, 2)).Distinct().OrderBy(z => z).ToList();
-            Progress.Begin(StagePlans, (columns == null || detail.Columns.Count == 0 ? 0 : 1) + tiers.Count);
-            if (columns != null && detail.Columns.Count > 0)
+            Progress.Begin(StagePlans, (columnLevel == null || detail.Columns.Count == 0 ? 0 : 1) + tiers.Count);
+            if (columnLevel != null && detail.Columns.Count > 0)
             {
                 Progress.Item("PLAN OF COLUMNS");
-                var view = PlanDrawing.Plan(_doc, columns, "EMX Plan of columns", extent, _std.FramingPlan, _std.Text);
+                var view = PlanDrawing.Plan(_doc, columnLevel, "EMX Plan of columns", extent, _std.FramingPlan, _std.Text);
                 PlanDrawing.Dimensions(_doc, view, detail, _std.Dimension);
-                PlanDrawing.ColumnMarks(_doc, view, detail, Geo.M(columns.Elevation) + .1, _styles, _std.Text);
+                PlanDrawing.ColumnMarks(_doc, view, detail, Geo.M(columnLevel.Elevation) + .1, _styles, _std.Text);
                 PlanDrawing.Title(_doc, view, "PLAN OF COLUMNS", _styles, _std, detail);
-                var id = Sheet(prefix + (++n).ToString("000"), "PLAN OF COLUMNS", "plans");
-                Center(id, view);
+                var sheet = Sheet(prefix + (++n).ToString("000"), "PLAN OF COLUMNS", "plans");
+                Center(sheet, view);
             }
             foreach (var top in tiers)
             {
@@ -344,8 +344,8 @@ namespace VelneNex
                 PlanDrawing.Dimensions(_doc, view, detail, _std.Dimension);
                 PlanDrawing.BeamMarks(_doc, view, detail, top, _styles, _std.Text);
                 PlanDrawing.Title(_doc, view, name, _styles, _std, detail);
-                var id = Sheet(prefix + (++n).ToString("000"), name, "plans");
-                Center(id, view);
+                var sheet = Sheet(prefix + (++n).ToString("000"), name, "plans");
+                Center(sheet, view);
             }
         }
 
@@ -404,23 +404,23 @@ namespace VelneNex
             var pack = new Packer(this, "columns", page => (prefix + (200 + page).ToString("000"),
                 "REINFORCEMENT OF COLUMNS & SECTIONS"));
             Progress.Begin(StageColumns, detail.ColumnTypes.Count);
-            foreach (var mark in detail.ColumnTypes)
+            foreach (var type in detail.ColumnTypes)
             {
-                var stack = detail.Columns.First(c => c.Mark == mark.Mark);
-                Progress.Item(mark.Mark + "  ·  " + mark.Count + (mark.Count == 1 ? " column" : " columns") +
+                var stack = detail.Columns.First(c => c.Mark == type.Mark);
+                Progress.Item(type.Mark + "  ·  " + type.Count + (type.Count == 1 ? " column" : " columns") +
                               "  ·  " + stack.Segments.Count + (stack.Segments.Count == 1 ? " storey" : " storeys"));
 
                 // the elevation first, then every segment's section, numbered in order
                 var segments = new List<ColumnSegment>();
-                var view = Drafting("EMX " + mark.Mark, 25);
+                var view = Drafting("EMX " + type.Mark, 25);
                 var draft = new Draft(_doc, view, _styles);
-                ColumnDrawing.Draw(draft, stack, mark, detail.Rules,
+                ColumnDrawing.Draw(draft, stack, type, detail.Rules,
                     seg => { segments.Add(seg); return segments.Count.ToString(CultureInfo.InvariantCulture); });
 
                 var drawings = new List<(View View, Draft Draft)> { (view, draft) };
                 for (int i = 0; i < segments.Count; i++)
                 {
-                    var v = Drafting("EMX " + mark.Mark + " SEC " + (i + 1), 10);
+                    var v = Drafting("EMX " + type.Mark + " SEC " + (i + 1), 10);
                     var d = new Draft(_doc, v, _styles);
                     ColumnDrawing.Section(d, segments[i], detail.Rules, (i + 1).ToString(CultureInfo.InvariantCulture));
                     drawings.Add((v, d));
@@ -567,11 +567,11 @@ namespace VelneNex
                     pack.Place(view, draft, 12);
                 }
             }
-            _r.Log.Add("Schedules: columns " + Kilos(detail, "columns") + ", beams " + Kilos(detail, "beams") +
-                       ", slabs " + Kilos(detail, "slabs") + ".");
+            _r.Log.Add("Schedules: columns " + Tonnes(detail, "columns") + ", beams " + Tonnes(detail, "beams") +
+                       ", slabs " + Tonnes(detail, "slabs") + ".");
         }
 
-        private static string Kilos(Detail detail, string group)
+        private static string Tonnes(Detail detail, string group)
         {
             return (Schedule.Weight(detail.Schedule, group) / 1000).ToString("0.00", CultureInfo.InvariantCulture) + " t";
         }
@@ -661,7 +661,7 @@ namespace VelneNex
                 var local = new List<(double X, double Y)> { (width / 2, -height / 2) };
                 double x = width + gap;
                 double y = 0, column = 0;
-                double right = height;
+                double tall = height;
                 foreach (var (_, d) in items.Skip(1))
                 {
                     double w = d.Width + 4;
@@ -670,13 +670,13 @@ namespace VelneNex
                     local.Add((x + w / 2, -(y + h / 2)));
                     y += h + gap;
                     column = Math.Max(column, w);
-                    right = Math.Max(right, y - gap);
+                    tall = Math.Max(tall, y - gap);
                 }
                 double need = items.Count > 1 ? x + column : width;
-                var box = new List<(double X, double Y)> { (need, right) };   // the whole patch
+                var box = new List<(double X, double Y)> { (need, tall) };   // the whole patch
                 if ((_sheet == null || Plan(box, gap, false, out _) == null) && !Empty) NewSheet();
                 var at = Plan(box, gap, true, out var end)![0];
-                double left = at.X - need / 2, top = at.Y + right / 2;
+                double left = at.X - need / 2, top = at.Y + tall / 2;
                 for (int i = 0; i < items.Count; i++)
                     _set.Put(_sheet!, items[i].View, left + local[i].X, top + local[i].Y);
                 (_x, _y, _rowH) = end;
@@ -743,7 +743,7 @@ namespace VelneNex
             double y = top - 30 - sheets.Count * rowH;
             for (int i = 0; i < notes.Length; i++) draft.Text(0, y - i * 7, notes[i], i == 0 ? 3.5 : 2.5, "left", 0, i == 0);
 
-            Put(sheet, view, 20 + (draft.Width + 4) / 2, FreeTop - (draft.Height + 4) / 2);
+            Put(sheet, view, FreeLeft + (draft.Width + 4) / 2, FreeTop - (draft.Height + 4) / 2);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace VelneNex;
 internal sealed class RulesWindow : Window
 {
     /// <summary>Kilograms of force per square centimetre, in megapascals: the units the boxes are read in.</summary>
-    private const double Kg = 0.0980665;
+    private const double Kg = DetailingRules.Kg;
 
     /// <summary>One box: where it shows, and how it reads and writes its rule.</summary>
     private sealed class Field

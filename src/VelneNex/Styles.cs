@@ -84,8 +84,8 @@ sealed class Styles
 
     private ElementId Region(List<FilledRegionType> types, string name, string pattern)
     {
-        var ex = types.FirstOrDefault(t => t.Name == name);
-        if (ex != null) return ex.Id;
+        var existing = types.FirstOrDefault(t => t.Name == name);
+        if (existing != null) return existing.Id;
         var patterns = new FilteredElementCollector(_doc).OfClass(typeof(FillPatternElement))
                             .Cast<FillPatternElement>().Where(f => f.GetFillPattern().Target == FillPatternTarget.Drafting).ToList();
         var pat = pattern == "Solid fill" ? patterns.FirstOrDefault(f => f.GetFillPattern().IsSolidFill)

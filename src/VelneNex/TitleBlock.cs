@@ -25,7 +25,7 @@ internal static class TitleBlock
     // the panel's cells: caption, corners, and what is written in it
     private static readonly (string Caption, double X0, double Y0, double X1, double Y1, string Key)[] Cells =
     {
-        ("DRAWING NO.", Left, 10, 771, 28, "number"), ("SHEET", 771, 10, Right, 28, "sheet"),
+        ("DRAWING NO.", Left, Bottom, 771, 28, "number"), ("SHEET", 771, Bottom, Right, 28, "sheet"),
         ("SCALE", Left, 28, 711, 42, "scale"), ("SIZE", 711, 28, 771, 42, "format"), ("DATE", 771, 28, Right, 42, "date"),
         ("DRAWING TITLE", Left, 42, Right, 68, "title"),
         ("DESIGNED", Left, 68, 696, 88, "designedBy"), ("DRAWN", 696, 68, 741, 88, "drawnBy"),
