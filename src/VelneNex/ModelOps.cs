@@ -319,7 +319,8 @@ internal static class ModelOps
             var ccw = Geo.SignedArea(pts) > 0;                                  // which way round the outline runs
             foreach (var w in made)
             {
-                var t = ((LocationCurve)w.Location).Curve.GetEndPoint(1) - ((LocationCurve)w.Location).Curve.GetEndPoint(0);
+                var curve = ((LocationCurve)w.Location).Curve;
+                var t = curve.GetEndPoint(1) - curve.GetEndPoint(0);
                 var outward = ccw ? new XYZ(t.Y, -t.X, 0) : new XYZ(-t.Y, t.X, 0);   // right of the way round when anticlockwise, plan only
                 if (w.Orientation.DotProduct(outward) < 0) w.Flip();
             }
